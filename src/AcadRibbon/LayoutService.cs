@@ -1,0 +1,764 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using App.Licensing;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using StringTables;
+
+namespace AcadRibbon
+{
+	internal static class LayoutService
+	{
+		private static Document ActiveDoc
+		{
+			get
+			{
+				return DocumentResolver.Current;
+			}
+		}
+
+		private static object BlockOcrLayoutsNoDocument()
+		{
+			return new
+			{
+				error = StringTable.Text244()
+			};
+		}
+
+		private static object BlockOcrErrorPayload(Exception ex)
+		{
+			return new
+			{
+				error = ex.Message
+			};
+		}
+
+		private static double Round6(double value, int digits = 4)
+		{
+			return Math.Round(value, digits);
+		}
+
+		/// <summary>
+		/// Scales of 1 or more are shown as they are, and smaller ones by their reciprocal. 0.02
+		/// shows 50, rounded to two decimals.
+		/// </summary>
+		private static string FormatScaleLabel(double scale)
+		{
+			if (scale <= 0.0)
+			{
+				return StringTable.Text91();
+			}
+			if (scale >= 1.0)
+			{
+				return string.Format(StringTable.GetString677(), Math.Round(scale, 4));
+			}
+			return string.Format(StringTable.GetString678(), Math.Round(1.0 / scale, 2));
+		}
+
+		/// <summary>
+		/// Reads every paper-space layout without changing it, so the open-close transaction is
+		/// never committed. Returns a no-document error instead of throwing when no drawing is
+		/// active.
+		/// </summary>
+		public static object CollectLayouts(string blockName, string[] targetLayers, int maxResultsPerLayer)
+		{
+			Document document = ActiveDoc;
+			if (document == null)
+			{
+				return BlockOcrLayoutsNoDocument();
+			}
+			Database database = document.Database;
+			using (document.LockDocument())
+			{
+				using (OpenCloseTransaction openCloseTransaction = database.TransactionManager.StartOpenCloseTransaction())
+				{
+					// Layer names match regardless of case. With null or empty targetLayers no
+					// text is collected, but blocks and viewports still are.
+					HashSet<string> targets = new HashSet<string>(targetLayers ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+					List<object> layoutResults = new List<object>();
+					foreach (Layout item in from l in LayoutResolver.GetSortedLayouts(database, openCloseTransaction)
+						where !l.ModelType
+						select l)
+					{
+						List<object> list = new List<object>();
+						List<object> list2 = new List<object>();
+						List<object> list3 = new List<object>();
+						int num = 0;
+						foreach (ObjectId item2 in (BlockTableRecord)openCloseTransaction.GetObject(item.BlockTableRecordId, OpenMode.ForRead))
+						{
+							try
+							{
+								// Counted before the type checks, so objectCount includes
+								// non-entities and objects whose read later fails.
+								num++;
+								if (!(openCloseTransaction.GetObject(item2, OpenMode.ForRead) is Entity entity))
+								{
+									continue;
+								}
+								if (entity is Viewport viewport)
+								{
+									// Number 1 is the layout's own paper-space viewport. It and
+									// any lower number are left out of the list.
+									if (viewport.Number <= 1)
+									{
+										continue;
+									}
+									list3.Add(new
+									{
+										handle = viewport.Handle.ToString(),
+										scale = FormatScaleLabel(viewport.CustomScale),
+										locked = viewport.Locked,
+										on = viewport.On
+									});
+								}
+								else if (entity is BlockReference blockReference)
+								{
+									// An empty blockName keeps every block that has attributes.
+									// Blocks without attributes are always skipped.
+									if (blockReference.AttributeCollection.Count <= 0 || (!string.IsNullOrEmpty(blockName) && !blockReference.Name.Equals(blockName, StringComparison.OrdinalIgnoreCase)))
+									{
+										continue;
+									}
+									Dictionary<string, string> dictionary = new Dictionary<string, string>();
+									foreach (ObjectId item3 in blockReference.AttributeCollection)
+									{
+										if (openCloseTransaction.GetObject(item3, OpenMode.ForRead) is AttributeReference attributeReference)
+										{
+											// If two attributes share a tag, the later one's text
+											// wins.
+											dictionary[attributeReference.Tag] = attributeReference.TextString;
+										}
+									}
+									list.Add(new
+									{
+										handle = blockReference.Handle.ToString(),
+										name = blockReference.Name,
+										attributes = dictionary
+									});
+								}
+								else if (entity is DBText dbText)
+								{
+									// The cap counts all matching DBText and MText in this layout
+									// together, not each layer apart. Zero or a negative value
+									// collects none.
+									if (targets.Contains(dbText.Layer) && list2.Count < maxResultsPerLayer)
+									{
+										list2.Add(new
+										{
+											handle = dbText.Handle.ToString(),
+											layer = dbText.Layer,
+											text = dbText.TextString
+										});
+									}
+								}
+								else if (entity is MText mText && targets.Contains(mText.Layer) && list2.Count < maxResultsPerLayer)
+								{
+									list2.Add(new
+									{
+										handle = mText.Handle.ToString(),
+										layer = mText.Layer,
+										text = mText.Text
+									});
+								}
+							}
+							catch (Exception ex2)
+							{
+								// One failing entity is logged and skipped, so the rest of the
+								// layout is still reported.
+								DiagnosticLog.LogInfo(StringTable.GetString679() + ex2.Message);
+							}
+						}
+						string text = null;
+						try
+						{
+							// Reading the media name can throw for some layouts. paperSize then
+							// stays null, as it does for an empty name.
+							text = ((PlotSettings)item).CanonicalMediaName;
+						}
+						catch
+						{
+							//ignored
+						}
+						layoutResults.Add(new
+						{
+							name = item.LayoutName,
+							order = item.TabOrder,
+							paperSize = (string.IsNullOrEmpty(text) ? null : text),
+							objectCount = num,
+							blocks = list,
+							texts = list2,
+							viewports = list3
+						});
+					}
+					return new
+					{
+						layoutCount = layoutResults.Count,
+						layouts = layoutResults
+					};
+				}
+			}
+		}
+
+		/// <summary>
+		/// Writes only when dryRun is false. Problems such as unknown layouts or missing tags go
+		/// into errors and do not stop the other layouts.
+		/// </summary>
+		public static object UpdateBlockAttributes(string blockName, Dictionary<string, string> updates, Dictionary<string, Dictionary<string, string>> updatesPerLayout, string[] targetLayers, bool dryRun)
+		{
+			Document document = ActiveDoc;
+			if (document == null)
+			{
+				return BlockOcrLayoutsNoDocument();
+			}
+			if (string.IsNullOrWhiteSpace(blockName))
+			{
+				return new
+				{
+					error = StringTable.Text98()
+				};
+			}
+			if ((updates == null || updates.Count == 0) && (updatesPerLayout == null || updatesPerLayout.Count == 0))
+			{
+				return new
+				{
+					error = StringTable.GetString680()
+				};
+			}
+			Database database = document.Database;
+			using (document.LockDocument())
+			{
+				using (Transaction transaction = database.TransactionManager.StartTransaction())
+				{
+					try
+					{
+						HashSet<string> targets = new HashSet<string>(targetLayers ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+						Dictionary<string, Dictionary<string, string>> dictionary = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+						if (updatesPerLayout != null)
+						{
+							foreach (KeyValuePair<string, Dictionary<string, string>> item3 in updatesPerLayout)
+							{
+								dictionary[item3.Key] = item3.Value;
+							}
+						}
+						List<Layout> source = LayoutResolver.GetSortedLayouts(database, transaction).Where((Layout l) => !l.ModelType).ToList();
+						// Here targetLayers filters layout names, not drawing layers. When it is
+						// empty, every paper-space layout is used.
+						List<Layout> list = source.Where((Layout l) => targets.Count == 0 || targets.Contains(l.LayoutName)).ToList();
+						List<string> list2 = new List<string>();
+						// Names from the filter and from the per-layout keys that match no layout
+						// are each reported once and then ignored.
+						foreach (string item in from r in targets.Concat(dictionary.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
+							where !source.Any((Layout l) => l.LayoutName.Equals(r, StringComparison.OrdinalIgnoreCase))
+							select r)
+						{
+							list2.Add(StringTable.Text255() + item + StringTable.GetString681());
+						}
+						List<object> list3 = new List<object>();
+						int num = 0;
+						foreach (Layout item2 in list)
+						{
+							// Global updates form the base, and per-layout entries override them
+							// tag by tag, ignoring case.
+							Dictionary<string, string> dictionary2 = new Dictionary<string, string>(updates ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+							if (dictionary.TryGetValue(item2.LayoutName, out var value))
+							{
+								foreach (KeyValuePair<string, string> item4 in value)
+								{
+									dictionary2[item4.Key] = item4.Value;
+								}
+							}
+							if (dictionary2.Count == 0)
+							{
+								continue;
+							}
+							BlockTableRecord blockTableRecord = (BlockTableRecord)transaction.GetObject(item2.BlockTableRecordId, OpenMode.ForRead);
+							bool flag = false;
+							foreach (ObjectId item5 in blockTableRecord)
+							{
+								if (!(transaction.GetObject(item5, OpenMode.ForRead) is BlockReference blockReference) || !blockReference.Name.Equals(blockName, StringComparison.OrdinalIgnoreCase))
+								{
+									continue;
+								}
+								flag = true;
+								List<object> list4 = new List<object>();
+								HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+								foreach (ObjectId item6 in blockReference.AttributeCollection)
+								{
+									// Attributes are opened for write only on a real run, so a dry
+									// run never upgrades them.
+									if (!(transaction.GetObject(item6, dryRun ? OpenMode.ForRead : OpenMode.ForWrite) is AttributeReference attributeReference))
+									{
+										continue;
+									}
+									string value2;
+									if (!dictionary2.TryGetValue(attributeReference.Tag, out value2))
+									{
+										continue;
+									}
+									// Marked before the constant check, so a constant tag is
+									// reported as constant, not also as missing.
+									seen.Add(attributeReference.Tag);
+									if (attributeReference.IsConstant)
+									{
+										list2.Add(item2.LayoutName + StringTable.GetString682() + attributeReference.Tag + StringTable.GetString683());
+										continue;
+									}
+									string textString = attributeReference.TextString;
+									// Equal values are neither listed nor written.
+									if (!(textString == value2))
+									{
+										list4.Add(new
+										{
+											tag = attributeReference.Tag,
+											oldValue = textString,
+											newValue = value2
+										});
+										if (!dryRun)
+										{
+											attributeReference.TextString = value2;
+										}
+									}
+								}
+								foreach (string item7 in dictionary2.Keys.Where((string x) => !seen.Contains(x)))
+								{
+									list2.Add(item2.LayoutName + StringTable.GetString684() + item7 + StringTable.Text108() + blockName + StringTable.Text109());
+								}
+								// Counts block references with at least one change. A layout with
+								// two changed references adds two.
+								if (list4.Count > 0)
+								{
+									num++;
+								}
+								list3.Add(new
+								{
+									layout = item2.LayoutName,
+									blockHandle = blockReference.Handle.ToString(),
+									changes = list4
+								});
+							}
+							if (!flag)
+							{
+								list2.Add(item2.LayoutName + StringTable.GetString685() + blockName + StringTable.GetString686());
+							}
+						}
+						// Without Commit the transaction is aborted on dispose, so a dry run
+						// leaves the drawing as it was. A real run commits even when errors were
+						// listed.
+						if (!dryRun)
+						{
+							transaction.Commit();
+						}
+						return new
+						{
+							dryRun = dryRun,
+							updatedLayouts = num,
+							results = list3,
+							errors = list2
+						};
+					}
+					catch (Exception ex)
+					{
+						// The transaction is disposed uncommitted, so a failure part way through
+						// writes nothing.
+						return BlockOcrErrorPayload(ex);
+					}
+				}
+			}
+		}
+
+		public static object UpdateViewport(string handleStr, OptionalSettings u)
+		{
+			Document document = ActiveDoc;
+			if (document == null)
+			{
+				return BlockOcrLayoutsNoDocument();
+			}
+			Database database = document.Database;
+			using (document.LockDocument())
+			{
+				using (Transaction transaction = database.TransactionManager.StartTransaction())
+				{
+					try
+					{
+						// The handle is parsed as hexadecimal, for example "2A3F".
+						if (!long.TryParse(handleStr, NumberStyles.HexNumber, null, out var result))
+						{
+							return new
+							{
+								error = StringTable.Text241() + handleStr + StringTable.GetString687()
+							};
+						}
+						ObjectId objectId = database.GetObjectId(false, new Handle(result), 0);
+						if (objectId.IsNull)
+						{
+							return new
+							{
+								error = StringTable.Text243() + handleStr
+							};
+						}
+						Viewport viewport = transaction.GetObject(objectId, OpenMode.ForWrite) as Viewport;
+						if (viewport == null)
+						{
+							return new
+							{
+								error = StringTable.Text122() + handleStr + StringTable.GetString688()
+							};
+						}
+						// Refuses the layout's own paper-space viewport.
+						if (viewport.Number == 1)
+						{
+							return new
+							{
+								error = StringTable.GetString689()
+							};
+						}
+						List<string> list = new List<string>();
+						List<string> list2 = new List<string>();
+						double? num = u.MaxWidth;
+						if (u.MinWidth.HasValue)
+						{
+							if (u.MinWidth.Value <= 0.0)
+							{
+								return new
+								{
+									error = StringTable.GetString690()
+								};
+							}
+							// MinWidth takes precedence over MaxWidth and is used as a
+							// denominator. 50 gives CustomScale 0.02.
+							num = 1.0 / u.MinWidth.Value;
+						}
+						if (num.HasValue && num.Value <= 0.0)
+						{
+							return new
+							{
+								error = StringTable.GetString691()
+							};
+						}
+						bool flag = viewport.Locked;
+						// Only size, position, view centre and scale changes need the viewport
+						// unlocked. Visibility and layer changes go ahead while it stays locked.
+						bool flag2 = num.HasValue || u.Spacing.HasValue || u.Angle.HasValue || u.Tolerance.HasValue || u.Offset.HasValue || u.MinHeight.HasValue || u.MaxHeight.HasValue;
+						// The final lock state is the requested one, or else the original one.
+						bool locked = u.IsEnabled ?? flag;
+						if (flag2 && flag)
+						{
+							// Unlocked here only temporarily. The block below sets the final lock
+							// state after all edits.
+							viewport.Locked = false;
+							list2.Add(StringTable.GetString692() + (locked ? StringTable.GetString694() : StringTable.GetString693()));
+						}
+						if (u.Tolerance.HasValue)
+						{
+							viewport.Width = u.Tolerance.Value;
+							list.Add(string.Format(StringTable.GetString695(), Round6(u.Tolerance.Value, 4)));
+						}
+						if (u.Offset.HasValue)
+						{
+							viewport.Height = u.Offset.Value;
+							list.Add(string.Format(StringTable.GetString696(), Round6(u.Offset.Value, 4)));
+						}
+						if (u.MinHeight.HasValue || u.MaxHeight.HasValue)
+						{
+							Point3d centerPoint = viewport.CenterPoint;
+							// Either coordinate may be given alone. The other one and Z keep their
+							// current values.
+							viewport.CenterPoint = new Point3d(u.MinHeight ?? centerPoint.X, u.MaxHeight ?? centerPoint.Y, centerPoint.Z);
+							list.Add(StringTable.GetString502());
+						}
+						if (u.Spacing.HasValue || u.Angle.HasValue)
+						{
+							Point2d viewCenter = viewport.ViewCenter;
+							viewport.ViewCenter = new Point2d(u.Spacing ?? viewCenter.X, u.Angle ?? viewCenter.Y);
+							list.Add(StringTable.GetString503());
+						}
+						if (num.HasValue)
+						{
+							viewport.CustomScale = num.Value;
+							list.Add(StringTable.GetString697() + FormatScaleLabel(num.Value));
+						}
+						if (u.IsVisible.HasValue)
+						{
+							viewport.On = u.IsVisible.Value;
+							list.Add(string.Format(StringTable.GetString698(), u.IsVisible.Value));
+						}
+						if (u.Tags != null && u.Tags.Length != 0)
+						{
+							// Layer names that are not found become warnings. The other layers are
+							// still frozen or thawed.
+							ObjectIdCollection objectIdCollection = ResolveLayerIds(database, transaction, u.Tags, list2);
+							if (objectIdCollection.Count > 0)
+							{
+								viewport.FreezeLayersInViewport(objectIdCollection.GetEnumerator());
+								list.Add(string.Format(StringTable.GetString699(), objectIdCollection.Count));
+							}
+						}
+						if (u.Labels != null && u.Labels.Length != 0)
+						{
+							ObjectIdCollection objectIdCollection2 = ResolveLayerIds(database, transaction, u.Labels, list2);
+							if (objectIdCollection2.Count > 0)
+							{
+								viewport.ThawLayersInViewport(objectIdCollection2.GetEnumerator());
+								list.Add(string.Format(StringTable.GetString700(), objectIdCollection2.Count));
+							}
+						}
+						// Restoring a lock that was only lifted temporarily adds no change entry.
+						// Only an explicit lock request is listed.
+						if (viewport.Locked != locked)
+						{
+							viewport.Locked = locked;
+							if (u.IsEnabled.HasValue)
+							{
+								list.Add(string.Format(StringTable.GetString701(), locked));
+							}
+						}
+						// With nothing to do, the transaction is not committed, so a temporary
+						// unlock is undone as well.
+						if (list.Count == 0 && !u.IsEnabled.HasValue)
+						{
+							return new
+							{
+								error = StringTable.GetString702()
+							};
+						}
+						transaction.Commit();
+						return new
+						{
+							success = true,
+							viewportHandle = handleStr,
+							changes = list,
+							scale = FormatScaleLabel(viewport.CustomScale),
+							locked = viewport.Locked,
+							warnings = list2
+						};
+					}
+					catch (Exception ex)
+					{
+						return BlockOcrErrorPayload(ex);
+					}
+				}
+			}
+		}
+
+		private static ObjectIdCollection ResolveLayerIds(Database db, Transaction tr, string[] names, List<string> warnings)
+		{
+			ObjectIdCollection objectIdCollection = new ObjectIdCollection();
+			LayerTable layerTable = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+			foreach (string text in names)
+			{
+				if (layerTable.Has(text))
+				{
+					objectIdCollection.Add(layerTable[text]);
+				}
+				else
+				{
+					warnings.Add(StringTable.Text168() + text + StringTable.GetString703());
+				}
+			}
+			return objectIdCollection;
+		}
+
+		/// <summary>
+		/// Creates, copies, renames or deletes a layout through LayoutManager, which acts on the
+		/// current document. The action is trimmed and lower-cased before matching.
+		/// </summary>
+		public static object ManageLayout(string action, string targetLayout, string newName, string targetLayoutName, bool dryRun)
+		{
+			Document document = ActiveDoc;
+			if (document == null)
+			{
+				return BlockOcrLayoutsNoDocument();
+			}
+			// LayoutManager acts on the active document, so another open drawing is refused.
+			if (!DocumentResolver.IsActiveDocument(document))
+			{
+				return new
+				{
+					error = StringTable.GetString704()
+				};
+			}
+			action = (action ?? StringTable.Text91()).Trim().ToLowerInvariant();
+			if (action != StringTable.GetString705() && action != StringTable.Text142() && action != StringTable.GetString706() && action != StringTable.GetString707())
+			{
+				return new
+				{
+					error = StringTable.GetString708()
+				};
+			}
+			if (string.IsNullOrWhiteSpace(targetLayout))
+			{
+				return new
+				{
+					error = StringTable.GetString709()
+				};
+			}
+			Database database = document.Database;
+			int item = 0;
+			List<string> allLayoutNames;
+			// Reads a snapshot of the names and, for delete, the object count. The transaction is
+			// closed before LayoutManager changes the drawing.
+			using (OpenCloseTransaction openCloseTransaction = database.TransactionManager.StartOpenCloseTransaction())
+			{
+				List<Layout> layoutList = LayoutResolver.GetSortedLayouts(database, openCloseTransaction);
+				allLayoutNames = layoutList.Select((Layout l) => l.LayoutName).ToList();
+				if (action == StringTable.GetString707())
+				{
+					Layout layout = layoutList.FirstOrDefault((Layout l) => l.LayoutName.Equals(targetLayout, StringComparison.OrdinalIgnoreCase));
+					if (layout != null)
+					{
+						item = ((IEnumerable)(BlockTableRecord)openCloseTransaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead)).Cast<ObjectId>().Count();
+					}
+				}
+			}
+			if (action == StringTable.GetString705())
+			{
+				if (allLayoutNames.Any((string x) => x.Equals(targetLayout, StringComparison.OrdinalIgnoreCase)))
+				{
+					return new
+					{
+						error = StringTable.GetString710() + targetLayout + StringTable.Text101()
+					};
+				}
+			}
+			else if (action == StringTable.Text142())
+			{
+				// For copy, targetLayoutName is the source and must exist. targetLayout is the new
+				// name and must not exist yet.
+				if (string.IsNullOrWhiteSpace(targetLayoutName))
+				{
+					return new
+					{
+						error = StringTable.GetString711()
+					};
+				}
+				if (!allLayoutNames.Any((string x) => x.Equals(targetLayoutName, StringComparison.OrdinalIgnoreCase)))
+				{
+					return new
+					{
+						error = StringTable.Text255() + targetLayoutName + StringTable.Text256() + string.Join(StringTable.Text245(), allLayoutNames)
+					};
+				}
+				if (targetLayoutName.Equals(StringTable.Text260(), StringComparison.OrdinalIgnoreCase))
+				{
+					return new
+					{
+						error = StringTable.GetString712()
+					};
+				}
+				if (allLayoutNames.Any((string x) => x.Equals(targetLayout, StringComparison.OrdinalIgnoreCase)))
+				{
+					return new
+					{
+						error = StringTable.GetString710() + targetLayout + StringTable.Text101()
+					};
+				}
+			}
+			else if (action == StringTable.GetString706())
+			{
+				if (string.IsNullOrWhiteSpace(newName))
+				{
+					return new
+					{
+						error = StringTable.GetString713()
+					};
+				}
+				if (!allLayoutNames.Any((string x) => x.Equals(targetLayout, StringComparison.OrdinalIgnoreCase)))
+				{
+					return new
+					{
+						error = StringTable.Text255() + targetLayout + StringTable.Text256() + string.Join(StringTable.Text245(), allLayoutNames)
+					};
+				}
+				if (targetLayout.Equals(StringTable.Text260(), StringComparison.OrdinalIgnoreCase))
+				{
+					return new
+					{
+						error = StringTable.GetString714()
+					};
+				}
+				// A new name that differs from the old one only in case is allowed.
+				if (allLayoutNames.Any((string x) => x.Equals(newName, StringComparison.OrdinalIgnoreCase)) && !newName.Equals(targetLayout, StringComparison.OrdinalIgnoreCase))
+				{
+					return new
+					{
+						error = StringTable.GetString710() + newName + StringTable.Text101()
+					};
+				}
+			}
+			else if (action == StringTable.GetString707())
+			{
+				if (!allLayoutNames.Any((string x) => x.Equals(targetLayout, StringComparison.OrdinalIgnoreCase)))
+				{
+					return new
+					{
+						error = StringTable.Text255() + targetLayout + StringTable.Text256() + string.Join(StringTable.Text245(), allLayoutNames)
+					};
+				}
+				if (targetLayout.Equals(StringTable.Text260(), StringComparison.OrdinalIgnoreCase))
+				{
+					return new
+					{
+						error = StringTable.GetString715()
+					};
+				}
+				// Only delete has a preview. It returns the object count without changing
+				// anything.
+				if (dryRun)
+				{
+					return new
+					{
+						success = true,
+						action = action,
+						layout = allLayoutNames.First((string x) => x.Equals(targetLayout, StringComparison.OrdinalIgnoreCase)),
+						objectCount = item,
+						dryRun = StringTable.GetString716()
+					};
+				}
+			}
+			// LayoutManager calls are made only inside a command context. Any other call returns
+			// an error before anything changes.
+			if (!CommandDispatcher.InCommandContext)
+			{
+				return new
+				{
+					error = StringTable.Text263()
+				};
+			}
+			LayoutManager current = LayoutManager.Current;
+			if (action == StringTable.GetString705())
+			{
+				current.CreateLayout(targetLayout);
+			}
+			else if (action == StringTable.Text142())
+			{
+				// The name is passed with the casing stored in the drawing, not as the caller
+				// typed it.
+				current.CopyLayout(allLayoutNames.First((string x) => x.Equals(targetLayoutName, StringComparison.OrdinalIgnoreCase)), targetLayout);
+			}
+			else if (action == StringTable.GetString706())
+			{
+				current.RenameLayout(allLayoutNames.First((string x) => x.Equals(targetLayout, StringComparison.OrdinalIgnoreCase)), newName);
+			}
+			else if (action == StringTable.GetString707())
+			{
+				current.DeleteLayout(allLayoutNames.First((string x) => x.Equals(targetLayout, StringComparison.OrdinalIgnoreCase)));
+			}
+			// A fresh read, so the returned list shows the names after the change.
+			using (OpenCloseTransaction openCloseTransaction2 = database.TransactionManager.StartOpenCloseTransaction())
+			{
+				List<string> layoutNames = LayoutResolver.GetSortedLayouts(database, openCloseTransaction2).Select((Layout l) => l.LayoutName).ToList();
+				return new
+				{
+					success = true,
+					action = action,
+					dryRun = false,
+					layouts = layoutNames
+				};
+			}
+		}
+	}
+}
