@@ -74,7 +74,7 @@ namespace AcadRibbon
             var acquire = new ManualResetEventSlim(false);
             var promise = new TaskCompletionSource<object>();
             // BeginInvoke, so a busy main thread cannot hold the caller past enterWaitMs.
-            disp.BeginInvoke((Action)(delegate
+            disp.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(delegate
             {
                 try
                 {
@@ -164,7 +164,7 @@ namespace AcadRibbon
             var disp = _captured;
             if (disp == null) throw new InvalidOperationException(StringTable.Text333());
             var promise = new TaskCompletionSource<object>();
-            disp.BeginInvoke((Action)(delegate
+            disp.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(delegate
             {
                 try { promise.TrySetResult(work()); } catch (Exception ex) { promise.TrySetException(ex); }
             }));

@@ -1,0 +1,20 @@
+// Stands in for AutoCAD's command line (Autodesk.AutoCAD.EditorInput) here: messages go to standard output.
+using System;
+using System.Threading.Tasks;
+
+namespace Autodesk.AutoCAD.EditorInput
+{
+    public sealed class Editor
+    {
+        internal Editor()
+        {
+        }
+
+        public bool IsQuiescent => true;
+
+        public void WriteMessage(string message) => Console.Out.Write(message);
+
+        /// <summary>Runs nothing here: no command engine stands behind it.</summary>
+        public Task CommandAsync(params object[] parameter) => Task.FromResult<object>(null);
+    }
+}
