@@ -1,6 +1,7 @@
 // Stands in for AutoCAD's command line (Autodesk.AutoCAD.EditorInput) here: messages go to standard output.
 using System;
 using System.Threading.Tasks;
+using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
@@ -10,7 +11,11 @@ namespace Autodesk.AutoCAD.EditorInput
         {
         }
 
+        private ObjectId[] _impliedSelection = new ObjectId[0];
+
         public bool IsQuiescent => true;
+
+        public void SetImpliedSelection(ObjectId[] selectedObjects) => _impliedSelection = selectedObjects;
 
         public void WriteMessage(string message) => Console.Out.Write(message);
 
