@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using System;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace AcadRibbon
 {

@@ -139,9 +139,9 @@ namespace App.Licensing
         }
 
         /// <summary>Starts a background re-verify of the cached key without waiting for it.</summary>
-        public static void Refresh()
+        public static Task Refresh()
         {
-            _ = RunBackgroundCheckAsync();
+            return RunBackgroundCheckAsync();
         }
 
         /// <summary>Re-verifies the cached key and then reports whether the license is active.</summary>

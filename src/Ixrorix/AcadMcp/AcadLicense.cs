@@ -14,6 +14,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using AcadRibbon;
 
 namespace Ixrorix.AcadMcp
 {
@@ -85,14 +86,14 @@ namespace Ixrorix.AcadMcp
                 // and an activation time; last_checked_utc is optional.
                 if (string.IsNullOrEmpty(licenseKey) || check != ComputeCheck(licenseKey) || activatedUtc == null)
                 {
-                    McpLogger.Info("license.json present but failed integrity check; ignoring.");
+                    DiagnosticLog.LogInfo("license.json present but failed integrity check; ignoring.");
                     return;
                 }
 
                 _licenseKey = licenseKey;
                 _activatedUtc = activatedUtc.Value;
                 _isActivated = true;
-                McpLogger.Info("Loaded cached license activation.");
+                DiagnosticLog.LogInfo("Loaded cached license activation.");
 
                 // A file without last_checked_utc falls back to the activation time; activated 10
                 // days ago with no later check gives 10 days >= 7, so a recheck starts.
@@ -109,7 +110,7 @@ namespace Ixrorix.AcadMcp
             {
                 // Any read or parse failure is logged and swallowed, so the static constructor
                 // never throws.
-                McpLogger.Error("Failed to load cached license.", ex);
+                DiagnosticLog.LogError("Failed to load cached license.", ex);
             }
         }
 
@@ -127,7 +128,7 @@ namespace Ixrorix.AcadMcp
                 JObject first = await VerifyAsync(licenseKey, incrementUses: false);
                 if (first == null || !(first["success"]?.Value<bool>() ?? false))
                 {
-                    McpLogger.Info("Gumroad verify rejected key: " + (first?["message"]?.Value<string>() ?? "(no response body)"));
+                    DiagnosticLog.LogInfo("Gumroad verify rejected key: " + (first?["message"]?.Value<string>() ?? "(no response body)"));
                     return ActivationResult.InvalidKey;
                 }
 
@@ -140,7 +141,7 @@ namespace Ixrorix.AcadMcp
                 JObject confirm = await VerifyAsync(licenseKey, incrementUses: true);
                 if (confirm == null || !(confirm["success"]?.Value<bool>() ?? false))
                 {
-                    McpLogger.Info("Gumroad verify (confirm step) rejected key: " + (confirm?["message"]?.Value<string>() ?? "(no response body)"));
+                    DiagnosticLog.LogInfo("Gumroad verify (confirm step) rejected key: " + (confirm?["message"]?.Value<string>() ?? "(no response body)"));
                     return ActivationResult.InvalidKey;
                 }
 
@@ -156,12 +157,12 @@ namespace Ixrorix.AcadMcp
                 _licenseKey = licenseKey;
                 _activatedUtc = now;
                 _isActivated = true;
-                McpLogger.Info("License activated successfully.");
+                DiagnosticLog.LogInfo("License activated successfully.");
                 return ActivationResult.Success;
             }
             catch (Exception ex)
             {
-                McpLogger.Error("License activation request failed.", ex);
+                DiagnosticLog.LogError("License activation request failed.", ex);
                 return ActivationResult.NetworkError;
             }
         }
@@ -183,14 +184,14 @@ namespace Ixrorix.AcadMcp
                 // activation, as the catch below shows.
                 if (res == null || !(res["success"]?.Value<bool>() ?? false))
                 {
-                    McpLogger.Info("License revalidation: key no longer valid (" + (res?["message"]?.Value<string>() ?? "no response") + "). Revoking.");
+                    DiagnosticLog.LogInfo("License revalidation: key no longer valid (" + (res?["message"]?.Value<string>() ?? "no response") + "). Revoking.");
                     Revoke();
                     return;
                 }
 
                 if (!IsPurchaseStillActive(res))
                 {
-                    McpLogger.Info("License revalidation: subscription ended/refunded/disputed. Revoking.");
+                    DiagnosticLog.LogInfo("License revalidation: subscription ended/refunded/disputed. Revoking.");
                     Revoke();
                     return;
                 }
@@ -199,12 +200,12 @@ namespace Ixrorix.AcadMcp
                 // Keeps the original activation time and moves only last_checked_utc forward,
                 // which restarts the 7-day window.
                 SaveState(licenseKey, _activatedUtc, now);
-                McpLogger.Info("License revalidation OK; still active.");
+                DiagnosticLog.LogInfo("License revalidation OK; still active.");
             }
             catch (Exception ex)
             {
                 // Failing open: a transient network error at startup must never lock the user out.
-                McpLogger.Info("License revalidation could not reach Gumroad, keeping cached activation: " + ex.Message);
+                DiagnosticLog.LogInfo("License revalidation could not reach Gumroad, keeping cached activation: " + ex.Message);
             }
         }
 
@@ -239,7 +240,7 @@ namespace Ixrorix.AcadMcp
             }
             catch (Exception ex)
             {
-                McpLogger.Error("Failed to delete revoked license.json.", ex);
+                DiagnosticLog.LogError("Failed to delete revoked license.json.", ex);
             }
         }
 
