@@ -1726,6 +1726,11 @@ namespace AcadRibbon
         }
 
         /// <summary>
+        /// Counts every record of the symbol table that the id names.
+        /// </summary>
+        private static int GetSymbolCount<T>(Autodesk.AutoCAD.DatabaseServices.Database db, Autodesk.AutoCAD.DatabaseServices.Transaction tr, Autodesk.AutoCAD.DatabaseServices.ObjectId tableId) where T : Autodesk.AutoCAD.DatabaseServices.SymbolTable => Enumerable.Count<Autodesk.AutoCAD.DatabaseServices.ObjectId>(Enumerable.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>((System.Collections.IEnumerable)(T)tr.GetObject(tableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)));
+
+        /// <summary>
         /// This uses the same filter as GetBlockDefinitions, with anonymous and layout blocks
         /// excluded, so the two counts agree.
         /// </summary>

@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using StringTables;
+using Exception = System.Exception;
 
 namespace AcadRibbon
 {
