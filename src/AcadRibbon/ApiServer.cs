@@ -264,7 +264,7 @@ namespace AcadRibbon
                     // CheckLicense or CommandDispatcher.InvokeWithTimeout. They call the service
                     // directly on the pool thread.
                     JObject body = ReadRequestBody(request);
-                    string documentName = body?[StringTable.Text368()]?.Value<string>() ?? StringTable.Text89();
+                    string documentName = body?[StringTable.Text368()]?.Value<string>() ?? StringTable.Text91();
                     result = DocumentInfoProvider.ActivateDocument(documentName);
                 }
                 else if (method == StringTable.Text370() && path == StringTable.GetString397())
@@ -276,7 +276,7 @@ namespace AcadRibbon
                 else if (method == StringTable.Text370() && path == StringTable.GetString399())
                 {
                     JObject body = ReadRequestBody(request);
-                    string layoutName = body?[StringTable.GetString400()]?.Value<string>() ?? StringTable.Text89();
+                    string layoutName = body?[StringTable.GetString400()]?.Value<string>() ?? StringTable.Text91();
                     result = DrawingQueries.GetLayoutByName(layoutName);
                 }
                 else if (path == StringTable.GetString401())
@@ -289,37 +289,37 @@ namespace AcadRibbon
                     result = DocumentInfoProvider.ListDocuments();
                 else if (path == StringTable.GetString402())
                     result = LayoutService.CollectLayouts(
-                        query[StringTable.GetString420()] ?? StringTable.Text89(),
+                        query[StringTable.GetString420()] ?? StringTable.Text91(),
                         SplitList(query[StringTable.GetString421()]),
                         Math.Max(1, ParseInt(query[StringTable.GetString422()], 60)));
                 else if (path == StringTable.GetString411())
                     result = XrefService.ListXrefs();
                 else if (path == StringTable.GetString403())
                     result = EntityReports.SummarizeEntities(
-                        query[StringTable.Text231()] ?? StringTable.Text89(),
-                        query[StringTable.Text226()] ?? StringTable.Text89(),
-                        query[StringTable.GetString420()] ?? StringTable.Text89(),
+                        query[StringTable.Text231()] ?? StringTable.Text91(),
+                        query[StringTable.Text226()] ?? StringTable.Text91(),
+                        query[StringTable.GetString420()] ?? StringTable.Text91(),
                         IsTrue(query[StringTable.GetString423()]));
                 else if (path == StringTable.GetString412())
                     result = EntityReports.GetTopEntities(
-                        query[StringTable.Text231()] ?? StringTable.Text89(),
-                        query[StringTable.Text226()] ?? StringTable.Text89(),
+                        query[StringTable.Text231()] ?? StringTable.Text91(),
+                        query[StringTable.Text226()] ?? StringTable.Text91(),
                         ParseDouble(query[StringTable.GetString424()], 0d),
                         Math.Max(1, ParseInt(query[StringTable.GetString425()], 50)),
                         ParseBool(query[StringTable.GetString426()], true));
                 else if (path == StringTable.GetString408())
                     result = EntityReports.ReportEntityExtents(
                         SplitList(query[StringTable.GetString427()]),
-                        query[StringTable.Text231()] ?? StringTable.Text89(),
-                        query[StringTable.Text226()] ?? StringTable.Text89(),
-                        query[StringTable.GetString420()] ?? StringTable.Text89(),
-                        query[StringTable.GetString428()] ?? StringTable.Text89(),
+                        query[StringTable.Text231()] ?? StringTable.Text91(),
+                        query[StringTable.Text226()] ?? StringTable.Text91(),
+                        query[StringTable.GetString420()] ?? StringTable.Text91(),
+                        query[StringTable.GetString428()] ?? StringTable.Text91(),
                         Math.Max(1, ParseInt(query[StringTable.GetString425()], 1000)),
                         IsTrue(query[StringTable.GetString429()]));
                 else if (path == StringTable.GetString413())
                     result = EntityReports.MeasureDistance(
-                        query[StringTable.GetString430()] ?? StringTable.Text89(),
-                        query[StringTable.GetString431()] ?? StringTable.Text89(),
+                        query[StringTable.GetString430()] ?? StringTable.Text91(),
+                        query[StringTable.GetString431()] ?? StringTable.Text91(),
                         ParseDoubles(query[StringTable.GetString432()]),
                         ParseDoubles(query[StringTable.GetString433()]));
                 else if (path == StringTable.GetString414())
@@ -338,26 +338,26 @@ namespace AcadRibbon
                     result = DrawingQueries.CountEntityTypes(ParseBool(query[StringTable.GetString435()], false));
                 else if (path == StringTable.GetString418())
                     result = DrawingQueries.GetEntitySummary(
-                        query[StringTable.GetString436()] ?? StringTable.Text89(),
-                        query[StringTable.GetString437()] ?? StringTable.Text89(),
-                        query[StringTable.GetString438()] ?? StringTable.Text89());
+                        query[StringTable.GetString436()] ?? StringTable.Text91(),
+                        query[StringTable.GetString437()] ?? StringTable.Text91(),
+                        query[StringTable.GetString438()] ?? StringTable.Text91());
                 else if (path == StringTable.Text371())
-                    result = DrawingQueries.QueryEntities(
-                        query[StringTable.Text231()] ?? StringTable.Text89(),
-                        query[StringTable.Text226()] ?? StringTable.Text89(),
-                        query[StringTable.GetString428()] ?? StringTable.Text89(),
-                        query[StringTable.GetString420()] ?? StringTable.Text89(),
+                    result = DrawingQueries.GetEntities(
+                        query[StringTable.Text231()] ?? StringTable.Text91(),
+                        query[StringTable.Text226()] ?? StringTable.Text91(),
+                        query[StringTable.GetString428()] ?? StringTable.Text91(),
+                        query[StringTable.GetString420()] ?? StringTable.Text91(),
                         Math.Max(1, ParseInt(query[StringTable.GetString425()], 50)),
                         Math.Max(0, ParseInt(query[StringTable.Text146()], 0)),
-                        query[StringTable.GetString439()] ?? StringTable.Text89(),
+                        query[StringTable.GetString439()] ?? StringTable.Text91(),
                         IsTrue(query[StringTable.GetString440()]),
                         ParseBool(query[StringTable.GetString441()], false));
                 else if (path == StringTable.GetString406())
                     result = DrawingQueries.CountMatchingEntities(
-                        query[StringTable.Text231()] ?? StringTable.Text89(),
-                        query[StringTable.Text226()] ?? StringTable.Text89(),
-                        query[StringTable.GetString428()] ?? StringTable.Text89(),
-                        query[StringTable.GetString420()] ?? StringTable.Text89());
+                        query[StringTable.Text231()] ?? StringTable.Text91(),
+                        query[StringTable.Text226()] ?? StringTable.Text91(),
+                        query[StringTable.GetString428()] ?? StringTable.Text91(),
+                        query[StringTable.GetString420()] ?? StringTable.Text91());
                 else if (path.StartsWith(StringTable.Text373()) && path.EndsWith(StringTable.GetString377()))
                     result = DrawingQueries.GetBlockAttributesByHandle(
                         HttpUtility.UrlDecode(StripAffixes(path, StringTable.Text373(), StringTable.GetString377())));
@@ -449,8 +449,8 @@ namespace AcadRibbon
         {
             // The type is lower-cased before it is compared, and an empty or missing type is
             // rejected before any drawing call.
-            string type = spec[StringTable.GetString448()]?.Value<string>()?.ToLowerInvariant() ?? StringTable.Text89();
-            string layer = spec[StringTable.Text231()]?.Value<string>() ?? StringTable.Text89();
+            string type = spec[StringTable.GetString448()]?.Value<string>()?.ToLowerInvariant() ?? StringTable.Text91();
+            string layer = spec[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
             int color = spec[StringTable.GetString449()]?.Value<int?>() ?? -1;
             if (string.IsNullOrEmpty(type))
                 return new ValueHolder<string>(StringTable.GetString450());
@@ -480,7 +480,7 @@ namespace AcadRibbon
                 return DrawingTools.AddText(
                     spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
                     spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
-                    spec[StringTable.Text114()]?.Value<string>() ?? StringTable.Text89(),
+                    spec[StringTable.Text114()]?.Value<string>() ?? StringTable.Text91(),
                     spec[StringTable.GetString465()]?.Value<double>() ?? 2.5,
                     spec[StringTable.GetString466()]?.Value<double>() ?? 0d,
                     layer, color);
@@ -488,7 +488,7 @@ namespace AcadRibbon
                 return DrawingTools.AddMText(
                     spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
                     spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
-                    spec[StringTable.Text114()]?.Value<string>() ?? StringTable.Text89(),
+                    spec[StringTable.Text114()]?.Value<string>() ?? StringTable.Text91(),
                     spec[StringTable.GetString465()]?.Value<double>() ?? 2.5,
                     spec[StringTable.GetString467()]?.Value<double>() ?? 0d,
                     layer, color);
@@ -506,7 +506,7 @@ namespace AcadRibbon
                     layer, color);
             if (type == StringTable.Text232())
                 return DrawingTools.InsertBlock(
-                    spec[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text89(),
+                    spec[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91(),
                     spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
                     spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
                     spec[StringTable.Text144()]?.Value<double>() ?? 1d,
@@ -546,7 +546,7 @@ namespace AcadRibbon
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text89();
+            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
             if (string.IsNullOrWhiteSpace(name))
                 return new ValueHolder<string>(StringTable.Text98());
 
@@ -557,7 +557,7 @@ namespace AcadRibbon
             double baseY = basePoint != null && basePoint.Length > 1 ? basePoint[1] : 0d;
             List<RenderSettings> entities = ParseEntitySpecs(body[StringTable.GetString478()]);
             List<TextSettings> attributes = ParseAttributeSpecs(body[StringTable.GetString479()]);
-            return DrawingTools.CreateBlockDefinition(name, entities, attributes, baseX, baseY);
+            return DrawingTools.CreateBlock(name, entities, attributes, baseX, baseY);
         }
 
         /// <summary>
@@ -571,7 +571,7 @@ namespace AcadRibbon
 
             var dictionary = new Dictionary<string, string>();
             foreach (JProperty property in values.Properties())
-                dictionary[property.Name] = property.Value?.Value<string>() ?? StringTable.Text89();
+                dictionary[property.Name] = property.Value?.Value<string>() ?? StringTable.Text91();
             return dictionary;
         }
 
@@ -596,7 +596,7 @@ namespace AcadRibbon
 
                 specs.Add(new RenderSettings
                 {
-                    Title = spec[StringTable.GetString448()]?.Value<string>() ?? StringTable.Text89(),
+                    Title = spec[StringTable.GetString448()]?.Value<string>() ?? StringTable.Text91(),
                     Width = spec[StringTable.GetString454()]?.Value<double>() ?? 0d,
                     Height = spec[StringTable.GetString455()]?.Value<double>() ?? 0d,
                     Left = spec[StringTable.GetString456()]?.Value<double>() ?? 0d,
@@ -608,7 +608,7 @@ namespace AcadRibbon
                     ScaleX = spec[StringTable.GetString462()]?.Value<double>() ?? 180d,
                     ScaleY = spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
                     Opacity = spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
-                    Caption = spec[StringTable.Text114()]?.Value<string>() ?? StringTable.Text89(),
+                    Caption = spec[StringTable.Text114()]?.Value<string>() ?? StringTable.Text91(),
                     Zoom = spec[StringTable.GetString465()]?.Value<double>() ?? 2.5,
                     Threshold = spec[StringTable.GetString466()]?.Value<double>() ?? 0d,
                     Tolerance = spec[StringTable.GetString467()]?.Value<double>() ?? 0d,
@@ -632,9 +632,9 @@ namespace AcadRibbon
 
                 specs.Add(new TextSettings
                 {
-                    Header = spec[StringTable.GetString480()]?.Value<string>() ?? StringTable.Text89(),
-                    Footer = spec[StringTable.GetString481()]?.Value<string>() ?? StringTable.Text89(),
-                    Separator = spec[StringTable.GetString482()]?.Value<string>() ?? StringTable.Text89(),
+                    Header = spec[StringTable.GetString480()]?.Value<string>() ?? StringTable.Text91(),
+                    Footer = spec[StringTable.GetString481()]?.Value<string>() ?? StringTable.Text91(),
+                    Separator = spec[StringTable.GetString482()]?.Value<string>() ?? StringTable.Text91(),
                     Margin = spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
                     Padding = spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
                     LineSpacing = spec[StringTable.GetString465()]?.Value<double>() ?? 2.5,
@@ -687,7 +687,7 @@ namespace AcadRibbon
             // components independently, so [5] gives 5 and 0.
             var settings = new StyleSettings
             {
-                Label = body[StringTable.GetString490()]?.Value<string>() ?? StringTable.Text89(),
+                Label = body[StringTable.GetString490()]?.Value<string>() ?? StringTable.Text91(),
                 Minimum = body[StringTable.GetString491()]?.Value<double>() ?? 0d,
                 Maximum = body[StringTable.GetString492()]?.Value<double>() ?? 0d,
                 Step = body[StringTable.GetString493()]?.Value<double>() ?? 0d,
@@ -724,7 +724,7 @@ namespace AcadRibbon
                     perLayout[property.Name] = ToStringDictionary(property.Value) ?? new Dictionary<string, string>();
             }
 
-            string blockName = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text89();
+            string blockName = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
             string[] layouts = body[StringTable.GetString500()]?.ToObject<string[]>() ?? Array.Empty<string>();
             // Value<bool?> also maps an explicit JSON null to the default of true. The same
             // pattern holds for every dry-run flag in this file.
@@ -768,10 +768,10 @@ namespace AcadRibbon
                 return new ValueHolder<string>(StringTable.GetString447());
 
             return LayoutService.ManageLayout(
-                body[StringTable.GetString510()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.GetString511()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.GetString513()]?.Value<string>() ?? StringTable.Text89(),
+                body[StringTable.GetString510()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.GetString511()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.GetString513()]?.Value<string>() ?? StringTable.Text91(),
                 body[StringTable.GetString501()]?.Value<bool?>() ?? true);
         }
 
@@ -782,9 +782,9 @@ namespace AcadRibbon
                 return new ValueHolder<string>(StringTable.GetString447());
 
             return XrefService.ApplyXrefAction(
-                body[StringTable.GetString511()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.GetString510()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.GetString514()]?.Value<string>() ?? StringTable.Text89(),
+                body[StringTable.GetString511()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.GetString510()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.GetString514()]?.Value<string>() ?? StringTable.Text91(),
                 body[StringTable.GetString501()]?.Value<bool?>() ?? true);
         }
 
@@ -795,7 +795,7 @@ namespace AcadRibbon
                 return new ValueHolder<string>(StringTable.GetString447());
 
             string[] layouts = body[StringTable.GetString500()]?.ToObject<string[]>() ?? Array.Empty<string>();
-            string outputPath = body[StringTable.GetString515()]?.Value<string>() ?? StringTable.Text89();
+            string outputPath = body[StringTable.GetString515()]?.Value<string>() ?? StringTable.Text91();
             string device = body[StringTable.GetString516()]?.Value<string>() ?? StringTable.GetString517();
             return PdfPublisher.PublishLayouts(layouts, outputPath, device);
         }
@@ -806,8 +806,8 @@ namespace AcadRibbon
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            string layoutName = body[StringTable.GetString400()]?.Value<string>() ?? StringTable.Text89();
-            string outputPath = body[StringTable.GetString515()]?.Value<string>() ?? StringTable.Text89();
+            string layoutName = body[StringTable.GetString400()]?.Value<string>() ?? StringTable.Text91();
+            string outputPath = body[StringTable.GetString515()]?.Value<string>() ?? StringTable.Text91();
             // A missing resolution defaults to 1600.
             int resolution = body[StringTable.GetString518()]?.Value<int>() ?? 1600;
             string device = body[StringTable.GetString516()]?.Value<string>() ?? StringTable.GetString517();
@@ -832,7 +832,7 @@ namespace AcadRibbon
                 // JSON null maps to the shared default text. Every other token uses ToString, so
                 // numbers arrive as their text and nested objects as JSON text.
                 attributes[property.Name] = value == null || value.Type == JTokenType.Null
-                    ? StringTable.Text89()
+                    ? StringTable.Text91()
                     : value.ToString();
             }
             return DrawingTools.UpdateBlockAttributes(handle, attributes);
@@ -864,10 +864,10 @@ namespace AcadRibbon
                 return new ValueHolder<string>(StringTable.GetString521());
 
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
-            string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text89();
-            string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text89();
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text89();
-            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text89();
+            string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
+            string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91();
+            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
+            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
             int limit = body[StringTable.GetString425()]?.Value<int>() ?? 1000;
             return DrawingQueries.SelectEntities(handles, layer, entityType, name, layout, limit);
         }
@@ -878,10 +878,10 @@ namespace AcadRibbon
             // default.
             JObject body = ReadRequestBody(request) ?? new JObject();
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
-            string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text89();
-            string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text89();
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text89();
-            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text89();
+            string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
+            string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91();
+            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
+            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
             int limit = body[StringTable.GetString425()]?.Value<int>() ?? 1000;
             double delay = body[StringTable.GetString522()]?.Value<double>() ?? 0.1;
             bool retry = body[StringTable.GetString523()]?.Value<bool>() ?? true;
@@ -899,17 +899,17 @@ namespace AcadRibbon
                 return new ValueHolder<string>(StringTable.GetString447());
 
             // Blank or whitespace names are rejected before DrawingTools is called.
-            string name = body[StringTable.GetString511()]?.Value<string>() ?? StringTable.Text89();
+            string name = body[StringTable.GetString511()]?.Value<string>() ?? StringTable.Text91();
             if (string.IsNullOrWhiteSpace(name))
                 return new ValueHolder<string>(StringTable.Text167());
 
             return DrawingTools.CreateLayer(
                 name,
                 body[StringTable.GetString449()]?.Value<int>() ?? -1,
-                body[StringTable.Text235()]?.Value<string>() ?? StringTable.Text89(),
+                body[StringTable.Text235()]?.Value<string>() ?? StringTable.Text91(),
                 body[StringTable.GetString485()]?.Value<int?>(),
                 body[StringTable.GetString524()]?.Value<bool?>(),
-                body[StringTable.Text191()]?.Value<string>() ?? StringTable.Text89());
+                body[StringTable.Text191()]?.Value<string>() ?? StringTable.Text91());
         }
 
         private static object UpdateLayer(HttpListenerRequest request, string layerName)
@@ -918,7 +918,7 @@ namespace AcadRibbon
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            return DrawingTools.UpdateLayer(
+            return DrawingTools.ModifyLayer(
                 layerName,
                 body[StringTable.GetString512()]?.Value<string>(),
                 body[StringTable.GetString449()]?.Value<int?>(),
@@ -937,7 +937,7 @@ namespace AcadRibbon
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            string newName = body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text89();
+            string newName = body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text91();
             return DrawingTools.RenameBlock(blockName, newName);
         }
 
@@ -947,7 +947,7 @@ namespace AcadRibbon
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            string newName = body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text89();
+            string newName = body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text91();
             return DrawingTools.RenameLinetype(linetypeName, newName);
         }
 
@@ -957,7 +957,7 @@ namespace AcadRibbon
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            string newName = body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text89();
+            string newName = body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text91();
             return DrawingTools.RenameTextStyle(styleName, newName);
         }
 
@@ -967,7 +967,7 @@ namespace AcadRibbon
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            string newName = body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text89();
+            string newName = body[StringTable.GetString512()]?.Value<string>() ?? StringTable.Text91();
             return DrawingTools.RenameDimStyle(dimStyleName, newName);
         }
 
@@ -977,8 +977,8 @@ namespace AcadRibbon
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            string oldTag = body[StringTable.GetString529()]?.Value<string>() ?? StringTable.Text89();
-            string newTag = body[StringTable.GetString530()]?.Value<string>() ?? StringTable.Text89();
+            string oldTag = body[StringTable.GetString529()]?.Value<string>() ?? StringTable.Text91();
+            string newTag = body[StringTable.GetString530()]?.Value<string>() ?? StringTable.Text91();
             return DrawingTools.RenameAttribute(blockName, oldTag, newTag);
         }
 
@@ -989,11 +989,11 @@ namespace AcadRibbon
                 return new ValueHolder<string>(StringTable.GetString447());
 
             return DrawingTools.ReplaceText(
-                body[StringTable.GetString531()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.GetString532()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text89(),
-                body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text89(),
+                body[StringTable.GetString531()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.GetString532()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91(),
+                body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91(),
                 body[StringTable.GetString533()]?.Value<bool>() ?? false,
                 body[StringTable.GetString425()]?.Value<int>() ?? 500,
                 body[StringTable.GetString501()]?.Value<bool?>() ?? true);
@@ -1006,12 +1006,12 @@ namespace AcadRibbon
                 return new ValueHolder<string>(StringTable.GetString447());
 
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
-            string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text89();
-            string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text89();
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text89();
-            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text89();
+            string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
+            string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91();
+            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
+            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
             int limit = body[StringTable.GetString425()]?.Value<int>() ?? 1000;
-            return DrawingTools.UpdateEntities(
+            return DrawingTools.ChangeEntityProperties(
                 handles, layer, entityType, name, layout, limit,
                 body[StringTable.GetString534()]?.Value<string>(),
                 body[StringTable.GetString535()]?.Value<int?>());
@@ -1024,10 +1024,10 @@ namespace AcadRibbon
                 return new ValueHolder<string>(StringTable.GetString447());
 
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
-            string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text89();
-            string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text89();
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text89();
-            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text89();
+            string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
+            string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91();
+            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
+            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
             int limit = body[StringTable.GetString425()]?.Value<int>() ?? 1000;
             bool dryRun = body[StringTable.GetString501()]?.Value<bool?>() ?? true;
             return DrawingTools.DeleteEntities(handles, layer, entityType, name, layout, limit, dryRun);
@@ -1078,7 +1078,7 @@ namespace AcadRibbon
             bool linetypes = body[StringTable.GetString540()]?.Value<bool?>() ?? true;
             bool styles = body[StringTable.GetString541()]?.Value<bool?>() ?? true;
             bool dryRun = body[StringTable.GetString501()]?.Value<bool?>() ?? true;
-            return DrawingTools.PurgeItems(blocks, layers, linetypes, styles, dryRun);
+            return DrawingTools.PurgeItems(layers, blocks, linetypes, styles, dryRun);
         }
 
         // ============================================================
