@@ -44,6 +44,9 @@ namespace AcadRibbon
             _port = port;
             _listener = new HttpListener();
             _listener.Prefixes.Add(string.Format(StringTable.Text346(), port));
+            // A client that disconnects while its response is written makes no exception, so
+            // no catch block in Handle writes a second response after the headers were sent.
+            _listener.IgnoreWriteExceptions = true;
             Current = this;
         }
 

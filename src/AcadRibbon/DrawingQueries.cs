@@ -71,13 +71,13 @@ namespace AcadRibbon
                             Measurement = database.Measurement.ToString(),
                             ExtMin = new
                             {
-                                X = Math.Round(database.Limmin.X, 4),
-                                Y = Math.Round(database.Limmin.Y, 4)
+                                X = Math.Round(database.Extmin.X, 4),
+                                Y = Math.Round(database.Extmin.Y, 4)
                             },
                             ExtMax = new
                             {
-                                X = Math.Round(database.Limmax.X, 4),
-                                Y = Math.Round(database.Limmax.Y, 4)
+                                X = Math.Round(database.Extmax.X, 4),
+                                Y = Math.Round(database.Extmax.Y, 4)
                             },
                             LayerCount = DrawingQueries.GetSymbolCount<Autodesk.AutoCAD.DatabaseServices.LayerTable>(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction, database.LayerTableId),
                             BlockDefinitionCount = DrawingQueries.GetBlockDefCount(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction),
@@ -133,10 +133,11 @@ namespace AcadRibbon
                                     ++num;
                                     if (!((Autodesk.AutoCAD.DatabaseServices.PlotSettings)layout).ModelType)
                                     {
-                                        // The viewport numbered 1 is the paper-space viewport of
-                                        // the layout itself, so only the viewports numbered above
-                                        // 1 are counted.
-                                        if (openCloseTransaction.GetObject(entId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Viewport viewport && viewport.Number > 1)
+                                        // Every viewport is counted here, as Number is -1 outside
+                                        // the current layout and for a viewport that is off. The
+                                        // first one is the layout's own paper-space viewport, and
+                                        // the count below leaves it out.
+                                        if (openCloseTransaction.GetObject(entId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Viewport)
                                             ++num2;
                                     }
                                 }
@@ -159,7 +160,7 @@ namespace AcadRibbon
                                 IsActive = (layout.BlockTableRecordId == currentSpaceId),
                                 PaperSize = string.IsNullOrEmpty(str) ? null : str,
                                 EntityCount = num,
-                                ViewportCount = !((Autodesk.AutoCAD.DatabaseServices.PlotSettings)layout).ModelType ? new int?(num2) : new int?()
+                                ViewportCount = !((Autodesk.AutoCAD.DatabaseServices.PlotSettings)layout).ModelType ? new int?(Math.Max(0, num2 - 1)) : new int?()
                             });
                         }
                         return new

@@ -88,6 +88,7 @@ namespace AcadRibbon
 						List<object> list2 = new List<object>();
 						List<object> list3 = new List<object>();
 						int num = 0;
+						bool paperViewportSeen = false;
 						foreach (ObjectId item2 in (BlockTableRecord)openCloseTransaction.GetObject(item.BlockTableRecordId, OpenMode.ForRead))
 						{
 							try
@@ -101,10 +102,12 @@ namespace AcadRibbon
 								}
 								if (entity is Viewport viewport)
 								{
-									// Number 1 is the layout's own paper-space viewport. It and
-									// any lower number are left out of the list.
-									if (viewport.Number <= 1)
+									// The first viewport is the layout's own paper-space viewport,
+									// and it is left out of the list. Number can't tell it: it is
+									// -1 outside the current layout and for a viewport that is off.
+									if (!paperViewportSeen)
 									{
+										paperViewportSeen = true;
 										continue;
 									}
 									list3.Add(new

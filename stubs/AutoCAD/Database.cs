@@ -205,12 +205,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Transaction : IDisposable
     {
+        private bool _committed;
+
         internal Transaction()
         {
         }
 
+        /// <summary>Hands out the object as it is, until the transaction is committed: then it opens nothing more.</summary>
         public DBObject GetObject(ObjectId id, OpenMode mode)
         {
+            if (_committed) throw new InvalidOperationException("eNoActiveTransactions");
             if (id.IsNull) throw new ArgumentException("eNullObjectId");
             if (id.Target.IsErased) throw new InvalidOperationException("eWasErased");
             return id.Target;
@@ -221,9 +225,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
         }
 
-        public void Commit()
-        {
-        }
+        public void Commit() => _committed = true;
 
         public void Dispose()
         {

@@ -1140,10 +1140,12 @@ namespace App.Licensing
                     layers.UpgradeOpen();
                     layers.Add(layer);
                     tr.AddNewlyCreatedDBObject(layer, true);
+                    // The linetype record is read before Commit, while the transaction can still open it.
+                    string linetypeName = GetLinetypeName(tr, layer.LinetypeObjectId);
                     tr.Commit();
 
                     return new LayerProperties<bool, string, short, string, int, bool, List<string>>(
-                        true, name, layer.Color.ColorIndex, GetLinetypeName(tr, layer.LinetypeObjectId),
+                        true, name, layer.Color.ColorIndex, linetypeName,
                         (int)layer.LineWeight, layer.IsPlottable, notes);
                 }
                 catch (System.Exception ex) { return Failure(ex); }

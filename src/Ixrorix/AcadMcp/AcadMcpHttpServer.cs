@@ -62,6 +62,9 @@ namespace Ixrorix.AcadMcp
             // The prefix binds to the host name localhost only, so requests addressed to another
             // host name or interface address do not match it.
             _listener.Prefixes.Add($"http://localhost:{port}/");
+            // A client that disconnects while its response is written makes no exception, so
+            // the catch block in HandleRequest never sends a second response.
+            _listener.IgnoreWriteExceptions = true;
             // Current points at the most recently constructed instance, even before Start;
             // constructing a second server replaces it.
             Current   = this;
@@ -323,8 +326,8 @@ namespace Ixrorix.AcadMcp
                         break;
                 }
 
-                // Only results that are dictionaries holding an "error" key become 404; every
-                // other result is sent with 200.
+                // Results holding an "error" key or property become 404; every other result is
+                // sent with 200.
                 int status = IsError(result) ? 404 : 200;
                 Send(resp, status, result);
             }
@@ -755,14 +758,15 @@ namespace Ixrorix.AcadMcp
         // ── Helpers ───────────────────────────────────────────────────────────
 
         /// <summary>
-        /// Returns true when the result object is a dictionary containing an "error" key.
+        /// Returns true when the result object is a dictionary containing an "error" key, or an
+        /// object, such as the anonymous error results, with an "error" property.
         /// Used to map such error results to HTTP 404 instead of 200.
         /// </summary>
         private static bool IsError(object result)
         {
-            // Anonymous-type results are not IDictionary, so only dictionary results can be
-            // flagged by this check.
-            return result is IDictionary dict && dict.Contains("error");
+            return result is IDictionary dict
+                ? dict.Contains("error")
+                : result?.GetType().GetProperty("error") != null;
         }
 
         /// <summary>

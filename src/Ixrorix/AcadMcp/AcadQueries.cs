@@ -77,8 +77,8 @@ namespace Ixrorix.AcadMcp
                 var measurement = db.Measurement.ToString();
                 // Coordinates are rounded to 4 decimals through Round, so the JSON holds values
                 // such as 12.3457 instead of full double precision.
-                var extmin = new { x = Round(db.Limmin.X, 4), y = Round(db.Limmin.Y, 4) };
-                var extmax = new { x = Round(db.Limmax.X, 4), y = Round(db.Limmax.Y, 4) };
+                var extmin = new { x = Round(db.Extmin.X, 4), y = Round(db.Extmin.Y, 4) };
+                var extmax = new { x = Round(db.Extmax.X, 4), y = Round(db.Extmax.Y, 4) };
                 // The layer count comes from the CountSymbolTable helper, which is given the layer
                 // table's id.
                 int layerCount = CountSymbolTable<LayerTable>(db, tr, db.LayerTableId);
