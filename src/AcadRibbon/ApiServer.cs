@@ -599,24 +599,24 @@ namespace AcadRibbon
 
                 specs.Add(new RenderSettings
                 {
-                    Title = spec[StringTable.GetString448()]?.Value<string>() ?? StringTable.Text91(),
-                    Width = spec[StringTable.GetString454()]?.Value<double>() ?? 0d,
-                    Height = spec[StringTable.GetString455()]?.Value<double>() ?? 0d,
-                    Left = spec[StringTable.GetString456()]?.Value<double>() ?? 0d,
-                    Right = spec[StringTable.GetString457()]?.Value<double>() ?? 0d,
-                    Top = spec[StringTable.GetString458()]?.Value<double>() ?? 0d,
-                    Bottom = spec[StringTable.GetString459()]?.Value<double>() ?? 0d,
-                    OffsetX = spec[StringTable.GetString460()]?.Value<double>() ?? 0d,
-                    OffsetY = spec[StringTable.GetString461()]?.Value<double>() ?? 0d,
-                    ScaleX = spec[StringTable.GetString462()]?.Value<double>() ?? 180d,
-                    ScaleY = spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
-                    Opacity = spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
-                    Caption = spec[StringTable.Text114()]?.Value<string>() ?? StringTable.Text91(),
-                    Zoom = spec[StringTable.GetString465()]?.Value<double>() ?? 2.5,
-                    Threshold = spec[StringTable.GetString466()]?.Value<double>() ?? 0d,
-                    Tolerance = spec[StringTable.GetString467()]?.Value<double>() ?? 0d,
+                    EntityType = spec[StringTable.GetString448()]?.Value<string>() ?? StringTable.Text91(),
+                    X1 = spec[StringTable.GetString454()]?.Value<double>() ?? 0d,
+                    Y1 = spec[StringTable.GetString455()]?.Value<double>() ?? 0d,
+                    X2 = spec[StringTable.GetString456()]?.Value<double>() ?? 0d,
+                    Y2 = spec[StringTable.GetString457()]?.Value<double>() ?? 0d,
+                    CenterX = spec[StringTable.GetString458()]?.Value<double>() ?? 0d,
+                    CenterY = spec[StringTable.GetString459()]?.Value<double>() ?? 0d,
+                    Radius = spec[StringTable.GetString460()]?.Value<double>() ?? 0d,
+                    StartAngle = spec[StringTable.GetString461()]?.Value<double>() ?? 0d,
+                    EndAngle = spec[StringTable.GetString462()]?.Value<double>() ?? 180d,
+                    X = spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
+                    Y = spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
+                    Text = spec[StringTable.Text114()]?.Value<string>() ?? StringTable.Text91(),
+                    TextHeight = spec[StringTable.GetString465()]?.Value<double>() ?? 2.5,
+                    Rotation = spec[StringTable.GetString466()]?.Value<double>() ?? 0d,
+                    TextWidth = spec[StringTable.GetString467()]?.Value<double>() ?? 0d,
                     Points = spec[StringTable.GetString468()]?.ToObject<List<double[]>>(),
-                    IsEnabled = spec[StringTable.GetString469()]?.Value<bool>() ?? false
+                    Closed = spec[StringTable.GetString469()]?.Value<bool>() ?? false
                 });
             }
             return specs;
@@ -635,14 +635,14 @@ namespace AcadRibbon
 
                 specs.Add(new TextSettings
                 {
-                    Header = spec[StringTable.GetString480()]?.Value<string>() ?? StringTable.Text91(),
-                    Footer = spec[StringTable.GetString481()]?.Value<string>() ?? StringTable.Text91(),
-                    Separator = spec[StringTable.GetString482()]?.Value<string>() ?? StringTable.Text91(),
-                    Margin = spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
-                    Padding = spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
-                    LineSpacing = spec[StringTable.GetString465()]?.Value<double>() ?? 2.5,
-                    ShowBorder = spec[StringTable.GetString483()]?.Value<bool>() ?? false,
-                    ShowLabels = spec[StringTable.GetString484()]?.Value<bool>() ?? false
+                    Tag = spec[StringTable.GetString480()]?.Value<string>() ?? StringTable.Text91(),
+                    Prompt = spec[StringTable.GetString481()]?.Value<string>() ?? StringTable.Text91(),
+                    DefaultValue = spec[StringTable.GetString482()]?.Value<string>() ?? StringTable.Text91(),
+                    X = spec[StringTable.GetString463()]?.Value<double>() ?? 0d,
+                    Y = spec[StringTable.GetString464()]?.Value<double>() ?? 0d,
+                    Height = spec[StringTable.GetString465()]?.Value<double>() ?? 2.5,
+                    Invisible = spec[StringTable.GetString483()]?.Value<bool>() ?? false,
+                    Constant = spec[StringTable.GetString484()]?.Value<bool>() ?? false
                 });
             }
             return specs;

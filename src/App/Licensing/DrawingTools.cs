@@ -395,7 +395,7 @@ namespace App.Licensing
                             // An unrecognized entity definition aborts the whole block instead of
                             // being skipped.
                             if (entity == null)
-                                return new ValueHolder<string>(StringTable.Text102() + definition.Title + StringTable.Text103());
+                                return new ValueHolder<string>(StringTable.Text102() + definition.EntityType + StringTable.Text103());
 
                             record.AppendEntity(entity);
                             tr.AddNewlyCreatedDBObject(entity, true);
@@ -408,22 +408,20 @@ namespace App.Licensing
                     {
                         foreach (TextSettings attrDef in attributeDefs)
                         {
-                            if (string.IsNullOrWhiteSpace(attrDef.Header))
+                            if (string.IsNullOrWhiteSpace(attrDef.Tag))
                                 return new ValueHolder<string>(StringTable.Text104());
 
-                            // Header becomes the tag and Footer the prompt, and the prompt falls
-                            // back to the tag when Footer is empty. ShowBorder sets Invisible and
-                            // ShowLabels sets Constant. Height falls back to 2.5 when LineSpacing
-                            // is zero or less.
+                            // The prompt falls back to the tag when Prompt is empty, and the height
+                            // falls back to 2.5 when Height is zero or less.
                             AttributeDefinition attribute = new AttributeDefinition
                             {
-                                Tag = attrDef.Header,
-                                Prompt = string.IsNullOrEmpty(attrDef.Footer) ? attrDef.Header : attrDef.Footer,
-                                TextString = attrDef.Separator ?? StringTable.Text91(),
-                                Position = new Point3d(attrDef.Margin, attrDef.Padding, 0),
-                                Height = attrDef.LineSpacing > 0 ? attrDef.LineSpacing : 2.5,
-                                Invisible = attrDef.ShowBorder,
-                                Constant = attrDef.ShowLabels
+                                Tag = attrDef.Tag,
+                                Prompt = string.IsNullOrEmpty(attrDef.Prompt) ? attrDef.Tag : attrDef.Prompt,
+                                TextString = attrDef.DefaultValue ?? StringTable.Text91(),
+                                Position = new Point3d(attrDef.X, attrDef.Y, 0),
+                                Height = attrDef.Height > 0 ? attrDef.Height : 2.5,
+                                Invisible = attrDef.Invisible,
+                                Constant = attrDef.Constant
                             };
 
                             record.AppendEntity(attribute);
@@ -530,48 +528,45 @@ namespace App.Licensing
         /// </summary>
         private static Entity BuildEntity(RenderSettings definition)
         {
-            // Title is lowercased with the invariant culture before it is compared, so the kind
-            // match does not depend on case. A null Title throws here, and CreateBlock's catch
+            // EntityType is lowercased with the invariant culture before it is compared, so the kind
+            // match does not depend on case. A null EntityType throws here, and CreateBlock's catch
             // turns that into a failure with nothing committed.
-            string kind = definition.Title.ToLowerInvariant();
+            string kind = definition.EntityType.ToLowerInvariant();
 
             if (kind == StringTable.Text111())
             {
-                // A line runs from (Width, Height) to (Left, Right).
+                // A line runs from (X1, Y1) to (X2, Y2).
                 return new Line(
-                    new Point3d(definition.Width, definition.Height, 0),
-                    new Point3d(definition.Left, definition.Right, 0));
+                    new Point3d(definition.X1, definition.Y1, 0),
+                    new Point3d(definition.X2, definition.Y2, 0));
             }
 
             if (kind == StringTable.Text112())
             {
-                // Circles and arcs take their center from (Top, Bottom) and their radius from
-                // OffsetX.
+                // Circles and arcs share the center and the radius.
                 return new Circle(
-                    new Point3d(definition.Top, definition.Bottom, 0),
-                    Vector3d.ZAxis, definition.OffsetX);
+                    new Point3d(definition.CenterX, definition.CenterY, 0),
+                    Vector3d.ZAxis, definition.Radius);
             }
 
             if (kind == StringTable.Text113())
             {
-                // Arc start and end angles come from OffsetY and ScaleX in degrees and are
-                // converted to radians.
+                // Arc start and end angles are given in degrees and are converted to radians.
                 return new Arc(
-                    new Point3d(definition.Top, definition.Bottom, 0), definition.OffsetX,
-                    definition.OffsetY * Math.PI / 180.0, definition.ScaleX * Math.PI / 180.0);
+                    new Point3d(definition.CenterX, definition.CenterY, 0), definition.Radius,
+                    definition.StartAngle * Math.PI / 180.0, definition.EndAngle * Math.PI / 180.0);
             }
 
             if (kind == StringTable.Text114())
             {
-                // DBText and MText share position (ScaleY, Opacity), text Caption and height Zoom,
-                // and height falls back to 2.5. MText takes its width from Tolerance, with
-                // negative values clamped to 0.
+                // DBText and MText share position, text and height, and height falls back to 2.5.
+                // MText takes its width from TextWidth, with negative values clamped to 0.
                 return new DBText
                 {
-                    Position = new Point3d(definition.ScaleY, definition.Opacity, 0),
-                    TextString = definition.Caption,
-                    Height = definition.Zoom > 0 ? definition.Zoom : 2.5,
-                    Rotation = definition.Threshold * Math.PI / 180.0
+                    Position = new Point3d(definition.X, definition.Y, 0),
+                    TextString = definition.Text,
+                    Height = definition.TextHeight > 0 ? definition.TextHeight : 2.5,
+                    Rotation = definition.Rotation * Math.PI / 180.0
                 };
             }
 
@@ -579,10 +574,10 @@ namespace App.Licensing
             {
                 return new MText
                 {
-                    Location = new Point3d(definition.ScaleY, definition.Opacity, 0),
-                    TextHeight = definition.Zoom > 0 ? definition.Zoom : 2.5,
-                    Width = definition.Tolerance >= 0 ? definition.Tolerance : 0,
-                    Contents = definition.Caption
+                    Location = new Point3d(definition.X, definition.Y, 0),
+                    TextHeight = definition.TextHeight > 0 ? definition.TextHeight : 2.5,
+                    Width = definition.TextWidth >= 0 ? definition.TextWidth : 0,
+                    Contents = definition.Text
                 };
             }
 
@@ -595,7 +590,7 @@ namespace App.Licensing
                 Polyline polyline = new Polyline(definition.Points.Count);
                 for (int ix = 0; ix < definition.Points.Count; ix++)
                     polyline.AddVertexAt(ix, new Point2d(definition.Points[ix][0], definition.Points[ix][1]), 0, 0, 0);
-                polyline.Closed = definition.IsEnabled;
+                polyline.Closed = definition.Closed;
                 return polyline;
             }
 

@@ -9,43 +9,43 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 namespace App.Licensing
 {
     /// <summary>
-    /// Numbers default to 0.0 except Zoom at 2.5, so ScaleX and ScaleY start at zero, not one.
+    /// Numbers default to 0.0 except TextHeight at 2.5.
     /// </summary>
     internal class RenderSettings
     {
-        public string Title = "";
+        public string EntityType = "";
 
-        public double Width = 0.0;
+        public double X1 = 0.0;
 
-        public double Left = 0.0;
+        public double X2 = 0.0;
 
-        public double Top = 0.0;
+        public double CenterX = 0.0;
 
-        public double OffsetX = 0.0;
+        public double Radius = 0.0;
 
-        public double ScaleX = 0.0;
+        public double EndAngle = 0.0;
 
-        public double Opacity = 0.0;
+        public double Y = 0.0;
 
-        public double Zoom = 2.5;
+        public double TextHeight = 2.5;
 
-        public string Caption = "";
+        public string Text = "";
 
-        public double Threshold = 0.0;
+        public double Rotation = 0.0;
 
-        public double Height = 0.0;
+        public double Y1 = 0.0;
 
-        public double Right = 0.0;
+        public double Y2 = 0.0;
 
-        public double Bottom = 0.0;
+        public double CenterY = 0.0;
 
-        public double OffsetY = 0.0;
+        public double StartAngle = 0.0;
 
-        public double ScaleY = 0.0;
+        public double X = 0.0;
 
-        public double Tolerance = 0.0;
+        public double TextWidth = 0.0;
 
-        public bool IsEnabled;
+        public bool Closed;
 
         /// <summary>
         /// This is null until assigned, and the length of each point's array is left open.

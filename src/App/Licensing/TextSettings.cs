@@ -8,27 +8,27 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 namespace App.Licensing
 {
     /// <summary>
-    /// LineSpacing is the only nonzero default. The strings start empty, never null.
+    /// Height is the only nonzero default. The strings start empty, never null.
     /// </summary>
     internal class TextSettings
     {
-        public double Margin = 0.0;
+        public double X = 0.0;
 
-        public double LineSpacing = 2.5;
+        public double Height = 2.5;
 
-        public string Header = "";
+        public string Tag = "";
 
-        public string Footer = "";
+        public string Prompt = "";
 
-        public double Padding = 0.0;
+        public double Y = 0.0;
 
         /// <summary>
-        /// With no initializer this is false, as ShowLabels is.
+        /// With no initializer this is false, as Constant is.
         /// </summary>
-        public bool ShowBorder;
+        public bool Invisible;
 
-        public bool ShowLabels = false;
+        public bool Constant = false;
 
-        public string Separator = "";
+        public string DefaultValue = "";
     }
 }
