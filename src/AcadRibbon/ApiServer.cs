@@ -681,32 +681,32 @@ namespace AcadRibbon
 
             // A missing handles array becomes an empty one, never null.
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
-            double[] window = body[StringTable.GetString488()]?.ToObject<double[]>();
+            double[] mirrorLine = body[StringTable.GetString488()]?.ToObject<double[]>();
             double[] basePoint = body[StringTable.GetString477()]?.ToObject<double[]>();
-            double[] bounds = body[StringTable.GetString489()]?.ToObject<double[]>();
+            double[] sidePoint = body[StringTable.GetString489()]?.ToObject<double[]>();
 
-            // The window needs four or more numbers, otherwise all four window values become 0.
-            // The bounds need two or more, otherwise both stay null. The base point fills
+            // The mirror line needs four or more numbers, otherwise all four of its values become 0.
+            // The side point needs two or more, otherwise both stay null. The base point fills
             // components independently, so [5] gives 5 and 0.
             var settings = new StyleSettings
             {
-                Label = body[StringTable.GetString490()]?.Value<string>() ?? StringTable.Text91(),
-                Minimum = body[StringTable.GetString491()]?.Value<double>() ?? 0d,
-                Maximum = body[StringTable.GetString492()]?.Value<double>() ?? 0d,
-                Step = body[StringTable.GetString493()]?.Value<double>() ?? 0d,
+                Operation = body[StringTable.GetString490()]?.Value<string>() ?? StringTable.Text91(),
+                DeltaX = body[StringTable.GetString491()]?.Value<double>() ?? 0d,
+                DeltaY = body[StringTable.GetString492()]?.Value<double>() ?? 0d,
+                DeltaZ = body[StringTable.GetString493()]?.Value<double>() ?? 0d,
                 Count = body[StringTable.GetString494()]?.Value<int>() ?? 1,
-                Offset = body[StringTable.GetString495()]?.Value<double>() ?? 0d,
-                Weight = basePoint != null && basePoint.Length != 0 ? basePoint[0] : 0d,
-                Gap = basePoint != null && basePoint.Length > 1 ? basePoint[1] : 0d,
+                Angle = body[StringTable.GetString495()]?.Value<double>() ?? 0d,
+                BaseX = basePoint != null && basePoint.Length != 0 ? basePoint[0] : 0d,
+                BaseY = basePoint != null && basePoint.Length > 1 ? basePoint[1] : 0d,
                 Factor = body[StringTable.GetString496()]?.Value<double>() ?? 1d,
-                Start = window != null && window.Length > 3 ? window[0] : 0d,
-                End = window != null && window.Length > 3 ? window[1] : 0d,
-                Spacing = window != null && window.Length > 3 ? window[2] : 0d,
-                Ratio = window != null && window.Length > 3 ? window[3] : 0d,
-                Enabled = body[StringTable.GetString497()]?.Value<bool>() ?? false,
-                Limit = body[StringTable.GetString498()]?.Value<double>() ?? 0d,
-                LowerBound = bounds != null && bounds.Length > 1 ? bounds[0] : (double?)null,
-                UpperBound = bounds != null && bounds.Length > 1 ? bounds[1] : (double?)null
+                MirrorX1 = mirrorLine != null && mirrorLine.Length > 3 ? mirrorLine[0] : 0d,
+                MirrorY1 = mirrorLine != null && mirrorLine.Length > 3 ? mirrorLine[1] : 0d,
+                MirrorX2 = mirrorLine != null && mirrorLine.Length > 3 ? mirrorLine[2] : 0d,
+                MirrorY2 = mirrorLine != null && mirrorLine.Length > 3 ? mirrorLine[3] : 0d,
+                MirrorInPlace = body[StringTable.GetString497()]?.Value<bool>() ?? false,
+                OffsetDistance = body[StringTable.GetString498()]?.Value<double>() ?? 0d,
+                SideX = sidePoint != null && sidePoint.Length > 1 ? sidePoint[0] : (double?)null,
+                SideY = sidePoint != null && sidePoint.Length > 1 ? sidePoint[1] : (double?)null
             };
             return DrawingTools.TransformEntities(handles, settings);
         }

@@ -818,7 +818,7 @@ namespace App.Licensing
 
             // The operation name is trimmed and lowercased before it is compared, so the match
             // ignores case and surrounding whitespace.
-            string operation = (options.Label ?? StringTable.Text91()).Trim().ToLowerInvariant();
+            string operation = (options.Operation ?? StringTable.Text91()).Trim().ToLowerInvariant();
             if (operation != StringTable.Text142() && operation != StringTable.Text143() && operation != StringTable.Text144() && operation != StringTable.Text145() && operation != StringTable.Text146())
                 return new ValueHolder<string>(StringTable.Text147());
 
@@ -828,12 +828,12 @@ namespace App.Licensing
             // how many objects one call can create per entity.
             if (operation == StringTable.Text142() && (options.Count < 1 || options.Count > 1000))
                 return new ValueHolder<string>(StringTable.Text149());
-            // The mirror line runs from (Start, End) to (Spacing, Ratio). When both coordinate
+            // The mirror line runs from (MirrorX1, MirrorY1) to (MirrorX2, MirrorY2). When both coordinate
             // pairs match within 1e-12 the two points coincide and no line can be defined, so the
             // request is rejected before the document is locked.
-            if (operation == StringTable.Text145() && Math.Abs(options.Start - options.Spacing) < 1e-12 && Math.Abs(options.End - options.Ratio) < 1e-12)
+            if (operation == StringTable.Text145() && Math.Abs(options.MirrorX1 - options.MirrorX2) < 1e-12 && Math.Abs(options.MirrorY1 - options.MirrorY2) < 1e-12)
                 return new ValueHolder<string>(StringTable.Text150());
-            if (operation == StringTable.Text146() && Math.Abs(options.Limit) < 1e-12)
+            if (operation == StringTable.Text146() && Math.Abs(options.OffsetDistance) < 1e-12)
                 return new ValueHolder<string>(StringTable.Text151());
 
             Database db = doc.Database;
@@ -855,9 +855,9 @@ namespace App.Licensing
 
                     List<object> results = new List<object>();
                     List<string> errors = new List<string>();
-                    // Rotate and scale both use (Weight, Gap) as their base point, so the same
+                    // Rotate and scale both use (BaseX, BaseY) as their base point, so the same
                     // point is the pivot for every entity in the list.
-                    Point3d basePoint = new Point3d(options.Weight, options.Gap, 0);
+                    Point3d basePoint = new Point3d(options.BaseX, options.BaseY, 0);
 
                     foreach (string rawId in entityIds)
                     {
@@ -889,19 +889,19 @@ namespace App.Licensing
                                 Entity copy = CloneEntity(id, entity.OwnerId);
                                 if (copy != null)
                                 {
-                                    // Copies are spaced cumulatively. With Minimum = 10, Maximum =
-                                    // 0 and Step = 0, copy 1 moves 10 units in X, copy 2 moves 20
+                                    // Copies are spaced cumulatively. With DeltaX = 10, DeltaY =
+                                    // 0 and DeltaZ = 0, copy 1 moves 10 units in X, copy 2 moves 20
                                     // and copy 3 moves 30.
-                                    copy.TransformBy(Matrix3d.Displacement(new Vector3d(options.Minimum * copyIndex, options.Maximum * copyIndex, options.Step * copyIndex)));
+                                    copy.TransformBy(Matrix3d.Displacement(new Vector3d(options.DeltaX * copyIndex, options.DeltaY * copyIndex, options.DeltaZ * copyIndex)));
                                     created.Add(copy.Handle.ToString());
                                 }
                             }
                         }
                         else if (operation == StringTable.Text143())
                         {
-                            // Offset is read in degrees and turned into radians, and rotation is
+                            // Angle is read in degrees and turned into radians, and rotation is
                             // about the Z axis. For example 90 gives π/2 ≈ 1.5708.
-                            entity.TransformBy(Matrix3d.Rotation(options.Offset * Math.PI / 180.0, Vector3d.ZAxis, basePoint));
+                            entity.TransformBy(Matrix3d.Rotation(options.Angle * Math.PI / 180.0, Vector3d.ZAxis, basePoint));
                         }
                         else if (operation == StringTable.Text144())
                         {
@@ -909,12 +909,12 @@ namespace App.Licensing
                         }
                         else if (operation == StringTable.Text145())
                         {
-                            // When Enabled is true the source itself is mirrored. Otherwise a
+                            // When MirrorInPlace is true the source itself is mirrored. Otherwise a
                             // clone is mirrored and the source stays where it is, and only the
                             // clone's handle is reported.
                             Matrix3d mirror = Matrix3d.Mirroring(new Line3d(
-                                new Point3d(options.Start, options.End, 0), new Point3d(options.Spacing, options.Ratio, 0)));
-                            if (options.Enabled)
+                                new Point3d(options.MirrorX1, options.MirrorY1, 0), new Point3d(options.MirrorX2, options.MirrorY2, 0)));
+                            if (options.MirrorInPlace)
                             {
                                 entity.TransformBy(mirror);
                             }
@@ -936,10 +936,10 @@ namespace App.Licensing
                                 errors.Add(StringTable.Text152() + entityId + StringTable.Text155());
                                 continue;
                             }
-                            DBObjectCollection offsetCurves = curve.GetOffsetCurves(options.Limit);
-                            if (options.LowerBound.HasValue && options.UpperBound.HasValue)
+                            DBObjectCollection offsetCurves = curve.GetOffsetCurves(options.OffsetDistance);
+                            if (options.SideX.HasValue && options.SideY.HasValue)
                             {
-                                Point3d sidePoint = new Point3d(options.LowerBound.Value, options.UpperBound.Value, 0);
+                                Point3d sidePoint = new Point3d(options.SideX.Value, options.SideY.Value, 0);
 
                                 double DistanceToFirstCurve(DBObjectCollection curves)
                                 {
@@ -954,7 +954,7 @@ namespace App.Licensing
                                 // depends on the curve's direction. Both sides are computed, and
                                 // the side point chooses the result whose first curve lies nearer
                                 // to it.
-                                DBObjectCollection opposite = curve.GetOffsetCurves(-options.Limit);
+                                DBObjectCollection opposite = curve.GetOffsetCurves(-options.OffsetDistance);
                                 if (DistanceToFirstCurve(opposite) < DistanceToFirstCurve(offsetCurves))
                                 {
                                     // Curves that are not kept were never added to the database,

@@ -12,41 +12,41 @@ namespace App.Licensing
     /// </summary>
     internal class StyleSettings
     {
-        public string Label = "";
+        public string Operation = "";
 
-        public double Minimum = 0.0;
+        public double DeltaX = 0.0;
 
-        public double Maximum = 0.0;
+        public double DeltaY = 0.0;
 
         public int Count = 1;
 
-        public double Weight = 0.0;
+        public double BaseX = 0.0;
 
-        public double Step = 0.0;
+        public double DeltaZ = 0.0;
 
-        public double Offset = 0.0;
+        public double Angle = 0.0;
 
         public double Factor = 1.0;
 
-        public double Gap = 0.0;
+        public double BaseY = 0.0;
 
-        public double Start = 0.0;
+        public double MirrorX1 = 0.0;
 
-        public double End = 0.0;
+        public double MirrorY1 = 0.0;
 
-        public double Spacing = 0.0;
+        public double MirrorX2 = 0.0;
 
-        public double Ratio = 0.0;
+        public double MirrorY2 = 0.0;
 
-        public bool Enabled = false;
+        public bool MirrorInPlace = false;
 
-        public double Limit = 0.0;
+        public double OffsetDistance = 0.0;
 
         /// <summary>
-        /// This is nullable, so null stays distinct from a bound of 0.0.
+        /// This is nullable, so null stays distinct from a side point coordinate of 0.0.
         /// </summary>
-        public double? LowerBound = null;
+        public double? SideX = null;
 
-        public double? UpperBound = null;
+        public double? SideY = null;
     }
 }
