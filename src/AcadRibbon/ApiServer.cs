@@ -250,8 +250,8 @@ namespace AcadRibbon
                     result = RunGuarded(() => UpdateLayoutBlockAttributes(request));
                 else if (method == StringTable.GetString376() && path.StartsWith(StringTable.GetString391()))
                 {
-                    string layoutName = HttpUtility.UrlDecode(path.Substring(StringTable.GetString391().Length));
-                    result = RunGuarded(() => UpdateViewport(request, layoutName));
+                    string viewportHandle = HttpUtility.UrlDecode(path.Substring(StringTable.GetString391().Length));
+                    result = RunGuarded(() => UpdateViewport(request, viewportHandle));
                 }
                 else if (method == StringTable.Text370() && path == StringTable.GetString392())
                     result = RunGuarded(() => ManageLayout(request), true, true);
@@ -735,33 +735,33 @@ namespace AcadRibbon
             return LayoutService.UpdateBlockAttributes(blockName, attributes, perLayout, layouts, dryRun);
         }
 
-        private static object UpdateViewport(HttpListenerRequest request, string layoutName)
+        private static object UpdateViewport(HttpListenerRequest request, string viewportHandle)
         {
             JObject body = ReadRequestBody(request);
             if (body == null)
                 return new ValueHolder<string>(StringTable.GetString447());
 
-            // Size and target each need two or more numbers. Otherwise both of their fields stay
-            // null.
-            double[] size = body[StringTable.GetString502()]?.ToObject<double[]>();
-            double[] target = body[StringTable.GetString503()]?.ToObject<double[]>();
+            // The center and the view center each need two or more numbers. Otherwise both of
+            // their fields stay null.
+            double[] center = body[StringTable.GetString502()]?.ToObject<double[]>();
+            double[] viewCenter = body[StringTable.GetString503()]?.ToObject<double[]>();
 
             var options = new OptionalSettings
             {
-                MinWidth = body[StringTable.GetString504()]?.Value<double?>(),
-                MaxWidth = body[StringTable.GetString505()]?.Value<double?>(),
-                IsEnabled = body[StringTable.GetString506()]?.Value<bool?>(),
-                IsVisible = body[StringTable.GetString507()]?.Value<bool?>(),
-                MinHeight = size != null && size.Length > 1 ? size[0] : (double?)null,
-                MaxHeight = size != null && size.Length > 1 ? size[1] : (double?)null,
-                Tolerance = body[StringTable.GetString467()]?.Value<double?>(),
-                Offset = body[StringTable.GetString465()]?.Value<double?>(),
-                Spacing = target != null && target.Length > 1 ? target[0] : (double?)null,
-                Angle = target != null && target.Length > 1 ? target[1] : (double?)null,
-                Tags = body[StringTable.GetString508()]?.ToObject<string[]>(),
-                Labels = body[StringTable.GetString509()]?.ToObject<string[]>()
+                ScaleDenominator = body[StringTable.GetString504()]?.Value<double?>(),
+                Scale = body[StringTable.GetString505()]?.Value<double?>(),
+                Locked = body[StringTable.GetString506()]?.Value<bool?>(),
+                On = body[StringTable.GetString507()]?.Value<bool?>(),
+                CenterX = center != null && center.Length > 1 ? center[0] : (double?)null,
+                CenterY = center != null && center.Length > 1 ? center[1] : (double?)null,
+                Width = body[StringTable.GetString467()]?.Value<double?>(),
+                Height = body[StringTable.GetString465()]?.Value<double?>(),
+                ViewCenterX = viewCenter != null && viewCenter.Length > 1 ? viewCenter[0] : (double?)null,
+                ViewCenterY = viewCenter != null && viewCenter.Length > 1 ? viewCenter[1] : (double?)null,
+                FreezeLayers = body[StringTable.GetString508()]?.ToObject<string[]>(),
+                ThawLayers = body[StringTable.GetString509()]?.ToObject<string[]>()
             };
-            return LayoutService.UpdateViewport(layoutName, options);
+            return LayoutService.UpdateViewport(viewportHandle, options);
         }
 
         private static object ManageLayout(HttpListenerRequest request)

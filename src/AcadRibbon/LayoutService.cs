@@ -373,7 +373,7 @@ namespace AcadRibbon
 			}
 		}
 
-		public static object UpdateViewport(string handleStr, OptionalSettings u)
+		public static object UpdateViewport(string handleStr, OptionalSettings options)
 		{
 			Document document = ActiveDoc;
 			if (document == null)
@@ -388,14 +388,14 @@ namespace AcadRibbon
 					try
 					{
 						// The handle is parsed as hexadecimal, for example "2A3F".
-						if (!long.TryParse(handleStr, NumberStyles.HexNumber, null, out var result))
+						if (!long.TryParse(handleStr, NumberStyles.HexNumber, null, out var handleValue))
 						{
 							return new
 							{
 								error = StringTable.Text241() + handleStr + StringTable.GetString687()
 							};
 						}
-						ObjectId objectId = database.GetObjectId(false, new Handle(result), 0);
+						ObjectId objectId = database.GetObjectId(false, new Handle(handleValue), 0);
 						if (objectId.IsNull)
 						{
 							return new
@@ -419,94 +419,94 @@ namespace AcadRibbon
 								error = StringTable.GetString689()
 							};
 						}
-						List<string> list = new List<string>();
-						List<string> list2 = new List<string>();
-						double? num = u.MaxWidth;
-						if (u.MinWidth.HasValue)
+						List<string> changes = new List<string>();
+						List<string> warnings = new List<string>();
+						double? customScale = options.Scale;
+						if (options.ScaleDenominator.HasValue)
 						{
-							if (u.MinWidth.Value <= 0.0)
+							if (options.ScaleDenominator.Value <= 0.0)
 							{
 								return new
 								{
 									error = StringTable.GetString690()
 								};
 							}
-							// MinWidth takes precedence over MaxWidth and is used as a
+							// ScaleDenominator takes precedence over Scale and is used as a
 							// denominator. 50 gives CustomScale 0.02.
-							num = 1.0 / u.MinWidth.Value;
+							customScale = 1.0 / options.ScaleDenominator.Value;
 						}
-						if (num.HasValue && num.Value <= 0.0)
+						if (customScale.HasValue && customScale.Value <= 0.0)
 						{
 							return new
 							{
 								error = StringTable.GetString691()
 							};
 						}
-						bool flag = viewport.Locked;
+						bool wasLocked = viewport.Locked;
 						// Only size, position, view centre and scale changes need the viewport
 						// unlocked. Visibility and layer changes go ahead while it stays locked.
-						bool flag2 = num.HasValue || u.Spacing.HasValue || u.Angle.HasValue || u.Tolerance.HasValue || u.Offset.HasValue || u.MinHeight.HasValue || u.MaxHeight.HasValue;
+						bool needsUnlock = customScale.HasValue || options.ViewCenterX.HasValue || options.ViewCenterY.HasValue || options.Width.HasValue || options.Height.HasValue || options.CenterX.HasValue || options.CenterY.HasValue;
 						// The final lock state is the requested one, or else the original one.
-						bool locked = u.IsEnabled ?? flag;
-						if (flag2 && flag)
+						bool locked = options.Locked ?? wasLocked;
+						if (needsUnlock && wasLocked)
 						{
 							// Unlocked here only temporarily. The block below sets the final lock
 							// state after all edits.
 							viewport.Locked = false;
-							list2.Add(StringTable.GetString692() + (locked ? StringTable.GetString694() : StringTable.GetString693()));
+							warnings.Add(StringTable.GetString692() + (locked ? StringTable.GetString694() : StringTable.GetString693()));
 						}
-						if (u.Tolerance.HasValue)
+						if (options.Width.HasValue)
 						{
-							viewport.Width = u.Tolerance.Value;
-							list.Add(string.Format(StringTable.GetString695(), Round6(u.Tolerance.Value, 4)));
+							viewport.Width = options.Width.Value;
+							changes.Add(string.Format(StringTable.GetString695(), Round6(options.Width.Value, 4)));
 						}
-						if (u.Offset.HasValue)
+						if (options.Height.HasValue)
 						{
-							viewport.Height = u.Offset.Value;
-							list.Add(string.Format(StringTable.GetString696(), Round6(u.Offset.Value, 4)));
+							viewport.Height = options.Height.Value;
+							changes.Add(string.Format(StringTable.GetString696(), Round6(options.Height.Value, 4)));
 						}
-						if (u.MinHeight.HasValue || u.MaxHeight.HasValue)
+						if (options.CenterX.HasValue || options.CenterY.HasValue)
 						{
 							Point3d centerPoint = viewport.CenterPoint;
 							// Either coordinate may be given alone. The other one and Z keep their
 							// current values.
-							viewport.CenterPoint = new Point3d(u.MinHeight ?? centerPoint.X, u.MaxHeight ?? centerPoint.Y, centerPoint.Z);
-							list.Add(StringTable.GetString502());
+							viewport.CenterPoint = new Point3d(options.CenterX ?? centerPoint.X, options.CenterY ?? centerPoint.Y, centerPoint.Z);
+							changes.Add(StringTable.GetString502());
 						}
-						if (u.Spacing.HasValue || u.Angle.HasValue)
+						if (options.ViewCenterX.HasValue || options.ViewCenterY.HasValue)
 						{
 							Point2d viewCenter = viewport.ViewCenter;
-							viewport.ViewCenter = new Point2d(u.Spacing ?? viewCenter.X, u.Angle ?? viewCenter.Y);
-							list.Add(StringTable.GetString503());
+							viewport.ViewCenter = new Point2d(options.ViewCenterX ?? viewCenter.X, options.ViewCenterY ?? viewCenter.Y);
+							changes.Add(StringTable.GetString503());
 						}
-						if (num.HasValue)
+						if (customScale.HasValue)
 						{
-							viewport.CustomScale = num.Value;
-							list.Add(StringTable.GetString697() + FormatScaleLabel(num.Value));
+							viewport.CustomScale = customScale.Value;
+							changes.Add(StringTable.GetString697() + FormatScaleLabel(customScale.Value));
 						}
-						if (u.IsVisible.HasValue)
+						if (options.On.HasValue)
 						{
-							viewport.On = u.IsVisible.Value;
-							list.Add(string.Format(StringTable.GetString698(), u.IsVisible.Value));
+							viewport.On = options.On.Value;
+							changes.Add(string.Format(StringTable.GetString698(), options.On.Value));
 						}
-						if (u.Tags != null && u.Tags.Length != 0)
+						if (options.FreezeLayers != null && options.FreezeLayers.Length != 0)
 						{
 							// Layer names that are not found become warnings. The other layers are
 							// still frozen or thawed.
-							ObjectIdCollection objectIdCollection = ResolveLayerIds(database, transaction, u.Tags, list2);
+							ObjectIdCollection objectIdCollection = ResolveLayerIds(database, transaction, options.FreezeLayers, warnings);
 							if (objectIdCollection.Count > 0)
 							{
 								viewport.FreezeLayersInViewport(objectIdCollection.GetEnumerator());
-								list.Add(string.Format(StringTable.GetString699(), objectIdCollection.Count));
+								changes.Add(string.Format(StringTable.GetString699(), objectIdCollection.Count));
 							}
 						}
-						if (u.Labels != null && u.Labels.Length != 0)
+						if (options.ThawLayers != null && options.ThawLayers.Length != 0)
 						{
-							ObjectIdCollection objectIdCollection2 = ResolveLayerIds(database, transaction, u.Labels, list2);
+							ObjectIdCollection objectIdCollection2 = ResolveLayerIds(database, transaction, options.ThawLayers, warnings);
 							if (objectIdCollection2.Count > 0)
 							{
 								viewport.ThawLayersInViewport(objectIdCollection2.GetEnumerator());
-								list.Add(string.Format(StringTable.GetString700(), objectIdCollection2.Count));
+								changes.Add(string.Format(StringTable.GetString700(), objectIdCollection2.Count));
 							}
 						}
 						// Restoring a lock that was only lifted temporarily adds no change entry.
@@ -514,14 +514,14 @@ namespace AcadRibbon
 						if (viewport.Locked != locked)
 						{
 							viewport.Locked = locked;
-							if (u.IsEnabled.HasValue)
+							if (options.Locked.HasValue)
 							{
-								list.Add(string.Format(StringTable.GetString701(), locked));
+								changes.Add(string.Format(StringTable.GetString701(), locked));
 							}
 						}
 						// With nothing to do, the transaction is not committed, so a temporary
 						// unlock is undone as well.
-						if (list.Count == 0 && !u.IsEnabled.HasValue)
+						if (changes.Count == 0 && !options.Locked.HasValue)
 						{
 							return new
 							{
@@ -533,10 +533,10 @@ namespace AcadRibbon
 						{
 							success = true,
 							viewportHandle = handleStr,
-							changes = list,
+							changes,
 							scale = FormatScaleLabel(viewport.CustomScale),
 							locked = viewport.Locked,
-							warnings = list2
+							warnings
 						};
 					}
 					catch (Exception ex)

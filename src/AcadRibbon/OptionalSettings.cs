@@ -5,18 +5,18 @@ namespace AcadRibbon
     /// </summary>
     internal class OptionalSettings
     {
-        public double? MinWidth;
-        public double? MaxWidth;
-        public bool? IsEnabled;
-        public bool? IsVisible;
-        public double? MinHeight;
-        public double? MaxHeight;
-        public double? Tolerance;
-        public double? Offset;
-        public double? Spacing;
-        public double? Angle;
+        public double? ScaleDenominator;
+        public double? Scale;
+        public bool? Locked;
+        public bool? On;
+        public double? CenterX;
+        public double? CenterY;
+        public double? Width;
+        public double? Height;
+        public double? ViewCenterX;
+        public double? ViewCenterY;
 
-        public string[] Tags;
-        public string[] Labels;
+        public string[] FreezeLayers;
+        public string[] ThawLayers;
     }
 }
