@@ -191,8 +191,8 @@ namespace AcadRibbon
                 {
                     // Handle segments for move, erase, modify and get are passed on without
                     // URL-decoding. Name segments, and the attribute handle below, are decoded.
-                    string itemId = StripAffixes(path, StringTable.Text373(), StringTable.GetString374());
-                    result = RunGuarded(() => MoveEntity(request, itemId));
+                    string handle = StripAffixes(path, StringTable.Text373(), StringTable.GetString374());
+                    result = RunGuarded(() => MoveEntity(request, handle));
                 }
                 else if (method == StringTable.GetString375() && path.StartsWith(StringTable.Text373()))
                     result = RunGuarded(() => DrawingTools.EraseEntity(path.Substring(StringTable.Text373().Length)));
@@ -213,8 +213,8 @@ namespace AcadRibbon
                 else if (method == StringTable.GetString376() && path.StartsWith(StringTable.GetString381()) &&
                          path.EndsWith(StringTable.GetString382()))
                 {
-                    string entityId = HttpUtility.UrlDecode(StripAffixes(path, StringTable.GetString381(), StringTable.GetString382()));
-                    result = RunGuarded(() => RenameAttribute(request, entityId));
+                    string blockName = HttpUtility.UrlDecode(StripAffixes(path, StringTable.GetString381(), StringTable.GetString382()));
+                    result = RunGuarded(() => RenameAttribute(request, blockName));
                 }
                 else if (method == StringTable.GetString376() && path.StartsWith(StringTable.GetString381()))
                 {
@@ -275,7 +275,7 @@ namespace AcadRibbon
                 else if (method == StringTable.GetString375() && path == StringTable.GetString397())
                     result = DrawingQueries.ClearSelection();
                 else if (method == StringTable.Text370() && path == StringTable.GetString398())
-                    result = SelectEntitiesWithRetry(request);
+                    result = ZoomToEntities(request);
                 else if (method == StringTable.Text370() && path == StringTable.GetString399())
                 {
                     JObject body = ReadRequestBody(request);
@@ -403,14 +403,14 @@ namespace AcadRibbon
         /// <summary>
         /// A non-null result from CheckLicense replaces the callback's result, and the callback
         /// never runs. The last two arguments are passed through unchanged. The publish routes pass
-        /// false for allowWait.
+        /// false for runCommand.
         /// </summary>
-        private static object RunGuarded(Func<object> callback, bool exclusive = false, bool allowWait = true)
+        private static object RunGuarded(Func<object> callback, bool exclusive = false, bool runCommand = true)
         {
-            return CheckLicense() ?? RunOnDocument(callback, exclusive, allowWait);
+            return CheckLicense() ?? RunOnDocument(callback, exclusive, runCommand);
         }
 
-        private static object RunOnDocument(Func<object> callback, bool exclusive, bool allowWait)
+        private static object RunOnDocument(Func<object> callback, bool exclusive, bool runCommand)
         {
             var state = new CallbackState { Callback = callback };
             var document = DocumentResolver.Current;
@@ -428,7 +428,7 @@ namespace AcadRibbon
 
             // When completed is false the callback's outcome is discarded and a fixed message is
             // returned. The caller then sees 404 if that message carries the error key.
-            var (completed, result) = CommandDispatcher.InvokeWithTimeout(state.Run, allowWait, 8000, 600000);
+            var (completed, result) = CommandDispatcher.InvokeWithTimeout(state.Run, runCommand, 8000, 600000);
             return completed ? result : new ValueHolder<string>(StringTable.GetString446());
         }
 
@@ -799,8 +799,8 @@ namespace AcadRibbon
 
             string[] layouts = body[StringTable.GetString500()]?.ToObject<string[]>() ?? Array.Empty<string>();
             string outputPath = body[StringTable.GetString515()]?.Value<string>() ?? StringTable.Text91();
-            string device = body[StringTable.GetString516()]?.Value<string>() ?? StringTable.GetString517();
-            return PdfPublisher.PublishLayouts(layouts, outputPath, device);
+            string plotArea = body[StringTable.GetString516()]?.Value<string>() ?? StringTable.GetString517();
+            return PdfPublisher.PublishLayouts(layouts, outputPath, plotArea);
         }
 
         private static object PublishLayout(HttpListenerRequest request)
@@ -811,10 +811,10 @@ namespace AcadRibbon
 
             string layoutName = body[StringTable.GetString400()]?.Value<string>() ?? StringTable.Text91();
             string outputPath = body[StringTable.GetString515()]?.Value<string>() ?? StringTable.Text91();
-            // A missing resolution defaults to 1600.
-            int resolution = body[StringTable.GetString518()]?.Value<int>() ?? 1600;
-            string device = body[StringTable.GetString516()]?.Value<string>() ?? StringTable.GetString517();
-            return PdfPublisher.PublishLayout(layoutName, outputPath, resolution, device);
+            // A missing width defaults to 1600.
+            int width = body[StringTable.GetString518()]?.Value<int>() ?? 1600;
+            string plotArea = body[StringTable.GetString516()]?.Value<string>() ?? StringTable.GetString517();
+            return PdfPublisher.PublishLayout(layoutName, outputPath, width, plotArea);
         }
 
         private static object UpdateBlockAttributes(HttpListenerRequest request, string handle)
@@ -869,13 +869,13 @@ namespace AcadRibbon
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
             string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
             string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91();
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
-            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
+            string blockName = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
+            string textContains = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
             int limit = body[StringTable.GetString425()]?.Value<int>() ?? 1000;
-            return DrawingQueries.SelectEntities(handles, layer, entityType, name, layout, limit);
+            return DrawingQueries.SelectEntities(handles, layer, entityType, blockName, textContains, limit);
         }
 
-        private static object SelectEntitiesWithRetry(HttpListenerRequest request)
+        private static object ZoomToEntities(HttpListenerRequest request)
         {
             // A missing or unparsable body is treated as an empty object, so every field takes its
             // default.
@@ -883,12 +883,12 @@ namespace AcadRibbon
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
             string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
             string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91();
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
-            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
+            string blockName = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
+            string textContains = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
             int limit = body[StringTable.GetString425()]?.Value<int>() ?? 1000;
-            double delay = body[StringTable.GetString522()]?.Value<double>() ?? 0.1;
-            bool retry = body[StringTable.GetString523()]?.Value<bool>() ?? true;
-            return DrawingQueries.SelectEntitiesWithRetry(handles, layer, entityType, name, layout, limit, delay, retry);
+            double paddingFactor = body[StringTable.GetString522()]?.Value<double>() ?? 0.1;
+            bool selectEntities = body[StringTable.GetString523()]?.Value<bool>() ?? true;
+            return DrawingQueries.ZoomToEntities(handles, layer, entityType, blockName, textContains, limit, paddingFactor, selectEntities);
         }
 
         // ============================================================
@@ -1011,11 +1011,11 @@ namespace AcadRibbon
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
             string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
             string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91();
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
-            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
+            string blockName = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
+            string textContains = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
             int limit = body[StringTable.GetString425()]?.Value<int>() ?? 1000;
             return DrawingTools.ChangeEntityProperties(
-                handles, layer, entityType, name, layout, limit,
+                handles, layer, entityType, blockName, textContains, limit,
                 body[StringTable.GetString534()]?.Value<string>(),
                 body[StringTable.GetString535()]?.Value<int?>());
         }
@@ -1029,11 +1029,11 @@ namespace AcadRibbon
             string[] handles = body[StringTable.GetString427()]?.ToObject<string[]>() ?? Array.Empty<string>();
             string layer = body[StringTable.Text231()]?.Value<string>() ?? StringTable.Text91();
             string entityType = body[StringTable.Text226()]?.Value<string>() ?? StringTable.Text91();
-            string name = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
-            string layout = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
+            string blockName = body[StringTable.GetString420()]?.Value<string>() ?? StringTable.Text91();
+            string textContains = body[StringTable.GetString428()]?.Value<string>() ?? StringTable.Text91();
             int limit = body[StringTable.GetString425()]?.Value<int>() ?? 1000;
             bool dryRun = body[StringTable.GetString501()]?.Value<bool?>() ?? true;
-            return DrawingTools.DeleteEntities(handles, layer, entityType, name, layout, limit, dryRun);
+            return DrawingTools.DeleteEntities(handles, layer, entityType, blockName, textContains, limit, dryRun);
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace AcadRibbon
         /// Latch: once a probe succeeds or three minutes pass after capture, CheckResponsive
         /// returns true from then on without probing again.
         /// </summary>
-        private static volatile bool _forceCapture;
+        private static volatile bool _knownResponsive;
         /// <summary>
         /// Per thread, so it reads true only on the main thread while work runs inside
         /// InvokeWithTimeout's command context.
@@ -34,11 +34,11 @@ namespace AcadRibbon
 
         public static bool CheckResponsive()
         {
-            if (_forceCapture) return true;
+            if (_knownResponsive) return true;
             if (_captured == null) return true;   // never captured => no live identity => can't tell => be permissive
             // The three minutes count from the last CaptureDispatcher call, not from the last
             // probe.
-            if (DateTime.UtcNow - _lastTried > TimeSpan.FromMinutes(3)) { _forceCapture = true; return true; }
+            if (DateTime.UtcNow - _capturedAt > TimeSpan.FromMinutes(3)) { _knownResponsive = true; return true; }
             object raw;
             try
             {
@@ -47,20 +47,20 @@ namespace AcadRibbon
                 raw = InvokeOnDispatcher(delegate { return Application.IsQuiescent; }, 1500);
             }
             catch (Exception) { return false; }
-            if (raw is bool ground && ground) { _forceCapture = true; return true; }
+            if (raw is bool quiescent && quiescent) { _knownResponsive = true; return true; }
             return false;
         }
 
         public static void CaptureDispatcher()
         {
-            _lastTried = DateTime.UtcNow;
+            _capturedAt = DateTime.UtcNow;
             try { _captured = System.Windows.Threading.Dispatcher.CurrentDispatcher; DiagnosticLog.LogInfo(StringTable.Text330()); }
             catch (Exception ex) { DiagnosticLog.LogError(StringTable.Text331(), ex); }
         }
 
         public static bool Available => _captured != null;
 
-        private static DateTime _lastTried = DateTime.UtcNow;
+        private static DateTime _capturedAt = DateTime.UtcNow;
 
         public static (bool Ok, object Out) InvokeWithTimeout(Func<object> work, bool runCommand = true, int enterWaitMs = 8000, int noReplyMs = 600000)
         {

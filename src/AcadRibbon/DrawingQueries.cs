@@ -1203,7 +1203,7 @@ namespace AcadRibbon
         /// Zooms to the extents of the current space or of a set of entities
         /// identified by handle or filters, retrying on transient errors.
         /// </summary>
-        public static object SelectEntitiesWithRetry(
+        public static object ZoomToEntities(
             [Optional] string[] handles,
             string layer = "",
             string entityType = "",

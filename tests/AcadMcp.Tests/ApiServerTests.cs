@@ -23,7 +23,7 @@ namespace AcadMcp.Tests
             DocumentResolver.SetRequested("el_unico");
             try
             {
-                // No command wraps the work (allowWait false): its name is a hidden string.
+                // No command wraps the work (runCommand false): its name is a hidden string.
                 object result = runOnDocument.Invoke(null, new object[] { callback, false, false });
 
                 Assert.Equal("Layout1|/g/el_unico.dwg", result);
