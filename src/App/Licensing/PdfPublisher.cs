@@ -106,18 +106,18 @@ namespace App.Licensing
             return PlotLayouts(doc, new List<string> { resolvedName }, StringTable.Text261(), png_path, true, width > 0 ? width : 1600, plot_area);
         }
 
-        private static bool TryParseCanonicalName(string name, out double w, out double h, out string style)
+        private static bool TryParseCanonicalName(string name, out double w, out double h, out string unit)
         {
-            // On a failed match the outputs are zero and the default style, and callers must check
+            // On a failed match the outputs are zero and the default unit, and callers must check
             // the return value.
             w = h = 0;
-            style = StringTable.Text91();
+            unit = StringTable.Text91();
             Match m = CanonicalNameRegex.Match(name);
             if (!m.Success) return false;
             w = double.Parse(m.Groups[StringTable.Text276()].Value, CultureInfo.InvariantCulture);
             h = double.Parse(m.Groups[StringTable.Text277()].Value, CultureInfo.InvariantCulture);
-            // The style is lowercased so callers can compare it with plain equality.
-            style = m.Groups[StringTable.Text278()].Value.ToLowerInvariant();
+            // The unit is lowercased so callers can compare it with plain equality.
+            unit = m.Groups[StringTable.Text278()].Value.ToLowerInvariant();
             return true;
         }
 
@@ -140,12 +140,12 @@ namespace App.Licensing
             if (exact != null) return exact;
 
             // When the requested name does not parse, take the first entry with the preferred
-            // style, else the first entry.
-            if (!TryParseCanonicalName(requested, out double wy, out double hy, out string uy))
+            // unit, else the first entry.
+            if (!TryParseCanonicalName(requested, out double rw, out double rh, out string ru))
                 return options.FirstOrDefault(o => TryParseCanonicalName(o, out _, out _, out string u) && u == StringTable.CachedText758()) ?? options[0];
 
-            double shortSide = ToMillimeters(wy, uy);
-            double longSide = ToMillimeters(hy, uy);
+            double shortSide = ToMillimeters(rw, ru);
+            double longSide = ToMillimeters(rh, ru);
             if (shortSide > longSide) { double t = longSide; longSide = shortSide; shortSide = t; }
 
             string best = null;
@@ -186,15 +186,15 @@ namespace App.Licensing
             return best;
         }
 
-        private static object PlotLayouts(Document doc, List<string> layoutNames, string configName, string pdfPath, bool isRaster, int pixels, string plotArea)
+        private static object PlotLayouts(Document doc, List<string> layoutNames, string configName, string outputPath, bool isRaster, int pixels, string plotArea)
         {
             Database db = doc.Database;
             // GetFullPath lets a relative path still yield a directory to create.
-            string prefix = Path.GetDirectoryName(Path.GetFullPath(pdfPath));
-            if (!string.IsNullOrEmpty(prefix)) Directory.CreateDirectory(prefix);
+            string directory = Path.GetDirectoryName(Path.GetFullPath(outputPath));
+            if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
             // The old file is removed so the File.Exists check after plotting reflects only this
             // run.
-            if (File.Exists(pdfPath)) File.Delete(pdfPath);
+            if (File.Exists(outputPath)) File.Delete(outputPath);
 
             object dpPersist = null;
             // A null dpPersist means the read failed, so the finally block does not write the
@@ -210,7 +210,7 @@ namespace App.Licensing
                 using (doc.LockDocument())
                 {
                     PlotSettingsValidator pv = PlotSettingsValidator.Current;
-                    var deviceInfo = new List<PlotInfo>();
+                    var plotInfos = new List<PlotInfo>();
                     PlotConfig deviceConfig = null;
                     // If the config cannot be made current, plotting continues without a device
                     // override, using the config name on the settings alone.
@@ -223,10 +223,10 @@ namespace App.Licensing
                     foreach (var layoutName in layoutNames)
                     {
                         layoutManager.CurrentLayout = layoutName;
-                        using (Transaction trh = db.TransactionManager.StartTransaction())
+                        using (Transaction tr = db.TransactionManager.StartTransaction())
                         {
-                            var dict = (DBDictionary)trh.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
-                            Layout lay = (Layout)trh.GetObject(dict.GetAt(layoutName), OpenMode.ForRead);
+                            var dict = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
+                            Layout lay = (Layout)tr.GetObject(dict.GetAt(layoutName), OpenMode.ForRead);
 
                             // Settings are a copy used as an override, so the layout's stored plot
                             // settings stay unchanged.
@@ -270,19 +270,19 @@ namespace App.Licensing
                             // Validation lets the device substitute a matching media when the
                             // chosen one is not exact.
                             new PlotInfoValidator { MediaMatchingPolicy = MatchingPolicy.MatchEnabled }.Validate(info);
-                            deviceInfo.Add(info);
-                            trh.Commit();
+                            plotInfos.Add(info);
+                            tr.Commit();
                         }
                     }
 
                     // The first layout must be current before BeginDocument, which takes its
-                    // settings from deviceInfo[0].
+                    // settings from plotInfos[0].
                     layoutManager.CurrentLayout = layoutNames[0];
                     using (PlotEngine pe = PlotFactory.CreatePublishEngine())
                     {
                         pe.BeginPlot(null, null);
-                        pe.BeginDocument(deviceInfo[0], doc.Name, null, 1, true, pdfPath);
-                        for (int i = 0; i < deviceInfo.Count; i++)
+                        pe.BeginDocument(plotInfos[0], doc.Name, null, 1, true, outputPath);
+                        for (int i = 0; i < plotInfos.Count; i++)
                         {
                             // Each page needs its own layout current while its graphics are
                             // generated.
@@ -290,7 +290,7 @@ namespace App.Licensing
                             var pageInfo = new PlotPageInfo();
                             // The last-page flag lets the engine close the multi-page file after
                             // this page.
-                            pe.BeginPage(pageInfo, deviceInfo[i], i == deviceInfo.Count - 1, null);
+                            pe.BeginPage(pageInfo, plotInfos[i], i == plotInfos.Count - 1, null);
                             pe.BeginGenerateGraphics(null);
                             pe.EndGenerateGraphics(null);
                             pe.EndPage(null);
@@ -322,9 +322,9 @@ namespace App.Licensing
 
             // A missing file after a run without exceptions is reported as a failure and not as
             // success.
-            if (!File.Exists(pdfPath))
+            if (!File.Exists(outputPath))
                 return new ValueHolder<string>(StringTable.Text275());
-            return new ExportResult<bool, string, long, int, List<string>, List<string>>(true, pdfPath, new FileInfo(pdfPath).Length, layoutNames.Count, layoutNames, mediaUsed);
+            return new ExportResult<bool, string, long, int, List<string>, List<string>>(true, outputPath, new FileInfo(outputPath).Length, layoutNames.Count, layoutNames, mediaUsed);
         }
 
         /// <summary>
