@@ -611,9 +611,7 @@ namespace App.Licensing
             {
                 try
                 {
-                    var resolved = ResolveHandle(db, handle);
-                    ObjectId id = resolved.Item1;
-                    object error = resolved.Item2;
+                    var (id, error) = ResolveHandle(db, handle);
                     if (error != null) return error; // error DTO
 
                     Entity entity = tr.GetObject(id, OpenMode.ForWrite) as Entity;
@@ -659,9 +657,7 @@ namespace App.Licensing
             {
                 try
                 {
-                    var resolved = ResolveHandle(db, handle);
-                    ObjectId id = resolved.Item1;
-                    object error = resolved.Item2;
+                    var (id, error) = ResolveHandle(db, handle);
                     if (error != null) return error;
 
                     Entity entity = tr.GetObject(id, OpenMode.ForWrite) as Entity;
@@ -681,7 +677,7 @@ namespace App.Licensing
                         // Index 256 is stored as ByLayer and every other value as a plain ACI
                         // index. Any exception from an out-of-range value reaches the outer catch,
                         // and nothing is committed.
-                        entity.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(
+                        entity.Color = Color.FromColorIndex(
                             colorIndex.Value == 256 ? ColorMethod.ByLayer : ColorMethod.ByAci,
                             (short)colorIndex.Value);
                         applied.Add(string.Format(StringTable.Text121(), colorIndex.Value));
@@ -787,9 +783,7 @@ namespace App.Licensing
             {
                 try
                 {
-                    var resolved = ResolveHandle(db, handle);
-                    ObjectId id = resolved.Item1;
-                    object error = resolved.Item2;
+                    var (id, error) = ResolveHandle(db, handle);
                     if (error != null) return error;
 
                     Entity entity = tr.GetObject(id, OpenMode.ForWrite) as Entity;
@@ -808,12 +802,12 @@ namespace App.Licensing
         // ============================================================
         // TRANSFORMAR ENTIDADES (copiar/rotar/escalar/espejar/offset)
         // ============================================================
-        public static object TransformEntities(string[] entityIds, StyleSettings options)
+        public static object TransformEntities(string[] handles, StyleSettings options)
         {
             Document doc = ActiveDoc;
             if (doc == null) return NoDocument();
 
-            if (entityIds == null || entityIds.Length == 0)
+            if (handles == null || handles.Length == 0)
                 return new ValueHolder<string>(StringTable.Text141());
 
             // The operation name is trimmed and lowercased before it is compared, so the match
@@ -859,24 +853,23 @@ namespace App.Licensing
                     // point is the pivot for every entity in the list.
                     Point3d basePoint = new Point3d(options.BaseX, options.BaseY, 0);
 
-                    foreach (string rawId in entityIds)
+                    foreach (string rawHandle in handles)
                     {
-                        string entityId = rawId?.Trim() ?? StringTable.Text91();
-                        var resolved = ResolveHandle(db, entityId);
-                        ObjectId id = resolved.Item1;
+                        string handle = rawHandle?.Trim() ?? StringTable.Text91();
+                        var (id, error) = ResolveHandle(db, handle);
                         // An unresolved handle is reported and skipped rather than failing the
                         // batch. Results therefore hold only the entities that were processed, and
-                        // the count is the count of results, not of entityIds.
-                        if (resolved.Item2 != null)
+                        // the count is the count of results, not of handles.
+                        if (error != null)
                         {
-                            errors.Add(StringTable.Text152() + entityId + StringTable.Text153());
+                            errors.Add(StringTable.Text152() + handle + StringTable.Text153());
                             continue;
                         }
 
                         Entity entity = tr.GetObject(id, OpenMode.ForWrite) as Entity;
                         if (entity == null)
                         {
-                            errors.Add(StringTable.Text152() + entityId + StringTable.Text154());
+                            errors.Add(StringTable.Text152() + handle + StringTable.Text154());
                             continue;
                         }
 
@@ -933,7 +926,7 @@ namespace App.Licensing
                             Curve curve = entity as Curve;
                             if (curve == null)
                             {
-                                errors.Add(StringTable.Text152() + entityId + StringTable.Text155());
+                                errors.Add(StringTable.Text152() + handle + StringTable.Text155());
                                 continue;
                             }
                             DBObjectCollection offsetCurves = curve.GetOffsetCurves(options.OffsetDistance);
@@ -960,14 +953,14 @@ namespace App.Licensing
                                     // Curves that are not kept were never added to the database,
                                     // so they are disposed here rather than left for the
                                     // transaction to handle.
-                                    foreach (object discarded in offsetCurves)
-                                        ((DBObject)discarded).Dispose();
+                                    foreach (DBObject discarded in offsetCurves)
+                                        discarded.Dispose();
                                     offsetCurves = opposite;
                                 }
                                 else
                                 {
-                                    foreach (object discarded in opposite)
-                                        ((DBObject)discarded).Dispose();
+                                    foreach (DBObject discarded in opposite)
+                                        discarded.Dispose();
                                 }
                             }
                             BlockTableRecord owner = (BlockTableRecord)tr.GetObject(entity.OwnerId, OpenMode.ForWrite);
@@ -984,7 +977,7 @@ namespace App.Licensing
                             }
                         }
 
-                        results.Add(new HandleMapping<string, List<string>>(entityId, created));
+                        results.Add(new HandleMapping<string, List<string>>(handle, created));
                     }
 
                     tr.Commit();
@@ -1010,9 +1003,7 @@ namespace App.Licensing
             {
                 try
                 {
-                    var resolved = ResolveHandle(db, handle);
-                    ObjectId id = resolved.Item1;
-                    object error = resolved.Item2;
+                    var (id, error) = ResolveHandle(db, handle);
                     if (error != null) return error;
 
                     BlockReference reference = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
@@ -1105,7 +1096,7 @@ namespace App.Licensing
                     // Only indices 1 to 255 are applied. Anything else leaves the new layer with
                     // its default color.
                     if (colorIndex >= 1 && colorIndex <= 255)
-                        layer.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByAci, (short)colorIndex);
+                        layer.Color = Color.FromColorIndex(ColorMethod.ByAci, (short)colorIndex);
 
                     if (!string.IsNullOrWhiteSpace(linetype))
                     {
@@ -1213,7 +1204,7 @@ namespace App.Licensing
                         {
                             // Unlike ModifyEntity, 256 gets no special treatment here, and every
                             // value is stored as an ACI index.
-                            layer.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByAci, (short)colorIndex.Value);
+                            layer.Color = Color.FromColorIndex(ColorMethod.ByAci, (short)colorIndex.Value);
                             applied.Add(string.Format(StringTable.Text121(), colorIndex.Value));
                         }
                         catch (System.Exception ex)
@@ -1343,9 +1334,9 @@ namespace App.Licensing
         /// </summary>
         private static bool IsValidLineWeight(int value)
         {
-            foreach (object weight in Enum.GetValues(typeof(LineWeight)))
+            foreach (LineWeight weight in Enum.GetValues(typeof(LineWeight)))
             {
-                if ((int)(LineWeight)weight == value)
+                if ((int)weight == value)
                     return true;
             }
             return false;
@@ -1528,7 +1519,7 @@ namespace App.Licensing
 
                             if (newColorIndex.HasValue)
                             {
-                                entity.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(
+                                entity.Color = Color.FromColorIndex(
                                     newColorIndex.Value == 256 ? ColorMethod.ByLayer : ColorMethod.ByAci,
                                     (short)newColorIndex.Value);
                             }
@@ -2093,7 +2084,7 @@ namespace App.Licensing
             // entity's color unchanged.
             if (colorIndex >= 1 && colorIndex <= 255)
             {
-                entity.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(
+                entity.Color = Color.FromColorIndex(
                     ColorMethod.ByAci, (short)colorIndex);
             }
         }
