@@ -21,7 +21,7 @@ namespace AcadRibbon
 			}
 		}
 
-		private static object BlockOcrLayoutsNoDocument()
+		private static object NoDocument()
 		{
 			return new
 			{
@@ -29,7 +29,7 @@ namespace AcadRibbon
 			};
 		}
 
-		private static object BlockOcrErrorPayload(Exception ex)
+		private static object Failure(Exception ex)
 		{
 			return new
 			{
@@ -37,7 +37,7 @@ namespace AcadRibbon
 			};
 		}
 
-		private static double Round6(double value, int digits = 4)
+		private static double Round(double value, int digits = 4)
 		{
 			return Math.Round(value, digits);
 		}
@@ -69,7 +69,7 @@ namespace AcadRibbon
 			Document document = ActiveDoc;
 			if (document == null)
 			{
-				return BlockOcrLayoutsNoDocument();
+				return NoDocument();
 			}
 			Database database = document.Database;
 			using (document.LockDocument())
@@ -80,23 +80,23 @@ namespace AcadRibbon
 					// text is collected, but blocks and viewports still are.
 					HashSet<string> targets = new HashSet<string>(targetLayers ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
 					List<object> layoutResults = new List<object>();
-					foreach (Layout item in from l in LayoutResolver.GetSortedLayouts(database, openCloseTransaction)
+					foreach (Layout layout in from l in LayoutResolver.GetSortedLayouts(database, openCloseTransaction)
 						where !l.ModelType
 						select l)
 					{
-						List<object> list = new List<object>();
-						List<object> list2 = new List<object>();
-						List<object> list3 = new List<object>();
-						int num = 0;
+						List<object> blocks = new List<object>();
+						List<object> texts = new List<object>();
+						List<object> viewports = new List<object>();
+						int objectCount = 0;
 						bool paperViewportSeen = false;
-						foreach (ObjectId item2 in (BlockTableRecord)openCloseTransaction.GetObject(item.BlockTableRecordId, OpenMode.ForRead))
+						foreach (ObjectId entityId in (BlockTableRecord)openCloseTransaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead))
 						{
 							try
 							{
 								// Counted before the type checks, so objectCount includes
 								// non-entities and objects whose read later fails.
-								num++;
-								if (!(openCloseTransaction.GetObject(item2, OpenMode.ForRead) is Entity entity))
+								objectCount++;
+								if (!(openCloseTransaction.GetObject(entityId, OpenMode.ForRead) is Entity entity))
 								{
 									continue;
 								}
@@ -110,7 +110,7 @@ namespace AcadRibbon
 										paperViewportSeen = true;
 										continue;
 									}
-									list3.Add(new
+									viewports.Add(new
 									{
 										handle = viewport.Handle.ToString(),
 										scale = FormatScaleLabel(viewport.CustomScale),
@@ -126,21 +126,21 @@ namespace AcadRibbon
 									{
 										continue;
 									}
-									Dictionary<string, string> dictionary = new Dictionary<string, string>();
-									foreach (ObjectId item3 in blockReference.AttributeCollection)
+									Dictionary<string, string> attributes = new Dictionary<string, string>();
+									foreach (ObjectId attributeId in blockReference.AttributeCollection)
 									{
-										if (openCloseTransaction.GetObject(item3, OpenMode.ForRead) is AttributeReference attributeReference)
+										if (openCloseTransaction.GetObject(attributeId, OpenMode.ForRead) is AttributeReference attributeReference)
 										{
 											// If two attributes share a tag, the later one's text
 											// wins.
-											dictionary[attributeReference.Tag] = attributeReference.TextString;
+											attributes[attributeReference.Tag] = attributeReference.TextString;
 										}
 									}
-									list.Add(new
+									blocks.Add(new
 									{
 										handle = blockReference.Handle.ToString(),
 										name = blockReference.Name,
-										attributes = dictionary
+										attributes
 									});
 								}
 								else if (entity is DBText dbText)
@@ -148,9 +148,9 @@ namespace AcadRibbon
 									// The cap counts all matching DBText and MText in this layout
 									// together, not each layer apart. Zero or a negative value
 									// collects none.
-									if (targets.Contains(dbText.Layer) && list2.Count < maxResultsPerLayer)
+									if (targets.Contains(dbText.Layer) && texts.Count < maxResultsPerLayer)
 									{
-										list2.Add(new
+										texts.Add(new
 										{
 											handle = dbText.Handle.ToString(),
 											layer = dbText.Layer,
@@ -158,9 +158,9 @@ namespace AcadRibbon
 										});
 									}
 								}
-								else if (entity is MText mText && targets.Contains(mText.Layer) && list2.Count < maxResultsPerLayer)
+								else if (entity is MText mText && targets.Contains(mText.Layer) && texts.Count < maxResultsPerLayer)
 								{
-									list2.Add(new
+									texts.Add(new
 									{
 										handle = mText.Handle.ToString(),
 										layer = mText.Layer,
@@ -168,19 +168,19 @@ namespace AcadRibbon
 									});
 								}
 							}
-							catch (Exception ex2)
+							catch (Exception ex)
 							{
 								// One failing entity is logged and skipped, so the rest of the
 								// layout is still reported.
-								DiagnosticLog.LogInfo(StringTable.GetString679() + ex2.Message);
+								DiagnosticLog.LogInfo(StringTable.GetString679() + ex.Message);
 							}
 						}
-						string text = null;
+						string paperSize = null;
 						try
 						{
 							// Reading the media name can throw for some layouts. paperSize then
 							// stays null, as it does for an empty name.
-							text = ((PlotSettings)item).CanonicalMediaName;
+							paperSize = layout.CanonicalMediaName;
 						}
 						catch
 						{
@@ -188,13 +188,13 @@ namespace AcadRibbon
 						}
 						layoutResults.Add(new
 						{
-							name = item.LayoutName,
-							order = item.TabOrder,
-							paperSize = (string.IsNullOrEmpty(text) ? null : text),
-							objectCount = num,
-							blocks = list,
-							texts = list2,
-							viewports = list3
+							name = layout.LayoutName,
+							order = layout.TabOrder,
+							paperSize = (string.IsNullOrEmpty(paperSize) ? null : paperSize),
+							objectCount,
+							blocks,
+							texts,
+							viewports
 						});
 					}
 					return new
@@ -210,12 +210,12 @@ namespace AcadRibbon
 		/// Writes only when dryRun is false. Problems such as unknown layouts or missing tags go
 		/// into errors and do not stop the other layouts.
 		/// </summary>
-		public static object UpdateBlockAttributes(string blockName, Dictionary<string, string> updates, Dictionary<string, Dictionary<string, string>> updatesPerLayout, string[] targetLayers, bool dryRun)
+		public static object UpdateBlockAttributes(string blockName, Dictionary<string, string> updates, Dictionary<string, Dictionary<string, string>> updatesPerLayout, string[] targetLayouts, bool dryRun)
 		{
 			Document document = ActiveDoc;
 			if (document == null)
 			{
-				return BlockOcrLayoutsNoDocument();
+				return NoDocument();
 			}
 			if (string.IsNullOrWhiteSpace(blockName))
 			{
@@ -238,67 +238,67 @@ namespace AcadRibbon
 				{
 					try
 					{
-						HashSet<string> targets = new HashSet<string>(targetLayers ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
-						Dictionary<string, Dictionary<string, string>> dictionary = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+						HashSet<string> targets = new HashSet<string>(targetLayouts ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);
+						Dictionary<string, Dictionary<string, string>> perLayout = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
 						if (updatesPerLayout != null)
 						{
-							foreach (KeyValuePair<string, Dictionary<string, string>> item3 in updatesPerLayout)
+							foreach (KeyValuePair<string, Dictionary<string, string>> entry in updatesPerLayout)
 							{
-								dictionary[item3.Key] = item3.Value;
+								perLayout[entry.Key] = entry.Value;
 							}
 						}
-						List<Layout> source = LayoutResolver.GetSortedLayouts(database, transaction).Where((Layout l) => !l.ModelType).ToList();
-						// Here targetLayers filters layout names, not drawing layers. When it is
+						List<Layout> paperLayouts = LayoutResolver.GetSortedLayouts(database, transaction).Where((Layout l) => !l.ModelType).ToList();
+						// Here targetLayouts filters layout names, not drawing layers. When it is
 						// empty, every paper-space layout is used.
-						List<Layout> list = source.Where((Layout l) => targets.Count == 0 || targets.Contains(l.LayoutName)).ToList();
-						List<string> list2 = new List<string>();
+						List<Layout> selectedLayouts = paperLayouts.Where((Layout l) => targets.Count == 0 || targets.Contains(l.LayoutName)).ToList();
+						List<string> errors = new List<string>();
 						// Names from the filter and from the per-layout keys that match no layout
 						// are each reported once and then ignored.
-						foreach (string item in from r in targets.Concat(dictionary.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
-							where !source.Any((Layout l) => l.LayoutName.Equals(r, StringComparison.OrdinalIgnoreCase))
+						foreach (string missingName in from r in targets.Concat(perLayout.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
+							where !paperLayouts.Any((Layout l) => l.LayoutName.Equals(r, StringComparison.OrdinalIgnoreCase))
 							select r)
 						{
-							list2.Add(StringTable.Text255() + item + StringTable.GetString681());
+							errors.Add(StringTable.Text255() + missingName + StringTable.GetString681());
 						}
-						List<object> list3 = new List<object>();
-						int num = 0;
-						foreach (Layout item2 in list)
+						List<object> results = new List<object>();
+						int changedReferences = 0;
+						foreach (Layout layout in selectedLayouts)
 						{
 							// Global updates form the base, and per-layout entries override them
 							// tag by tag, ignoring case.
-							Dictionary<string, string> dictionary2 = new Dictionary<string, string>(updates ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
-							if (dictionary.TryGetValue(item2.LayoutName, out var value))
+							Dictionary<string, string> tagValues = new Dictionary<string, string>(updates ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+							if (perLayout.TryGetValue(layout.LayoutName, out var overrides))
 							{
-								foreach (KeyValuePair<string, string> item4 in value)
+								foreach (KeyValuePair<string, string> entry in overrides)
 								{
-									dictionary2[item4.Key] = item4.Value;
+									tagValues[entry.Key] = entry.Value;
 								}
 							}
-							if (dictionary2.Count == 0)
+							if (tagValues.Count == 0)
 							{
 								continue;
 							}
-							BlockTableRecord blockTableRecord = (BlockTableRecord)transaction.GetObject(item2.BlockTableRecordId, OpenMode.ForRead);
-							bool flag = false;
-							foreach (ObjectId item5 in blockTableRecord)
+							BlockTableRecord blockTableRecord = (BlockTableRecord)transaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead);
+							bool blockFound = false;
+							foreach (ObjectId entityId in blockTableRecord)
 							{
-								if (!(transaction.GetObject(item5, OpenMode.ForRead) is BlockReference blockReference) || !blockReference.Name.Equals(blockName, StringComparison.OrdinalIgnoreCase))
+								if (!(transaction.GetObject(entityId, OpenMode.ForRead) is BlockReference blockReference) || !blockReference.Name.Equals(blockName, StringComparison.OrdinalIgnoreCase))
 								{
 									continue;
 								}
-								flag = true;
-								List<object> list4 = new List<object>();
+								blockFound = true;
+								List<object> changes = new List<object>();
 								HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-								foreach (ObjectId item6 in blockReference.AttributeCollection)
+								foreach (ObjectId attributeId in blockReference.AttributeCollection)
 								{
 									// Attributes are opened for write only on a real run, so a dry
 									// run never upgrades them.
-									if (!(transaction.GetObject(item6, dryRun ? OpenMode.ForRead : OpenMode.ForWrite) is AttributeReference attributeReference))
+									if (!(transaction.GetObject(attributeId, dryRun ? OpenMode.ForRead : OpenMode.ForWrite) is AttributeReference attributeReference))
 									{
 										continue;
 									}
-									string value2;
-									if (!dictionary2.TryGetValue(attributeReference.Tag, out value2))
+									string newValue;
+									if (!tagValues.TryGetValue(attributeReference.Tag, out newValue))
 									{
 										continue;
 									}
@@ -307,45 +307,45 @@ namespace AcadRibbon
 									seen.Add(attributeReference.Tag);
 									if (attributeReference.IsConstant)
 									{
-										list2.Add(item2.LayoutName + StringTable.GetString682() + attributeReference.Tag + StringTable.GetString683());
+										errors.Add(layout.LayoutName + StringTable.GetString682() + attributeReference.Tag + StringTable.GetString683());
 										continue;
 									}
 									string textString = attributeReference.TextString;
 									// Equal values are neither listed nor written.
-									if (!(textString == value2))
+									if (!(textString == newValue))
 									{
-										list4.Add(new
+										changes.Add(new
 										{
 											tag = attributeReference.Tag,
 											oldValue = textString,
-											newValue = value2
+											newValue
 										});
 										if (!dryRun)
 										{
-											attributeReference.TextString = value2;
+											attributeReference.TextString = newValue;
 										}
 									}
 								}
-								foreach (string item7 in dictionary2.Keys.Where((string x) => !seen.Contains(x)))
+								foreach (string missingTag in tagValues.Keys.Where((string x) => !seen.Contains(x)))
 								{
-									list2.Add(item2.LayoutName + StringTable.GetString684() + item7 + StringTable.Text108() + blockName + StringTable.Text109());
+									errors.Add(layout.LayoutName + StringTable.GetString684() + missingTag + StringTable.Text108() + blockName + StringTable.Text109());
 								}
 								// Counts block references with at least one change. A layout with
 								// two changed references adds two.
-								if (list4.Count > 0)
+								if (changes.Count > 0)
 								{
-									num++;
+									changedReferences++;
 								}
-								list3.Add(new
+								results.Add(new
 								{
-									layout = item2.LayoutName,
+									layout = layout.LayoutName,
 									blockHandle = blockReference.Handle.ToString(),
-									changes = list4
+									changes
 								});
 							}
-							if (!flag)
+							if (!blockFound)
 							{
-								list2.Add(item2.LayoutName + StringTable.GetString685() + blockName + StringTable.GetString686());
+								errors.Add(layout.LayoutName + StringTable.GetString685() + blockName + StringTable.GetString686());
 							}
 						}
 						// Without Commit the transaction is aborted on dispose, so a dry run
@@ -358,16 +358,16 @@ namespace AcadRibbon
 						return new
 						{
 							dryRun = dryRun,
-							updatedLayouts = num,
-							results = list3,
-							errors = list2
+							updatedLayouts = changedReferences,
+							results,
+							errors
 						};
 					}
 					catch (Exception ex)
 					{
 						// The transaction is disposed uncommitted, so a failure part way through
 						// writes nothing.
-						return BlockOcrErrorPayload(ex);
+						return Failure(ex);
 					}
 				}
 			}
@@ -378,7 +378,7 @@ namespace AcadRibbon
 			Document document = ActiveDoc;
 			if (document == null)
 			{
-				return BlockOcrLayoutsNoDocument();
+				return NoDocument();
 			}
 			Database database = document.Database;
 			using (document.LockDocument())
@@ -458,12 +458,12 @@ namespace AcadRibbon
 						if (options.Width.HasValue)
 						{
 							viewport.Width = options.Width.Value;
-							changes.Add(string.Format(StringTable.GetString695(), Round6(options.Width.Value, 4)));
+							changes.Add(string.Format(StringTable.GetString695(), Round(options.Width.Value, 4)));
 						}
 						if (options.Height.HasValue)
 						{
 							viewport.Height = options.Height.Value;
-							changes.Add(string.Format(StringTable.GetString696(), Round6(options.Height.Value, 4)));
+							changes.Add(string.Format(StringTable.GetString696(), Round(options.Height.Value, 4)));
 						}
 						if (options.CenterX.HasValue || options.CenterY.HasValue)
 						{
@@ -541,7 +541,7 @@ namespace AcadRibbon
 					}
 					catch (Exception ex)
 					{
-						return BlockOcrErrorPayload(ex);
+						return Failure(ex);
 					}
 				}
 			}
@@ -569,12 +569,12 @@ namespace AcadRibbon
 		/// Creates, copies, renames or deletes a layout through LayoutManager, which acts on the
 		/// current document. The action is trimmed and lower-cased before matching.
 		/// </summary>
-		public static object ManageLayout(string action, string targetLayout, string newName, string targetLayoutName, bool dryRun)
+		public static object ManageLayout(string action, string targetLayout, string newName, string sourceLayoutName, bool dryRun)
 		{
 			Document document = ActiveDoc;
 			if (document == null)
 			{
-				return BlockOcrLayoutsNoDocument();
+				return NoDocument();
 			}
 			// LayoutManager acts on the active document, so another open drawing is refused.
 			if (!DocumentResolver.IsActiveDocument(document))
@@ -600,7 +600,7 @@ namespace AcadRibbon
 				};
 			}
 			Database database = document.Database;
-			int item = 0;
+			int objectCount = 0;
 			List<string> allLayoutNames;
 			// Reads a snapshot of the names and, for delete, the object count. The transaction is
 			// closed before LayoutManager changes the drawing.
@@ -613,7 +613,7 @@ namespace AcadRibbon
 					Layout layout = layoutList.FirstOrDefault((Layout l) => l.LayoutName.Equals(targetLayout, StringComparison.OrdinalIgnoreCase));
 					if (layout != null)
 					{
-						item = ((IEnumerable)(BlockTableRecord)openCloseTransaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead)).Cast<ObjectId>().Count();
+						objectCount = ((BlockTableRecord)openCloseTransaction.GetObject(layout.BlockTableRecordId, OpenMode.ForRead)).Cast<ObjectId>().Count();
 					}
 				}
 			}
@@ -629,23 +629,23 @@ namespace AcadRibbon
 			}
 			else if (action == StringTable.Text142())
 			{
-				// For copy, targetLayoutName is the source and must exist. targetLayout is the new
+				// For copy, sourceLayoutName is the source and must exist. targetLayout is the new
 				// name and must not exist yet.
-				if (string.IsNullOrWhiteSpace(targetLayoutName))
+				if (string.IsNullOrWhiteSpace(sourceLayoutName))
 				{
 					return new
 					{
 						error = StringTable.GetString711()
 					};
 				}
-				if (!allLayoutNames.Any((string x) => x.Equals(targetLayoutName, StringComparison.OrdinalIgnoreCase)))
+				if (!allLayoutNames.Any((string x) => x.Equals(sourceLayoutName, StringComparison.OrdinalIgnoreCase)))
 				{
 					return new
 					{
-						error = StringTable.Text255() + targetLayoutName + StringTable.Text256() + string.Join(StringTable.Text245(), allLayoutNames)
+						error = StringTable.Text255() + sourceLayoutName + StringTable.Text256() + string.Join(StringTable.Text245(), allLayoutNames)
 					};
 				}
-				if (targetLayoutName.Equals(StringTable.Text260(), StringComparison.OrdinalIgnoreCase))
+				if (sourceLayoutName.Equals(StringTable.Text260(), StringComparison.OrdinalIgnoreCase))
 				{
 					return new
 					{
@@ -717,7 +717,7 @@ namespace AcadRibbon
 						success = true,
 						action = action,
 						layout = allLayoutNames.First((string x) => x.Equals(targetLayout, StringComparison.OrdinalIgnoreCase)),
-						objectCount = item,
+						objectCount,
 						dryRun = StringTable.GetString716()
 					};
 				}
@@ -740,7 +740,7 @@ namespace AcadRibbon
 			{
 				// The name is passed with the casing stored in the drawing, not as the caller
 				// typed it.
-				current.CopyLayout(allLayoutNames.First((string x) => x.Equals(targetLayoutName, StringComparison.OrdinalIgnoreCase)), targetLayout);
+				current.CopyLayout(allLayoutNames.First((string x) => x.Equals(sourceLayoutName, StringComparison.OrdinalIgnoreCase)), targetLayout);
 			}
 			else if (action == StringTable.GetString706())
 			{
