@@ -202,8 +202,8 @@ namespace AcadRibbon
                 var byLayer = new Dictionary<string, (int count, double length, double area)>(StringComparer.OrdinalIgnoreCase);
                 var byType = new Dictionary<string, (int count, double length, double area)>();
 
-                int modelSpaceItems = 0;
-                int skippedClosed = 0;
+                int measuredItems = 0;
+                int skippedUnmeasurable = 0;
                 double totalLength = 0.0;
                 double totalArea = 0.0;
 
@@ -223,11 +223,11 @@ namespace AcadRibbon
                             // This counts entities that TryMeasure rejects, such as text and block
                             // references. Entities that throw are logged in the catch below and
                             // are not counted here.
-                            skippedClosed++;
+                            skippedUnmeasurable++;
                             continue;
                         }
 
-                        modelSpaceItems++;
+                        measuredItems++;
                         totalLength += length;
                         totalArea += area;
 
@@ -254,8 +254,8 @@ namespace AcadRibbon
                     layout = LayoutResolver.Requested,
                     insunits = db.Insunits.ToString(),
                     space = StringTable.GetString551(),
-                    itemCount = modelSpaceItems,
-                    skippedNoMeasure = skippedClosed,
+                    itemCount = measuredItems,
+                    skippedNoMeasure = skippedUnmeasurable,
                     totalLength = Round(totalLength),
                     totalArea = Round(totalArea),
                     byLayer = byLayer
@@ -337,7 +337,7 @@ namespace AcadRibbon
                             layer = entity.Layer,
                             area = Round(area), // area in drawing square units
                             length = entity is Hatch ? null : (double?)Round(length), // linear length in drawing units
-                            centroid = centroid.HasValue ? (object)PointJson(centroid.Value) : null
+                            centroid = centroid.HasValue ? PointJson(centroid.Value) : null
                         }));
                     }
                     catch (Exception ex)

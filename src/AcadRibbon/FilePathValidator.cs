@@ -40,11 +40,11 @@ namespace AcadRibbon
         }
 
         // Rejects paths that start with a disallowed prefix.
-        public static string GetPathPrefixError(string fullPath)
+        public static string GetPathPrefixError(string filePath)
         {
             // Null is replaced before Trim; leading whitespace does not hide a prefix; the match
             // is case-sensitive.
-            string path = (fullPath ?? StringTables.StringTable.Text91()).Trim();
+            string path = (filePath ?? StringTables.StringTable.Text91()).Trim();
             if (path.StartsWith(StringTables.StringTable.GetString566(), StringComparison.Ordinal)
                 || path.StartsWith(StringTables.StringTable.GetString666(), StringComparison.Ordinal))
                 return StringTables.StringTable.GetString667();
