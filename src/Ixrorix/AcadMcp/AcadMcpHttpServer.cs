@@ -14,6 +14,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -157,7 +158,7 @@ namespace Ixrorix.AcadMcp
                 string path   = req.Url.AbsolutePath.TrimEnd('/');
                 // ParseQueryString returns null for absent keys, which is why every lookup below
                 // supplies a default with ??.
-                var    qs     = System.Web.HttpUtility.ParseQueryString(req.Url.Query);
+                var    qs     = HttpUtility.ParseQueryString(req.Url.Query);
 
                 // Every branch of the chain and switch below assigns this, so the status check and
                 // Send always have a value.
@@ -207,10 +208,10 @@ namespace Ixrorix.AcadMcp
                 {
                     // The path segment is URL-decoded, so an encoded handle such as "2%41" becomes
                     // "2A" before the lookup.
-                    string bh = System.Web.HttpUtility.UrlDecode(
+                    string blockInsertHandle = HttpUtility.UrlDecode(
                         StripPrefixSuffix(path, prefix: "/entity/", suffix: "/block-attributes"));
                     // The body supplies the tag-to-value map; the handle comes only from the path.
-                    result = HandleUpdateBlockAttributes(req, bh);
+                    result = HandleUpdateBlockAttributes(req, blockInsertHandle);
                 }
                 else if (method == "PATCH" && path.StartsWith("/entity/"))
                     result = HandleUpdateEntity(req, path.Substring("/entity/".Length));
@@ -228,7 +229,7 @@ namespace Ixrorix.AcadMcp
                     result = HandleCreateLayer(req);
 
                 else if (method == "PATCH" && path.StartsWith("/drawing/layers/"))
-                    result = HandleUpdateLayer(req, System.Web.HttpUtility.UrlDecode(path.Substring("/drawing/layers/".Length)));
+                    result = HandleUpdateLayer(req, HttpUtility.UrlDecode(path.Substring("/drawing/layers/".Length)));
 
                 else if (method == "PATCH" && path == "/entities/batch")
                     result = HandleBatchUpdate(req);
@@ -313,13 +314,13 @@ namespace Ixrorix.AcadMcp
                         // "2A/block-attributes".
                         if (path.StartsWith("/entity/") && path.EndsWith("/block-attributes"))
                             result = AcadQueries.GetBlockReferenceAttributes(
-                                System.Web.HttpUtility.UrlDecode(
+                                HttpUtility.UrlDecode(
                                     StripPrefixSuffix(path, prefix: "/entity/", suffix: "/block-attributes")));
                         else if (path.StartsWith("/entity/"))
                             result = AcadQueries.GetEntityByHandle(path.Substring("/entity/".Length));
                         else if (path.StartsWith("/drawing/blocks/") && path.EndsWith("/attributes"))
                             result = AcadQueries.GetBlockAttributeDefs(
-                                System.Web.HttpUtility.UrlDecode(
+                                HttpUtility.UrlDecode(
                                     StripPrefixSuffix(path, prefix: "/drawing/blocks/", suffix: "/attributes")));
                         else
                             result = new { error = "Unknown route: " + method + " " + path };

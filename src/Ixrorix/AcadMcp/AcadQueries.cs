@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Globalization;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
@@ -70,7 +71,7 @@ namespace Ixrorix.AcadMcp
                 var filePath = db.Filename;
                 // Reads Application.Version, the version of the running AutoCAD session, and turns
                 // it into a string.
-                var drawingVersion = Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.ToString();
+                var autoCadVersion = Autodesk.AutoCAD.ApplicationServices.Core.Application.Version.ToString();
                 // Insunits and Measurement are enums, so ToString gives their member names, not
                 // numeric codes.
                 var units = db.Insunits.ToString();
@@ -94,7 +95,7 @@ namespace Ixrorix.AcadMcp
                     drawing_name = fileName,
                     full_name = fullName,
                     file_path = filePath,
-                    drawing_version = drawingVersion,
+                    drawing_version = autoCadVersion,
                     units,
                     measurement,
                     extmin,
@@ -346,13 +347,13 @@ namespace Ixrorix.AcadMcp
                 var attdefs = new List<object>();
                 // Walks every entity in the definition and keeps only AttributeDefinition objects.
                 // Geometry and other entities are skipped by the as cast.
-                foreach (ObjectId attdefId in btr)
+                foreach (ObjectId id in btr)
                 {
                     // Each definition is read inside its own try, so one unreadable entry is
                     // logged and skipped without losing the others.
                     try
                     {
-                        var attdef = tr.GetObject(attdefId, OpenMode.ForRead) as AttributeDefinition;
+                        var attdef = tr.GetObject(id, OpenMode.ForRead) as AttributeDefinition;
                         if (attdef == null) continue;
                         // preset_value is the definition's default TextString. position is in the
                         // block's own coordinates, so an inserted block needs its transform
@@ -486,11 +487,10 @@ namespace Ixrorix.AcadMcp
                     if (!long.TryParse(handle, NumberStyles.HexNumber, null, out long handleValue))
                         return new { error = $"Invalid handle '{handle}'. Must be hexadecimal (e.g. '1A3F')." };
 
-                    var h = new Handle(handleValue);
                     // The first argument is false, so a handle is looked up and never created. A
                     // handle that does not resolve ends either in the IsNull check or in the catch
                     // below.
-                    var objectId = db.GetObjectId(false, h, 0);
+                    var objectId = db.GetObjectId(false, new Handle(handleValue), 0);
 
                     if (objectId.IsNull)
                         return new { error = $"No entity found with handle: {handle}" };
@@ -505,7 +505,7 @@ namespace Ixrorix.AcadMcp
                     // vertex_count but no coordinates. The shape matches the items of GetEntities.
                     return BuildEntityInfo(entity, tr);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     // Any exception while resolving or reading the object becomes an error object
                     // that names the handle.
@@ -539,8 +539,7 @@ namespace Ixrorix.AcadMcp
                     if (!long.TryParse(handle, NumberStyles.HexNumber, null, out long handleValue))
                         return new { error = $"Invalid handle '{handle}'. Must be hexadecimal (e.g. '1A3F')." };
 
-                    var h = new Handle(handleValue);
-                    var objectId = db.GetObjectId(false, h, 0);
+                    var objectId = db.GetObjectId(false, new Handle(handleValue), 0);
 
                     if (objectId.IsNull)
                         return new { error = $"No entity found with handle: {handle}" };
@@ -580,7 +579,7 @@ namespace Ixrorix.AcadMcp
                         attributes = attrs
                     };
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     // Exceptions that escape the per-attribute try, such as one from the handle
                     // lookup, end here as an error object.
@@ -733,7 +732,7 @@ namespace Ixrorix.AcadMcp
                 {
                     // The cast holds because every item comes from BuildEntityInfo, which always
                     // returns a Dictionary<string, object> with a "handle" key.
-                    var last = entities[entities.Count - 1] as System.Collections.Generic.Dictionary<string, object>;
+                    var last = entities[entities.Count - 1] as Dictionary<string, object>;
                     if (last != null && last.TryGetValue("handle", out var h))
                         nextCursor = h?.ToString();
                 }
@@ -855,8 +854,8 @@ namespace Ixrorix.AcadMcp
 
                         // Both true-color (ByColor) and index-color (ByAci) assignments count as
                         // explicit. ByLayer and ByBlock colors are not counted.
-                        if (entity.Color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByColor ||
-                            entity.Color.ColorMethod == Autodesk.AutoCAD.Colors.ColorMethod.ByAci)
+                        if (entity.Color.ColorMethod == ColorMethod.ByColor ||
+                            entity.Color.ColorMethod == ColorMethod.ByAci)
                             explicitColorCount++;
 
                         // Only BlockReferences found directly in ModelSpace are counted, so a
@@ -1041,7 +1040,7 @@ namespace Ixrorix.AcadMcp
             try
             {
                 // Passing an empty id array clears the implied selection.
-                doc.Editor.SetImpliedSelection(System.Array.Empty<ObjectId>());
+                doc.Editor.SetImpliedSelection(Array.Empty<ObjectId>());
                 return new { message = "Selection cleared." };
             }
             catch (Exception ex)
@@ -1066,7 +1065,7 @@ namespace Ixrorix.AcadMcp
         /// <param name="blockName">Si no está vacío, sólo incluye BlockReference de este bloque.</param>
         /// <param name="textContains">Si no está vacío, sólo incluye textos, MText o bloques con atributos que contengan este texto.</param>
         /// <param name="limit">Máximo de entidades consideradas; alcanzarlo da un aviso en `warnings`.</param>
-        /// <param name="marginPct">
+        /// <param name="paddingFactor">
         ///   Margen de aire alrededor del contorno de la selección, como fracción de su ancho y
         ///   alto (0.1 = 10% por lado). Evita que la selección quede pegada a los bordes.
         ///   0 = ajuste exacto.
@@ -1078,7 +1077,7 @@ namespace Ixrorix.AcadMcp
         /// </returns>
         public static object ZoomToEntities(string[] handles = null, string layer = "", string type = "",
                                              string blockName = "", string textContains = "",
-                                             int limit = 1000, double marginPct = 0.1, bool highlight = true)
+                                             int limit = 1000, double paddingFactor = 0.1, bool highlight = true)
         {
             // Same guard as the other queries. The whole operation, from resolving ids to changing
             // the view, runs under one lock.
@@ -1091,7 +1090,7 @@ namespace Ixrorix.AcadMcp
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
             {
                 // Explicit handles take precedence over the filters, as in SelectEntities.
-                var explicitHandles = handles != null && handles.Length > 0;
+                var hasExplicitHandles = handles != null && handles.Length > 0;
                 // Any non-empty filter string counts as filtering. With no handles and no filters
                 // the whole-drawing branch below runs.
                 var hasFilters = !string.IsNullOrEmpty(layer) || !string.IsNullOrEmpty(type) ||
@@ -1103,8 +1102,8 @@ namespace Ixrorix.AcadMcp
                 int selectedCount;
 
                 // The whole-drawing branch uses the database's Extmin and Extmax as they are.
-                // marginPct is not applied here and selected reports 0.
-                if (!explicitHandles && !hasFilters)
+                // paddingFactor is not applied here and selected reports 0.
+                if (!hasExplicitHandles && !hasFilters)
                 {
                     // Whole drawing: use the database extents instead of resolving every
                     // ModelSpace entity into an id, which is costly on very large drawings.
@@ -1170,7 +1169,7 @@ namespace Ixrorix.AcadMcp
 
                     // The margin is added only on this path. E.g. a box 100 wide and 50 high with
                     // 0.1 grows by 10 and 5 on each side.
-                    target = PadExtents(combined, marginPct);
+                    target = PadExtents(combined, paddingFactor);
                     // selected counts every resolved id, including any whose extents could not be
                     // measured.
                     selectedCount = ids.Count;
@@ -1233,22 +1232,22 @@ namespace Ixrorix.AcadMcp
             }
         }
 
-        /// <summary>Expande <paramref name="ext"/> por <paramref name="marginPct"/> en cada eje.</summary>
-        private static Extents3d PadExtents(Extents3d ext, double marginPct)
+        /// <summary>Expande <paramref name="ext"/> por <paramref name="paddingFactor"/> en cada eje.</summary>
+        private static Extents3d PadExtents(Extents3d ext, double paddingFactor)
         {
             // A margin of zero or less returns the box unchanged, so a zero-size box stays
             // zero-size in that case.
-            if (marginPct <= 0) return ext;
+            if (paddingFactor <= 0) return ext;
             // The margin is a fraction of each side's length and is added to both ends. E.g. width
             // 100 with 0.1 pads 10 on the left and 10 on the right.
-            var padX = (ext.MaxPoint.X - ext.MinPoint.X) * marginPct;
-            var padY = (ext.MaxPoint.Y - ext.MinPoint.Y) * marginPct;
+            var padX = (ext.MaxPoint.X - ext.MinPoint.X) * paddingFactor;
+            var padY = (ext.MaxPoint.Y - ext.MinPoint.Y) * paddingFactor;
             // degenerate single-point/line extents would otherwise yield a zero-width zoom target
-            if (padX <= 0) padX = System.Math.Max(System.Math.Abs(ext.MinPoint.X), 1.0) * 0.1;
+            if (padX <= 0) padX = Math.Max(Math.Abs(ext.MinPoint.X), 1.0) * 0.1;
             // When an axis has zero size, the pad is 10% of the larger of the distance of MinPoint
-            // from zero and 1, whatever marginPct is. E.g. a point at x=250 gets 25, and one at
+            // from zero and 1, whatever paddingFactor is. E.g. a point at x=250 gets 25, and one at
             // x=0 gets 0.1.
-            if (padY <= 0) padY = System.Math.Max(System.Math.Abs(ext.MinPoint.Y), 1.0) * 0.1;
+            if (padY <= 0) padY = Math.Max(Math.Abs(ext.MinPoint.Y), 1.0) * 0.1;
             // Z is kept from the original box, because only X and Y matter for the 2D view.
             return new Extents3d(
                 new Point3d(ext.MinPoint.X - padX, ext.MinPoint.Y - padY, ext.MinPoint.Z),
