@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using StringTables;
 
 namespace AcadRibbon
@@ -52,11 +54,11 @@ namespace AcadRibbon
         /// Resuelve el enunciado a una lista de ObjectIds de BlockTableRecord.
         /// Lanza InvalidOperationException si no existe.
         /// </summary>
-        public static System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> 
-            SelectedLayoutIds(Autodesk.AutoCAD.DatabaseServices.Database database, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
+        public static List<ObjectId> 
+            SelectedLayoutIds(Database database, Transaction transaction)
         {
-            var blockTable = (Autodesk.AutoCAD.DatabaseServices.BlockTable)transaction.GetObject(
-                database.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+            var blockTable = (BlockTable)transaction.GetObject(
+                database.BlockTableId, OpenMode.ForRead);
 
             // Read once so every comparison below uses the same value.
             var requested = Requested;
@@ -65,14 +67,14 @@ namespace AcadRibbon
             // against, so the unset case lands here.
             if (IsModel)
             {
-                return new System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> { blockTable[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace] };
+                return new List<ObjectId> { blockTable[BlockTableRecord.ModelSpace] };
             }
 
             if (IsAll)
             {
                 // Model Space comes first, then paper layouts in tab order. The layout with
                 // ModelType is filtered out so Model Space is not listed twice.
-                var list = new System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> { blockTable[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace] };
+                var list = new List<ObjectId> { blockTable[BlockTableRecord.ModelSpace] };
                 list.AddRange(GetSortedLayouts(database, transaction)
                     .Where(y => !y.ModelType).Select(y => y.BlockTableRecordId));
                 return list;
@@ -81,7 +83,7 @@ namespace AcadRibbon
             // Returns whichever space is current, model or paper, without checking which.
             if (requested.Equals(StringTable.GetString719(), StringComparison.OrdinalIgnoreCase))
             {
-                return new System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> { database.CurrentSpaceId };
+                return new List<ObjectId> { database.CurrentSpaceId };
             }
 
             if (requested.Equals(StringTable.GetString720(), StringComparison.OrdinalIgnoreCase))
@@ -90,7 +92,7 @@ namespace AcadRibbon
                 // layout.
                 if (!database.TileMode)
                 {
-                    return new System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> { database.CurrentSpaceId };
+                    return new List<ObjectId> { database.CurrentSpaceId };
                 }
 
                 // With Model Space active, this falls back to the paper layout with the lowest
@@ -98,12 +100,12 @@ namespace AcadRibbon
                 var active = GetSortedLayouts(database, transaction).FirstOrDefault(y => !y.ModelType);
                 if (active == null)
                     throw new InvalidOperationException(StringTable.GetString721());
-                return new System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> { active.BlockTableRecordId };
+                return new List<ObjectId> { active.BlockTableRecordId };
             }
 
             // Any other value is treated as a layout name and looked up in the layout dictionary.
-            var layoutDict = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)transaction.GetObject(
-                database.LayoutDictionaryId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+            var layoutDict = (DBDictionary)transaction.GetObject(
+                database.LayoutDictionaryId, OpenMode.ForRead);
 
             if (!layoutDict.Contains(requested))
             {
@@ -113,24 +115,24 @@ namespace AcadRibbon
                 throw new InvalidOperationException(
                     StringTable.Text255() + requested + StringTable.GetString722() + available);
             }
-            var layout = (Autodesk.AutoCAD.DatabaseServices.Layout)transaction.GetObject(
-                layoutDict.GetAt(requested), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+            var layout = (Layout)transaction.GetObject(
+                layoutDict.GetAt(requested), OpenMode.ForRead);
 
-            return new System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> { layout.BlockTableRecordId };
+            return new List<ObjectId> { layout.BlockTableRecordId };
         }
 
         /// <summary>
         /// Devuelve todas las entidades en el enunciado actual.
         /// </summary>
-        public static System.Collections.Generic.IEnumerable<Autodesk.AutoCAD.DatabaseServices.ObjectId> 
-            EnumerateSelectedEntityIds(Autodesk.AutoCAD.DatabaseServices.Database database, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
+        public static IEnumerable<ObjectId> 
+            EnumerateSelectedEntityIds(Database database, Transaction transaction)
         {
             // This is a lazy iterator. An unknown layout name throws on the first MoveNext, not at
             // the call. The transaction must stay open until enumeration ends.
             foreach (var blockId in SelectedLayoutIds(database, transaction))
             {
-                var record = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)transaction.GetObject(
-                    blockId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                var record = (BlockTableRecord)transaction.GetObject(
+                    blockId, OpenMode.ForRead);
                 // Every id in the record is yielded, with no filtering by entity type.
                 foreach (var id in record)
                     yield return id;
@@ -143,7 +145,7 @@ namespace AcadRibbon
         /// Válido solo para enunciados de un único objetivo (model, current, layout name).
         /// Falla si el enunciado es "todos".
         /// </summary>
-        public static Autodesk.AutoCAD.DatabaseServices.BlockTableRecord GetSelectedBlockRecord(Autodesk.AutoCAD.DatabaseServices.Database database, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
+        public static BlockTableRecord GetSelectedBlockRecord(Database database, Transaction transaction)
         {
             // Checked first because "all" resolves to several records and only the first would be
             // opened.
@@ -154,20 +156,20 @@ namespace AcadRibbon
 
             // Every branch other than "all" returns exactly one id, so ids[0] always exists.
             var ids = SelectedLayoutIds(database, transaction);
-            return (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)transaction.GetObject(
-                ids[0], Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
+            return (BlockTableRecord)transaction.GetObject(
+                ids[0], OpenMode.ForWrite);
         }
         
         /// <summary>
         /// Devuelve los ObjectIds del Model Space y de todos los layouts de papel.
         /// </summary>
-        public static System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> 
-            GetAllLayoutIds(Autodesk.AutoCAD.DatabaseServices.Database database, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
+        public static List<ObjectId> 
+            GetAllLayoutIds(Database database, Transaction transaction)
         {
             // Same list as the "all" branch of SelectedLayoutIds, but it ignores the requested
             // value.
-            var blockTable = (Autodesk.AutoCAD.DatabaseServices.BlockTable)transaction.GetObject(database.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-            var list = new System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.ObjectId> { blockTable[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace] };
+            var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
+            var list = new List<ObjectId> { blockTable[BlockTableRecord.ModelSpace] };
             list.AddRange(GetSortedLayouts(database, transaction)
                 .Where(y => !y.ModelType).Select(y => y.BlockTableRecordId));
             return list;
@@ -176,15 +178,15 @@ namespace AcadRibbon
         /// <summary>
         /// Devuelve todas las entidades de todos los layouts, incluido el Model Space.
         /// </summary>
-        public static System.Collections.Generic.IEnumerable<Autodesk.AutoCAD.DatabaseServices.ObjectId> 
-            EnumerateAllEntityIds(Autodesk.AutoCAD.DatabaseServices.Database database, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
+        public static IEnumerable<ObjectId> 
+            EnumerateAllEntityIds(Database database, Transaction transaction)
         {
             // Lazy like EnumerateSelectedEntityIds, so the transaction must outlive the
             // enumeration.
             foreach (var blockId in GetAllLayoutIds(database, transaction))
             {
-                var record = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)transaction.GetObject(
-                    blockId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                var record = (BlockTableRecord)transaction.GetObject(
+                    blockId, OpenMode.ForRead);
 
                 foreach (var id in record)
                     yield return id;
@@ -198,16 +200,16 @@ namespace AcadRibbon
         /// <summary>
         /// Devuelve todos los Layouts del documento, ordenados por TabOrder.
         /// </summary>
-        public static System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.Layout> 
-            GetSortedLayouts(Autodesk.AutoCAD.DatabaseServices.Database database, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
+        public static List<Layout> 
+            GetSortedLayouts(Database database, Transaction transaction)
         {
-            var layoutDictionary = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)transaction.GetObject(database.LayoutDictionaryId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-            var result = new System.Collections.Generic.List<Autodesk.AutoCAD.DatabaseServices.Layout>();
+            var layoutDictionary = (DBDictionary)transaction.GetObject(database.LayoutDictionaryId, OpenMode.ForRead);
+            var result = new List<Layout>();
 
-            foreach (Autodesk.AutoCAD.DatabaseServices.DBDictionaryEntry entry in layoutDictionary)
+            foreach (DBDictionaryEntry entry in layoutDictionary)
             {
                 // Entries that are not Layout objects are skipped rather than failing the cast.
-                var lt = transaction.GetObject(entry.Value, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Layout;
+                var lt = transaction.GetObject(entry.Value, OpenMode.ForRead) as Layout;
                 if (lt == null) continue;
                 result.Add(lt);
             }
@@ -224,15 +226,15 @@ namespace AcadRibbon
         /// Nombre del layout dueño de un BlockTableRecord dado su ObjectId.
         /// Devuelve null si el registro no es un layout.
         /// </summary>
-        public static string? GetLayoutName(Autodesk.AutoCAD.DatabaseServices.ObjectId blockRecordId, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
+        public static string? GetLayoutName(ObjectId blockRecordId, Transaction transaction)
         {
             // Any failure, such as an invalid or erased id, yields null instead of an exception.
             try
             {
-                var br = transaction.GetObject(blockRecordId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.BlockTableRecord;
+                var br = transaction.GetObject(blockRecordId, OpenMode.ForRead) as BlockTableRecord;
                 // Ordinary block definitions are not layouts and give null.
                 if (br == null || !br.IsLayout) return null;
-                var layout = (Autodesk.AutoCAD.DatabaseServices.Layout)transaction.GetObject(br.LayoutId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+                var layout = (Layout)transaction.GetObject(br.LayoutId, OpenMode.ForRead);
                 return layout.LayoutName;
             }
             catch { return null; }
@@ -241,7 +243,7 @@ namespace AcadRibbon
         /// <summary>
         /// Devuelve un aviso si el enunciado no corresponde al espacio actual; null si no hay aviso.
         /// </summary>
-        public static string? GetSelectionError(Autodesk.AutoCAD.DatabaseServices.Database database, Autodesk.AutoCAD.DatabaseServices.Transaction transaction)
+        public static string? GetSelectionError(Database database, Transaction transaction)
         {
             // "All" always warns because it spans several spaces.
             if (IsAll) return StringTable.GetString724();
