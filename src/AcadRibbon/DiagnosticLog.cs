@@ -1,7 +1,6 @@
 using StringTables;
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace AcadRibbon
 {
@@ -33,7 +32,7 @@ namespace AcadRibbon
         /// <summary>
         /// ex may be omitted, and then only the message is logged.
         /// </summary>
-        public static void LogError(string message, [Optional] Exception ex)
+        public static void LogError(string message, Exception ex = null)
             => Write(StringTable.CachedText755(), ex == null ? message : message + StringTable.CachedText756() + ex.Message);
 
         private static void Write(string level, string text)

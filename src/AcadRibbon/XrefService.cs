@@ -210,7 +210,7 @@ namespace AcadRibbon
             }
 
             // After a detach the record is gone, so the status stays null.
-            var status = (string)null;
+            string status = null;
             if (action != StringTable.GetString742())
             {
                 // XrefStatus lives on the db-resident record: read it on its own transaction
