@@ -41,7 +41,7 @@ namespace AcadRibbon
                     Autodesk.AutoCAD.DatabaseServices.OpenCloseTransaction openCloseTransaction = database.TransactionManager.StartOpenCloseTransaction();
                     try
                     {
-                        int? num = default(int?);
+                        int? entityCount = default(int?);
                         if (countEntities)
                         {
                             try
@@ -49,7 +49,7 @@ namespace AcadRibbon
                                 // Entity enumeration can throw InvalidOperationException. That
                                 // message is returned as the result instead of a partial report.
                                 // The count is left null when countEntities is false.
-                                num = new int?(Enumerable.Count<Autodesk.AutoCAD.DatabaseServices.ObjectId>((IEnumerable<Autodesk.AutoCAD.DatabaseServices.ObjectId>)LayoutResolver.EnumerateSelectedEntityIds(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction)));
+                                entityCount = LayoutResolver.EnumerateSelectedEntityIds(database, openCloseTransaction).Count();
                             }
                             catch (InvalidOperationException ex)
                             {
@@ -62,7 +62,7 @@ namespace AcadRibbon
                         return new
                         {
                             ModelSpaceRequested = LayoutResolver.Requested,
-                            LayoutCount = Enumerable.Count<Autodesk.AutoCAD.DatabaseServices.Layout>((IEnumerable<Autodesk.AutoCAD.DatabaseServices.Layout>)LayoutResolver.GetSortedLayouts(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction), (Func<Autodesk.AutoCAD.DatabaseServices.Layout, bool>)(l => !((Autodesk.AutoCAD.DatabaseServices.PlotSettings)l).ModelType)),
+                            LayoutCount = LayoutResolver.GetSortedLayouts(database, openCloseTransaction).Count(l => !l.ModelType),
                             FileName = Path.GetFileNameWithoutExtension(activeDoc.Name),
                             FilePath = activeDoc.Name,
                             DatabasePath = database.Filename,
@@ -79,16 +79,16 @@ namespace AcadRibbon
                                 X = Math.Round(database.Extmax.X, 4),
                                 Y = Math.Round(database.Extmax.Y, 4)
                             },
-                            LayerCount = DrawingQueries.GetSymbolCount<Autodesk.AutoCAD.DatabaseServices.LayerTable>(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction, database.LayerTableId),
-                            BlockDefinitionCount = DrawingQueries.GetBlockDefCount(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction),
-                            EntityCount = num
+                            LayerCount = GetSymbolCount<LayerTable>(database, openCloseTransaction, database.LayerTableId),
+                            BlockDefinitionCount = GetBlockDefCount(database, openCloseTransaction),
+                            EntityCount = entityCount
                         };
                     }
                     finally
                     {
                         if (openCloseTransaction != null)
                         {
-                            ((IDisposable)openCloseTransaction).Dispose();
+                            openCloseTransaction.Dispose();
                         }
                     }
                 }
@@ -96,7 +96,7 @@ namespace AcadRibbon
                 {
                     if (documentLock != null)
                     {
-                        ((IDisposable)documentLock).Dispose();
+                        documentLock.Dispose();
                     }
                 }
             }
@@ -120,25 +120,25 @@ namespace AcadRibbon
                     {
                         List<object> list = new List<object>();
                         Autodesk.AutoCAD.DatabaseServices.ObjectId currentSpaceId = database.CurrentSpaceId;
-                        foreach (Autodesk.AutoCAD.DatabaseServices.Layout layout in LayoutResolver.GetSortedLayouts(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction))
+                        foreach (Layout layout in LayoutResolver.GetSortedLayouts(database, openCloseTransaction))
                         {
-                            int num = 0;
-                            int num2 = 0;
+                            int entityCount = 0;
+                            int viewportCount = 0;
                             try
                             {
                                 // The model layout counts every object in model space. A paper
                                 // layout also counts its viewports as entities.
                                 foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId entId in (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)openCloseTransaction.GetObject(layout.BlockTableRecordId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead))
                                 {
-                                    ++num;
-                                    if (!((Autodesk.AutoCAD.DatabaseServices.PlotSettings)layout).ModelType)
+                                    ++entityCount;
+                                    if (!layout.ModelType)
                                     {
                                         // Every viewport is counted here, as Number is -1 outside
                                         // the current layout and for a viewport that is off. The
                                         // first one is the layout's own paper-space viewport, and
                                         // the count below leaves it out.
                                         if (openCloseTransaction.GetObject(entId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Viewport)
-                                            ++num2;
+                                            ++viewportCount;
                                     }
                                 }
                             }
@@ -148,19 +148,19 @@ namespace AcadRibbon
                                 // counts reached so far.
                                 DiagnosticLog.LogInfo("[GetLayouts] " + layout.LayoutName + " : " + ex.Message);
                             }
-                            string str = (string)null;
+                            string paperSize = null;
                             // Reading the media name can throw for some layouts, and then it is
                             // reported as null. An empty name is also normalised to null.
-                            try { str = ((Autodesk.AutoCAD.DatabaseServices.PlotSettings)layout).CanonicalMediaName; } catch { }
+                            try { paperSize = layout.CanonicalMediaName; } catch { }
                             list.Add((object)new
                             {
                                 LayoutName = layout.LayoutName,
                                 TabOrder = layout.TabOrder,
-                                IsModelSpace = ((Autodesk.AutoCAD.DatabaseServices.PlotSettings)layout).ModelType,
+                                IsModelSpace = layout.ModelType,
                                 IsActive = (layout.BlockTableRecordId == currentSpaceId),
-                                PaperSize = string.IsNullOrEmpty(str) ? null : str,
-                                EntityCount = num,
-                                ViewportCount = !((Autodesk.AutoCAD.DatabaseServices.PlotSettings)layout).ModelType ? new int?(Math.Max(0, num2 - 1)) : new int?()
+                                PaperSize = string.IsNullOrEmpty(paperSize) ? null : paperSize,
+                                EntityCount = entityCount,
+                                ViewportCount = !layout.ModelType ? new int?(Math.Max(0, viewportCount - 1)) : new int?()
                             });
                         }
                         return new
@@ -173,7 +173,7 @@ namespace AcadRibbon
                     {
                         if (openCloseTransaction != null)
                         {
-                            ((IDisposable)openCloseTransaction).Dispose();
+                            openCloseTransaction.Dispose();
                         }
                     }
                 }
@@ -181,7 +181,7 @@ namespace AcadRibbon
                 {
                     if (documentLock != null)
                     {
-                        ((IDisposable)documentLock).Dispose();
+                        documentLock.Dispose();
                     }
                 }
             }
@@ -201,7 +201,7 @@ namespace AcadRibbon
             else
             {
                 Autodesk.AutoCAD.DatabaseServices.Database database = doc.Database;
-                string str;
+                string resolvedName;
                 using (doc.LockDocument())
                 {
                     using (Autodesk.AutoCAD.DatabaseServices.OpenCloseTransaction openCloseTransaction = database.TransactionManager.StartOpenCloseTransaction())
@@ -209,31 +209,31 @@ namespace AcadRibbon
                         // Matching is case-insensitive and uses the trimmed input, so " layout1 "
                         // finds "Layout1". If two names differ only by case, the first one in
                         // sorted order wins.
-                        Autodesk.AutoCAD.DatabaseServices.Layout layout = Enumerable.FirstOrDefault<Autodesk.AutoCAD.DatabaseServices.Layout>((IEnumerable<Autodesk.AutoCAD.DatabaseServices.Layout>)LayoutResolver.GetSortedLayouts(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction), (Func<Autodesk.AutoCAD.DatabaseServices.Layout, bool>)(l => l.LayoutName.Equals(layoutName.Trim(), StringComparison.OrdinalIgnoreCase)));
+                        Layout layout = LayoutResolver.GetSortedLayouts(database, openCloseTransaction).FirstOrDefault(l => l.LayoutName.Equals(layoutName.Trim(), StringComparison.OrdinalIgnoreCase));
                         if (layout == null)
                         {
-                            string text = string.Join(", ", Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.Layout, string>((IEnumerable<Autodesk.AutoCAD.DatabaseServices.Layout>)LayoutResolver.GetSortedLayouts(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction), (Func<Autodesk.AutoCAD.DatabaseServices.Layout, string>)(l => l.LayoutName)));
+                            string available = string.Join(", ", LayoutResolver.GetSortedLayouts(database, openCloseTransaction).Select(l => l.LayoutName));
                             return new
                             {
-                                Error = "Layout '" + layoutName + "' not found. Available: " + text
+                                Error = "Layout '" + layoutName + "' not found. Available: " + available
                             };
                         }
-                        str = layout.LayoutName;
+                        resolvedName = layout.LayoutName;
                     }
                 }
                 // Backslashes are escaped before quotes. Escaping quotes first would double the
                 // backslash added for each quote. For example, A"B becomes A\"B in this order, but
                 // A\\"B the other way round.
-                string text2 = str.Replace("\\", "\\\\").Replace("\"", "\\\"");
+                string escapedName = resolvedName.Replace("\\", "\\\\").Replace("\"", "\\\"");
                 // The command is queued outside the lock and transaction, and it executes later.
                 // The message therefore says "queued" and does not confirm that the switch
                 // happened. The layout's own stored name is sent, not the caller's trimmed input,
                 // so casing matches the drawing.
-                doc.SendStringToExecute("(command \"_.LAYOUT\" \"R\" \"" + text2 + "\" \"\") ", true, false, false);
+                doc.SendStringToExecute("(command \"_.LAYOUT\" \"R\" \"" + escapedName + "\" \"\") ", true, false, false);
                 return new
                 {
-                    LayoutName = str,
-                    Message = "Layout switch to '" + str + "' queued."
+                    LayoutName = resolvedName,
+                    Message = "Layout switch to '" + resolvedName + "' queued."
                 };
             }
         }
@@ -266,10 +266,10 @@ namespace AcadRibbon
                         {
                             list.Add((object)new
                             {
-                                Name = ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)layerTableRecord).Name,
+                                Name = layerTableRecord.Name,
                                 ColorIndex = layerTableRecord.Color.ColorIndex,
                                 ColorName = layerTableRecord.Color.ColorNameForDisplay,
-                                Linetype = DrawingQueries.GetTableName((Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction, layerTableRecord.LinetypeObjectId),
+                                Linetype = GetLinetypeName(openCloseTransaction, layerTableRecord.LinetypeObjectId),
                                 LineWeight = layerTableRecord.LineWeight.ToString(),
                                 IsVisible = !layerTableRecord.IsOff,
                                 IsFrozen = layerTableRecord.IsFrozen,
@@ -284,7 +284,7 @@ namespace AcadRibbon
                     {
                         if (openCloseTransaction != null)
                         {
-                            ((IDisposable)openCloseTransaction).Dispose();
+                            openCloseTransaction.Dispose();
                         }
                     }
                 }
@@ -292,7 +292,7 @@ namespace AcadRibbon
                 {
                     if (documentLock != null)
                     {
-                        ((IDisposable)documentLock).Dispose();
+                        documentLock.Dispose();
                     }
                 }
             }
@@ -316,17 +316,17 @@ namespace AcadRibbon
                     {
                         // The ByLayer and ByBlock entries are excluded, so only real linetypes are
                         // listed.
-                        return (object)Enumerable.ToList<object>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord, object>((IEnumerable<Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord>)Enumerable.OrderBy<Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord, string>(Enumerable.Where<Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord>(Enumerable.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>((System.Collections.IEnumerable)(Autodesk.AutoCAD.DatabaseServices.LinetypeTable)openCloseTransaction.GetObject(database.LinetypeTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)), (Func<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord>)(id => openCloseTransaction.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord)), (Func<Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord, bool>)(lt => lt != null && !((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)lt).Name.Equals("ByLayer", StringComparison.OrdinalIgnoreCase) && !((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)lt).Name.Equals("ByBlock", StringComparison.OrdinalIgnoreCase))), (Func<Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord, string>)(lt => ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)lt).Name)), (Func<Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord, object>)(lt => (object)new
+                        return ((LinetypeTable)openCloseTransaction.GetObject(database.LinetypeTableId, OpenMode.ForRead)).Cast<ObjectId>().Select(id => openCloseTransaction.GetObject(id, OpenMode.ForRead) as LinetypeTableRecord).Where(lt => lt != null && !lt.Name.Equals("ByLayer", StringComparison.OrdinalIgnoreCase) && !lt.Name.Equals("ByBlock", StringComparison.OrdinalIgnoreCase)).OrderBy(lt => lt.Name).Select(lt => (object)new
                         {
-                            Name = ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)lt).Name,
+                            Name = lt.Name,
                             Description = lt.Comments
-                        })));
+                        }).ToList();
                     }
                     finally
                     {
                         if (openCloseTransaction != null)
                         {
-                            ((IDisposable)openCloseTransaction).Dispose();
+                            openCloseTransaction.Dispose();
                         }
                     }
                 }
@@ -334,7 +334,7 @@ namespace AcadRibbon
                 {
                     if (documentLock != null)
                     {
-                        ((IDisposable)documentLock).Dispose();
+                        documentLock.Dispose();
                     }
                 }
             }
@@ -358,20 +358,20 @@ namespace AcadRibbon
                     {
                         // Shape-file entries are stored in the text style table but are excluded
                         // here.
-                        return (object)Enumerable.ToList<object>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord, object>((IEnumerable<Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord>)Enumerable.OrderBy<Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord, string>(Enumerable.Where<Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord>(Enumerable.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>((System.Collections.IEnumerable)(Autodesk.AutoCAD.DatabaseServices.TextStyleTable)openCloseTransaction.GetObject(database.TextStyleTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)), (Func<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord>)(id => openCloseTransaction.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord)), (Func<Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord, bool>)(ts => ts != null && !ts.IsShapeFile)), (Func<Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord, string>)(ts => ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)ts).Name)), (Func<Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord, object>)(ts => (object)new
+                        return ((TextStyleTable)openCloseTransaction.GetObject(database.TextStyleTableId, OpenMode.ForRead)).Cast<ObjectId>().Select(id => openCloseTransaction.GetObject(id, OpenMode.ForRead) as TextStyleTableRecord).Where(ts => ts != null && !ts.IsShapeFile).OrderBy(ts => ts.Name).Select(ts => (object)new
                         {
-                            Name = ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)ts).Name,
+                            Name = ts.Name,
                             FontFile = ts.FileName,
                             TextHeight = Math.Round(ts.TextSize, 4),
                             Width = Math.Round(ts.XScale, 4),
                             Oblique = Math.Round(ts.ObliquingAngle * 180.0 / Math.PI, 2)
-                        })));
+                        }).ToList();
                     }
                     finally
                     {
                         if (openCloseTransaction != null)
                         {
-                            ((IDisposable)openCloseTransaction).Dispose();
+                            openCloseTransaction.Dispose();
                         }
                     }
                 }
@@ -379,7 +379,7 @@ namespace AcadRibbon
                 {
                     if (documentLock != null)
                     {
-                        ((IDisposable)documentLock).Dispose();
+                        documentLock.Dispose();
                     }
                 }
             }
@@ -401,18 +401,17 @@ namespace AcadRibbon
                     Autodesk.AutoCAD.DatabaseServices.OpenCloseTransaction openCloseTransaction = database.TransactionManager.StartOpenCloseTransaction();
                     try
                     {
-                        Autodesk.AutoCAD.DatabaseServices.Database localDb = database;
-                        return (object)Enumerable.ToList<object>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord, object>((IEnumerable<Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord>)Enumerable.OrderBy<Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord, string>(Enumerable.Where<Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord>(Enumerable.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>((System.Collections.IEnumerable)(Autodesk.AutoCAD.DatabaseServices.DimStyleTable)openCloseTransaction.GetObject(localDb.DimStyleTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)), (Func<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord>)(id => openCloseTransaction.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord)), (Func<Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord, bool>)(ds => ds != null)), (Func<Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord, string>)(ds => ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)ds).Name)), (Func<Autodesk.AutoCAD.DatabaseServices.DimStyleTableRecord, object>)(ds => (object)new
+                        return ((DimStyleTable)openCloseTransaction.GetObject(database.DimStyleTableId, OpenMode.ForRead)).Cast<ObjectId>().Select(id => openCloseTransaction.GetObject(id, OpenMode.ForRead) as DimStyleTableRecord).Where(ds => ds != null).OrderBy(ds => ds.Name).Select(ds => (object)new
                         {
-                            Name = ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)ds).Name,
-                            IsCurrent = (((Autodesk.AutoCAD.DatabaseServices.DBObject)ds).ObjectId == localDb.Dimstyle)
-                        })));
+                            Name = ds.Name,
+                            IsCurrent = (ds.ObjectId == database.Dimstyle)
+                        }).ToList();
                     }
                     finally
                     {
                         if (openCloseTransaction != null)
                         {
-                            ((IDisposable)openCloseTransaction).Dispose();
+                            openCloseTransaction.Dispose();
                         }
                     }
                 }
@@ -420,7 +419,7 @@ namespace AcadRibbon
                 {
                     if (documentLock != null)
                     {
-                        ((IDisposable)documentLock).Dispose();
+                        documentLock.Dispose();
                     }
                 }
             }
@@ -446,23 +445,22 @@ namespace AcadRibbon
                     Autodesk.AutoCAD.DatabaseServices.OpenCloseTransaction openCloseTransaction = database.TransactionManager.StartOpenCloseTransaction();
                     try
                     {
-                        Autodesk.AutoCAD.DatabaseServices.Database localDb = database;
                         // Anonymous blocks and layout blocks such as model and paper space are
                         // excluded. Xrefs are kept and flagged.
-                        return (object)Enumerable.ToList<object>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord, object>((IEnumerable<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord>)Enumerable.OrderBy<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord, string>(Enumerable.Where<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.BlockTableRecord>(Enumerable.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>((System.Collections.IEnumerable)(Autodesk.AutoCAD.DatabaseServices.BlockTable)openCloseTransaction.GetObject(localDb.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)), (Func<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.BlockTableRecord>)(id => openCloseTransaction.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)), (Func<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord, bool>)(btr => btr != null && !btr.IsAnonymous && !btr.IsLayout)), (Func<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord, string>)(btr => ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)btr).Name)), (Func<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord, object>)(btr => (object)new
+                        return ((BlockTable)openCloseTransaction.GetObject(database.BlockTableId, OpenMode.ForRead)).Cast<ObjectId>().Select(id => openCloseTransaction.GetObject(id, OpenMode.ForRead) as BlockTableRecord).Where(btr => btr != null && !btr.IsAnonymous && !btr.IsLayout).OrderBy(btr => btr.Name).Select(btr => (object)new
                         {
-                            Name = ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)btr).Name,
-                            EntityCount = countEntities ? new int?(Enumerable.Count<Autodesk.AutoCAD.DatabaseServices.ObjectId>(Enumerable.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>((System.Collections.IEnumerable)btr))) : new int?(),
+                            Name = btr.Name,
+                            EntityCount = countEntities ? new int?(btr.Cast<ObjectId>().Count()) : new int?(),
                             HasAttributes = btr.HasAttributeDefinitions,
                             Comments = btr.Comments,
                             IsXref = btr.IsFromExternalReference
-                        })));
+                        }).ToList();
                     }
                     finally
                     {
                         if (openCloseTransaction != null)
                         {
-                            ((IDisposable)openCloseTransaction).Dispose();
+                            openCloseTransaction.Dispose();
                         }
                     }
                 }
@@ -470,7 +468,7 @@ namespace AcadRibbon
                 {
                     if (documentLock != null)
                     {
-                        ((IDisposable)documentLock).Dispose();
+                        documentLock.Dispose();
                     }
                 }
             }
@@ -530,49 +528,49 @@ namespace AcadRibbon
                     Autodesk.AutoCAD.DatabaseServices.OpenCloseTransaction openCloseTransaction = database.TransactionManager.StartOpenCloseTransaction();
                     try
                     {
-                        Dictionary<string, int> dictionary = new Dictionary<string, int>();
+                        Dictionary<string, int> typeCounts = new Dictionary<string, int>();
                         // The per-layer map is allocated only when requested, and it is null
                         // otherwise.
-                        Dictionary<string, Dictionary<string, int>> dictionary2 = includeCountsByLayer ? new Dictionary<string, Dictionary<string, int>>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase) : (Dictionary<string, Dictionary<string, int>>)null;
-                        DrawingQueries.AccumulateTypes(openCloseTransaction, LayoutResolver.EnumerateSelectedEntityIds(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction), true, dictionary, includeCountsByLayer, dictionary2);
-                        List<object> list = Enumerable.ToList<object>(Enumerable.Select<KeyValuePair<string, int>, object>((IEnumerable<KeyValuePair<string, int>>)Enumerable.OrderByDescending<KeyValuePair<string, int>, int>((IEnumerable<KeyValuePair<string, int>>)dictionary, (Func<KeyValuePair<string, int>, int>)(kv => kv.Value)), (Func<KeyValuePair<string, int>, object>)(kv => (object)new
+                        Dictionary<string, Dictionary<string, int>> layerMap = includeCountsByLayer ? new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase) : null;
+                        AccumulateTypes(openCloseTransaction, LayoutResolver.EnumerateSelectedEntityIds(database, openCloseTransaction), true, typeCounts, includeCountsByLayer, layerMap);
+                        List<object> typeBreakdown = typeCounts.OrderByDescending(kv => kv.Value).Select(kv => (object)new
                         {
                             Type = kv.Key,
                             Count = kv.Value
-                        })));
+                        }).ToList();
                         if (!includeCountsByLayer)
                         {
                             return new
                             {
                                 Requested = LayoutResolver.Requested,
-                                TotalEntities = Enumerable.Sum((IEnumerable<int>)dictionary.Values),
-                                TypeBreakdown = list
+                                TotalEntities = typeCounts.Values.Sum(),
+                                TypeBreakdown = typeBreakdown
                             };
                         }
-                        List<object> list2 = Enumerable.ToList<object>(Enumerable.Select<KeyValuePair<string, Dictionary<string, int>>, object>((IEnumerable<KeyValuePair<string, Dictionary<string, int>>>)Enumerable.OrderBy<KeyValuePair<string, Dictionary<string, int>>, string>((IEnumerable<KeyValuePair<string, Dictionary<string, int>>>)dictionary2, (Func<KeyValuePair<string, Dictionary<string, int>>, string>)(kv => kv.Key)), (Func<KeyValuePair<string, Dictionary<string, int>>, object>)(kv => (object)new
+                        List<object> byLayer = layerMap.OrderBy(kv => kv.Key).Select(kv => (object)new
                         {
                             Layer = kv.Key,
-                            TotalCount = Enumerable.Sum((IEnumerable<int>)kv.Value.Values),
-                            Types = Enumerable.ToList<object>(Enumerable.Select<KeyValuePair<string, int>, object>((IEnumerable<KeyValuePair<string, int>>)Enumerable.OrderByDescending<KeyValuePair<string, int>, int>((IEnumerable<KeyValuePair<string, int>>)kv.Value, (Func<KeyValuePair<string, int>, int>)(t => t.Value)), (Func<KeyValuePair<string, int>, object>)(t => (object)new
+                            TotalCount = kv.Value.Values.Sum(),
+                            Types = kv.Value.OrderByDescending(t => t.Value).Select(t => (object)new
                             {
                                 Type = t.Key,
                                 Count = t.Value
-                            })))
-                        })));
+                            }).ToList()
+                        }).ToList();
                         return new
                         {
                             Requested = LayoutResolver.Requested,
-                            TotalEntities = Enumerable.Sum((IEnumerable<int>)dictionary.Values),
-                            TypeBreakdown = list,
-                            LayerCount = list2.Count,
-                            ByLayer = list2
+                            TotalEntities = typeCounts.Values.Sum(),
+                            TypeBreakdown = typeBreakdown,
+                            LayerCount = byLayer.Count,
+                            ByLayer = byLayer
                         };
                     }
                     finally
                     {
                         if (openCloseTransaction != null)
                         {
-                            ((IDisposable)openCloseTransaction).Dispose();
+                            openCloseTransaction.Dispose();
                         }
                     }
                 }
@@ -580,7 +578,7 @@ namespace AcadRibbon
                 {
                     if (documentLock != null)
                     {
-                        ((IDisposable)documentLock).Dispose();
+                        documentLock.Dispose();
                     }
                 }
             }
@@ -942,8 +940,8 @@ namespace AcadRibbon
             if (activeDoc == null)
                 return (object)new { Error = "No active document." };
             Autodesk.AutoCAD.DatabaseServices.Database database = activeDoc.Database;
-            List<Autodesk.AutoCAD.DatabaseServices.ObjectId> objectIdList = new List<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
-            List<string> stringList = new List<string>();
+            List<ObjectId> ids = new List<ObjectId>();
+            List<string> warnings = new List<string>();
             using (activeDoc.LockDocument())
             {
                 using (Autodesk.AutoCAD.DatabaseServices.OpenCloseTransaction openCloseTransaction = database.TransactionManager.StartOpenCloseTransaction())
@@ -952,23 +950,23 @@ namespace AcadRibbon
                     // unknown handles are collected as warnings.
                     if (handles != null && handles.Length != 0)
                     {
-                        foreach (string str1 in handles)
+                        foreach (string raw in handles)
                         {
-                            string str2 = str1?.Trim() ?? "";
-                            if (!string.IsNullOrEmpty(str2))
+                            string h = raw?.Trim() ?? "";
+                            if (!string.IsNullOrEmpty(h))
                             {
-                                long result;
-                                if (!long.TryParse(str2, NumberStyles.HexNumber, (IFormatProvider)null, out result))
+                                long value;
+                                if (!long.TryParse(h, NumberStyles.HexNumber, null, out value))
                                 {
-                                    stringList.Add(StringTable.Text209() + str2 + StringTable.Text196());
+                                    warnings.Add(StringTable.Text209() + h + StringTable.Text196());
                                 }
                                 else
                                 {
-                                    Autodesk.AutoCAD.DatabaseServices.ObjectId objectId = database.GetObjectId(false, new Autodesk.AutoCAD.DatabaseServices.Handle(result), 0);
+                                    ObjectId objectId = database.GetObjectId(false, new Handle(value), 0);
                                     if (objectId.IsNull)
-                                        stringList.Add(StringTable.Text210() + str2 + StringTable.Text196());
+                                        warnings.Add(StringTable.Text210() + h + StringTable.Text196());
                                     else
-                                        objectIdList.Add(objectId);
+                                        ids.Add(objectId);
                                 }
                             }
                         }
@@ -977,18 +975,18 @@ namespace AcadRibbon
                     {
                         // The layout check runs only on the filter path, because handles address
                         // entities directly.
-                        string str = LayoutResolver.GetSelectionError(database, openCloseTransaction);
-                        if (str != null)
-                            return (object)new { Error = str };
-                        foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId key in (IEnumerable<Autodesk.AutoCAD.DatabaseServices.ObjectId>)LayoutResolver.EnumerateSelectedEntityIds(database, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction))
+                        string error = LayoutResolver.GetSelectionError(database, openCloseTransaction);
+                        if (error != null)
+                            return (object)new { Error = error };
+                        foreach (ObjectId id in LayoutResolver.EnumerateSelectedEntityIds(database, openCloseTransaction))
                         {
                             // The cap is checked before the next entity is read, so at most
                             // maxCount ids are selected.
-                            if (objectIdList.Count >= maxCount)
+                            if (ids.Count >= maxCount)
                                 break;
                             try
                             {
-                                if (!(openCloseTransaction.GetObject(key, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Entity entity))
+                                if (!(openCloseTransaction.GetObject(id, OpenMode.ForRead) is Entity entity))
                                     continue;
                                 if (!string.IsNullOrEmpty(layer))
                                 {
@@ -997,19 +995,19 @@ namespace AcadRibbon
                                 }
                                 if (!string.IsNullOrEmpty(entityType))
                                 {
-                                    if (!((object)entity).GetType().Name.Equals(entityType, StringComparison.OrdinalIgnoreCase))
+                                    if (!entity.GetType().Name.Equals(entityType, StringComparison.OrdinalIgnoreCase))
                                         continue;
                                 }
                                 if (!string.IsNullOrEmpty(blockName))
                                 {
-                                    if (!(entity is Autodesk.AutoCAD.DatabaseServices.BlockReference blockReference2))
+                                    if (!(entity is BlockReference blockRef))
                                         continue;
-                                    if (!blockReference2.Name.Equals(blockName, StringComparison.OrdinalIgnoreCase))
+                                    if (!blockRef.Name.Equals(blockName, StringComparison.OrdinalIgnoreCase))
                                         continue;
                                 }
-                                if (!string.IsNullOrEmpty(textContains) && !DrawingQueries.MatchesText(entity, textContains, (Autodesk.AutoCAD.DatabaseServices.Transaction)openCloseTransaction))
+                                if (!string.IsNullOrEmpty(textContains) && !MatchesText(entity, textContains, openCloseTransaction))
                                     continue;
-                                objectIdList.Add(key);
+                                ids.Add(id);
                             }
                             catch (Exception ex)
                             {
@@ -1018,18 +1016,18 @@ namespace AcadRibbon
                         }
                         // The warning is added whenever the cap is reached, whether or not more
                         // matches remained.
-                        if (objectIdList.Count >= maxCount)
-                            stringList.Add(string.Format("Selection limited to the first {0} matching entities. Refine filters to include more.", (object)maxCount));
+                        if (ids.Count >= maxCount)
+                            warnings.Add(string.Format("Selection limited to the first {0} matching entities. Refine filters to include more.", (object)maxCount));
                     }
                     // No match is reported as a result with Selected = 0, not as an error, and any
                     // warnings are included.
-                    if (objectIdList.Count == 0)
-                        return (object)new { Selected = 0, Warnings = (IEnumerable<string>)stringList, Message = "No entities matched the provided filters." };
+                    if (ids.Count == 0)
+                        return (object)new { Selected = 0, Warnings = (IEnumerable<string>)warnings, Message = "No entities matched the provided filters." };
                     try
                     {
                         // The selection is set while the lock and transaction are still held, and
                         // it highlights the entities in the editor.
-                        activeDoc.Editor.SetImpliedSelection(objectIdList.ToArray());
+                        activeDoc.Editor.SetImpliedSelection(ids.ToArray());
                     }
                     catch (Exception ex)
                     {
@@ -1037,9 +1035,9 @@ namespace AcadRibbon
                     }
                     return (object)new
                     {
-                        Selected = objectIdList.Count,
-                        Warnings = (IEnumerable<string>)stringList,
-                        Message = string.Format("Selected {0} entities.", (object)objectIdList.Count)
+                        Selected = ids.Count,
+                        Warnings = (IEnumerable<string>)warnings,
+                        Message = string.Format("Selected {0} entities.", (object)ids.Count)
                     };
                 }
             }
@@ -1213,7 +1211,7 @@ namespace AcadRibbon
             double paddingFactor = 0.1,
             bool selectEntities = true)
         {
-            System.Exception threadException = null;
+            Exception lastException = null;
             int attempt;
             // Up to three attempts are made, and a new lock and transaction are started on each
             // one.
@@ -1222,11 +1220,11 @@ namespace AcadRibbon
                 try { return (object)DrawingQueries.ZoomCore(handles, layer, entityType, blockName, textContains, maxCount, paddingFactor, selectEntities); }
                 catch (System.Exception ex)
                 {
-                    threadException = ex;
+                    lastException = ex;
                     // Only exceptions whose message contains one of the two listed error codes are
                     // retried. Any other exception, and the third failure, end the call at once.
                     // Error objects returned by ZoomCore are returned as they are, not retried.
-                    if (!DrawingQueries.IsTransientComError(ex) || attempt == 3)
+                    if (!IsTransientError(ex) || attempt == 3)
                         return (object)new { Error = ("Zoom failed: " + ex.Message) };
                     // The thread sleeps for 150 ms between attempts. Three attempts can therefore
                     // block the caller for at least 300 ms in addition to the work itself.
@@ -1235,14 +1233,14 @@ namespace AcadRibbon
             }
             return (object)new
             {
-                Error = ("Zoom failed: " + threadException?.Message)
+                Error = ("Zoom failed: " + lastException?.Message)
             };
         }
 
         /// <summary>
         /// Checks whether the exception is a transient error that justifies a retry.
         /// </summary>
-        private static bool IsTransientComError(System.Exception ex) =>
+        private static bool IsTransientError(Exception ex) =>
             ex.Message.IndexOf("eDuplicateKey", StringComparison.OrdinalIgnoreCase) >= 0
             || ex.Message.IndexOf("eDebeSerDbResidente", StringComparison.OrdinalIgnoreCase) >= 0;
 
@@ -1273,18 +1271,18 @@ namespace AcadRibbon
                     // Any non-empty filter switches from whole-space extents to entity extents.
                     bool hasFilters = !string.IsNullOrEmpty(layer) || !string.IsNullOrEmpty(entityType) || !string.IsNullOrEmpty(blockName) || !string.IsNullOrEmpty(textContains);
                     Autodesk.AutoCAD.DatabaseServices.Extents3d extents;
-                    int num;
+                    int entityCount;
 
                     // The layout check is skipped when handles are given, because handles address
                     // entities directly whatever layout is selected.
                     if (!hasHandles)
                     {
-                        string str = LayoutResolver.GetSelectionError(database, openCloseTransaction);
-                        if (str != null)
-                            return (object)new { Error = str };
+                        string error = LayoutResolver.GetSelectionError(database, openCloseTransaction);
+                        if (error != null)
+                            return (object)new { Error = error };
                     }
 
-                    List<string> stringList = new List<string>();
+                    List<string> warnings = new List<string>();
                     Autodesk.AutoCAD.DatabaseServices.ObjectId[] reselectIds = null;
 
                     if (!hasHandles && !hasFilters)
@@ -1298,7 +1296,7 @@ namespace AcadRibbon
                         extents = LayoutResolver.SelectedLayoutIds(database, openCloseTransaction)[0] == modelSpaceId
                             ? new Extents3d(database.Extmin, database.Extmax)
                             : new Extents3d(database.Pextmin, database.Pextmax);
-                        num = 0;
+                        entityCount = 0;
                         if (selectEntities)
                         {
                             // Zooming to the whole space clears any existing selection, so
@@ -1311,24 +1309,24 @@ namespace AcadRibbon
                     else
                     {
                         /* --- Resolve candidate entities --- */
-                        List<Autodesk.AutoCAD.DatabaseServices.ObjectId> objectIdList = DrawingQueries.CollectEntityIds(database, openCloseTransaction, handles, layer, entityType, blockName, textContains, maxCount, stringList);
+                        List<ObjectId> entityIds = CollectEntityIds(database, openCloseTransaction, handles, layer, entityType, blockName, textContains, maxCount, warnings);
                         // No match is reported as a result with Zoomed = false and the collected
                         // warnings, not as an error.
-                        if (objectIdList.Count == 0)
+                        if (entityIds.Count == 0)
                         {
                             return (object)new
                             {
                                 Zoomed = false,
                                 EntityCount = 0,
-                                Warnings = stringList,
+                                Warnings = warnings,
                                 Reason = "No entities matched the provided filters."
                             };
                         }
 
                         /* --- Calculate combined extent --- */
-                        bool flag1 = true;
+                        bool noExtentsYet = true;
                         Autodesk.AutoCAD.DatabaseServices.Extents3d combined = new Autodesk.AutoCAD.DatabaseServices.Extents3d();
-                        foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId entityId in objectIdList)
+                        foreach (ObjectId entityId in entityIds)
                         {
                             try
                             {
@@ -1344,10 +1342,10 @@ namespace AcadRibbon
                                 // The union is seeded with the first valid entity's extents, so
                                 // the default-constructed Extents3d never takes part in
                                 // AddExtents.
-                                if (flag1)
+                                if (noExtentsYet)
                                 {
                                     combined = entityExtents;
-                                    flag1 = false;
+                                    noExtentsYet = false;
                                 }
                                 else
                                     combined.AddExtents(entityExtents);
@@ -1355,19 +1353,19 @@ namespace AcadRibbon
                             catch (System.Exception ex)
                             {
                                 DiagnosticLog.LogInfo("[ZoomCore] " + ex.Message);
-                                stringList.Add(StringTable.GetString604() + ex.Message + StringTable.GetString557());
+                                warnings.Add(StringTable.GetString604() + ex.Message + StringTable.GetString557());
                             }
                         }
 
-                        // flag1 is still true only when every resolved entity failed to give
+                        // noExtentsYet is still true only when every resolved entity failed to give
                         // extents.
-                        if (flag1)
+                        if (noExtentsYet)
                         {
                             return (object)new
                             {
                                 Zoomed = false,
                                 EntityCount = 0,
-                                Warnings = stringList,
+                                Warnings = warnings,
                                 Reason = "No entity with valid extents could be processed."
                             };
                         }
@@ -1376,14 +1374,14 @@ namespace AcadRibbon
                         extents = DrawingQueries.ApplyPadding(combined, paddingFactor);
                         // EntityCount reports every resolved id, including ids whose extents were
                         // skipped above.
-                        num = objectIdList.Count;
+                        entityCount = entityIds.Count;
 
                         /* --- Selection (optional) --- */
                         if (selectEntities)
                         {
-                            Autodesk.AutoCAD.DatabaseServices.ObjectId[] ids = objectIdList.ToArray();
+                            ObjectId[] ids = entityIds.ToArray();
                             try { activeDoc.Editor.SetImpliedSelection(ids); }
-                            catch (System.Exception ex) { stringList.Add("Warning: failed to create selection: " + ex.Message); }
+                            catch (Exception ex) { warnings.Add("Warning: failed to create selection: " + ex.Message); }
                             // The ids are kept for reselection after the zoom even when
                             // SetImpliedSelection failed just above.
                             reselectIds = ids;
@@ -1395,13 +1393,13 @@ namespace AcadRibbon
                     return (object)new
                     {
                         Zoomed = true,
-                        EntityCount = num,
+                        EntityCount = entityCount,
                         Extents = new
                         {
                             Min = new { X = Math.Round(extents.MinPoint.X, 4), Y = Math.Round(extents.MinPoint.Y, 4) },
                             Max = new { X = Math.Round(extents.MaxPoint.X, 4), Y = Math.Round(extents.MaxPoint.Y, 4) }
                         },
-                        Warnings = stringList
+                        Warnings = warnings
                     };
                 }
             }
@@ -1698,7 +1696,7 @@ namespace AcadRibbon
                     {
                         // The key is the CLR class name, such as "Line" or "BlockReference", which
                         // is the same naming the entityType filters compare against.
-                        string name = ((object)entity).GetType().Name;
+                        string name = entity.GetType().Name;
                         if (populateType && typeCounts != null)
                         {
                             int num;
@@ -1729,21 +1727,21 @@ namespace AcadRibbon
         /// <summary>
         /// Counts every record of the symbol table that the id names.
         /// </summary>
-        private static int GetSymbolCount<T>(Autodesk.AutoCAD.DatabaseServices.Database db, Autodesk.AutoCAD.DatabaseServices.Transaction tr, Autodesk.AutoCAD.DatabaseServices.ObjectId tableId) where T : Autodesk.AutoCAD.DatabaseServices.SymbolTable => Enumerable.Count<Autodesk.AutoCAD.DatabaseServices.ObjectId>(Enumerable.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>((System.Collections.IEnumerable)(T)tr.GetObject(tableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)));
+        private static int GetSymbolCount<T>(Database db, Transaction tr, ObjectId tableId) where T : SymbolTable => ((T)tr.GetObject(tableId, OpenMode.ForRead)).Cast<ObjectId>().Count();
 
         /// <summary>
         /// This uses the same filter as GetBlockDefinitions, with anonymous and layout blocks
         /// excluded, so the two counts agree.
         /// </summary>
-        private static int GetBlockDefCount(Autodesk.AutoCAD.DatabaseServices.Database db, Autodesk.AutoCAD.DatabaseServices.Transaction tr) => Enumerable.Count<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord>(Enumerable.Select<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.BlockTableRecord>(Enumerable.Cast<Autodesk.AutoCAD.DatabaseServices.ObjectId>((System.Collections.IEnumerable)(Autodesk.AutoCAD.DatabaseServices.BlockTable)tr.GetObject(db.BlockTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)), (Func<Autodesk.AutoCAD.DatabaseServices.ObjectId, Autodesk.AutoCAD.DatabaseServices.BlockTableRecord>)(id => tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)), (Func<Autodesk.AutoCAD.DatabaseServices.BlockTableRecord, bool>)(b => b != null && !b.IsAnonymous && !b.IsLayout));
+        private static int GetBlockDefCount(Database db, Transaction tr) => ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead)).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead) as BlockTableRecord).Count(b => b != null && !b.IsAnonymous && !b.IsLayout);
 
-        private static string GetTableName(Autodesk.AutoCAD.DatabaseServices.Transaction tr, Autodesk.AutoCAD.DatabaseServices.ObjectId id)
+        private static string GetLinetypeName(Transaction tr, ObjectId id)
         {
             try
             {
                 // Any failure, including an id that does not open as a linetype record, reports
                 // "ByLayer" instead of throwing.
-                return ((Autodesk.AutoCAD.DatabaseServices.SymbolTableRecord)(Autodesk.AutoCAD.DatabaseServices.LinetypeTableRecord)tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead)).Name;
+                return ((LinetypeTableRecord)tr.GetObject(id, OpenMode.ForRead)).Name;
             }
             catch
             {
@@ -1757,17 +1755,17 @@ namespace AcadRibbon
             // cursor.
             Dictionary<string, object> dictionary = new Dictionary<string, object>(8)
             {
-                ["entityId"] = (object)((Autodesk.AutoCAD.DatabaseServices.DBObject)ent).Handle.ToString(),
-                ["type"] = (object)((object)ent).GetType().Name,
+                ["entityId"] = (object)ent.Handle.ToString(),
+                ["type"] = (object)ent.GetType().Name,
                 ["layer"] = (object)ent.Layer,
                 ["colorIndex"] = (object)ent.Color.ColorIndex,
                 ["linetype"] = (object)ent.Linetype
             };
             // The owning space or block name is added only when it is not model space, unless
             // IsAll is set, in which case it is always added.
-            string symbolName = LayoutResolver.GetLayoutName(((Autodesk.AutoCAD.DatabaseServices.DBObject)ent).OwnerId, tr);
-            if (symbolName != null && (LayoutResolver.IsAll || !symbolName.Equals("*MODEL_SPACE", StringComparison.OrdinalIgnoreCase)))
-                dictionary["block"] = (object)symbolName;
+            string ownerLayoutName = LayoutResolver.GetLayoutName(ent.OwnerId, tr);
+            if (ownerLayoutName != null && (LayoutResolver.IsAll || !ownerLayoutName.Equals("*MODEL_SPACE", StringComparison.OrdinalIgnoreCase)))
+                dictionary["block"] = (object)ownerLayoutName;
             Autodesk.AutoCAD.DatabaseServices.Viewport viewport1 = ent as Autodesk.AutoCAD.DatabaseServices.Viewport;
             if (viewport1 != null)
             {
@@ -1813,15 +1811,15 @@ namespace AcadRibbon
 
                         if (ent is Autodesk.AutoCAD.DatabaseServices.Line line)
                     {
-                        dictionary["start"] = DrawingQueries.PtToObj(((Autodesk.AutoCAD.DatabaseServices.Curve)line).StartPoint);
-                        dictionary["end"] = DrawingQueries.PtToObj(((Autodesk.AutoCAD.DatabaseServices.Curve)line).EndPoint);
+                        dictionary["start"] = PtToObj(line.StartPoint);
+                        dictionary["end"] = PtToObj(line.EndPoint);
                         dictionary["length"] = (object)DrawingQueries.R(line.Length);
                     }
                     else if (ent is Autodesk.AutoCAD.DatabaseServices.Circle circle)
                     {
                         dictionary["center"] = DrawingQueries.PtToObj(circle.Center);
                         dictionary["radius"] = (object)DrawingQueries.R(circle.Radius);
-                        dictionary["area"] = (object)DrawingQueries.R(((Autodesk.AutoCAD.DatabaseServices.Curve)circle).Area);
+                        dictionary["area"] = (object)R(circle.Area);
                     }
                     else
                     {
@@ -1843,7 +1841,7 @@ namespace AcadRibbon
                             dictionary["closed"] = (object)polyline.Closed;
                             // Open polylines report an area of 0 instead of the area the Curve
                             // would compute.
-                            dictionary["area"] = (object)(polyline.Closed ? DrawingQueries.R(((Autodesk.AutoCAD.DatabaseServices.Curve)polyline).Area) : 0.0);
+                            dictionary["area"] = (object)(polyline.Closed ? R(polyline.Area) : 0.0);
                             if (includeVertices)
                             {
                                 List<object> list = new List<object>(polyline.NumberOfVertices);
@@ -1854,20 +1852,20 @@ namespace AcadRibbon
                         }
                         else if (ent is Autodesk.AutoCAD.DatabaseServices.Polyline3d polyline3d)
                         {
-                            int num = 0;
-                            List<object> list = includeVertices ? new List<object>() : (List<object>)null;
+                            int vertexCount = 0;
+                            List<object> list = includeVertices ? new List<object>() : null;
                             // Vertices are counted by opening each child object, and only
                             // PolylineVertex3d entries count.
                             foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId vertexId in polyline3d)
                             {
                                 if (tr.GetObject(vertexId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.PolylineVertex3d polylineVertex3d)
                                 {
-                                    ++num;
+                                    ++vertexCount;
                                     list?.Add(DrawingQueries.PtToObj(polylineVertex3d.Position));
                                 }
                             }
-                            dictionary["vertexCount"] = (object)num;
-                            dictionary["closed"] = (object)((Autodesk.AutoCAD.DatabaseServices.Curve)polyline3d).Closed;
+                            dictionary["vertexCount"] = (object)vertexCount;
+                            dictionary["closed"] = (object)polyline3d.Closed;
                             if (includeVertices && list != null)
                                 dictionary["vertices"] = (object)list;
                         }
@@ -1889,19 +1887,19 @@ namespace AcadRibbon
                                 // repeated tag keeps the last value.
                                 if (blockReference.AttributeCollection.Count > 0)
                                 {
-                                    Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
+                                    Dictionary<string, string> attributes = new Dictionary<string, string>();
                                     foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId attId in blockReference.AttributeCollection)
                                     {
                                         try
                                         {
                                             if (tr.GetObject(attId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.AttributeReference attributeReference)
-                                                dictionary2[attributeReference.Tag] = ((Autodesk.AutoCAD.DatabaseServices.DBText)attributeReference).TextString;
+                                                attributes[attributeReference.Tag] = attributeReference.TextString;
                                         }
                                         catch
                                         {
                                         }
                                     }
-                                    dictionary["attributes"] = (object)dictionary2;
+                                    dictionary["attributes"] = (object)attributes;
                                 }
                             }
                             else
@@ -1922,7 +1920,7 @@ namespace AcadRibbon
                                     }
                                     catch (Exception ex)
                                     {
-                                        DiagnosticLog.LogInfo(string.Format("[EntityToObject] Hatch '{0}' PatternName: {1}", (object)((Autodesk.AutoCAD.DatabaseServices.DBObject)hatch).Handle, (object)ex.Message));
+                                        DiagnosticLog.LogInfo(string.Format("[EntityToObject] Hatch '{0}' PatternName: {1}", (object)hatch.Handle, (object)ex.Message));
                                     }
                                     try
                                     {
@@ -1930,7 +1928,7 @@ namespace AcadRibbon
                                     }
                                     catch (Exception ex)
                                     {
-                                        DiagnosticLog.LogInfo(string.Format("[EntityToObject] Hatch '{0}' Area: {1}", (object)((Autodesk.AutoCAD.DatabaseServices.DBObject)hatch).Handle, (object)ex.Message));
+                                        DiagnosticLog.LogInfo(string.Format("[EntityToObject] Hatch '{0}' Area: {1}", (object)hatch.Handle, (object)ex.Message));
                                     }
                                     try
                                     {
@@ -1938,7 +1936,7 @@ namespace AcadRibbon
                                     }
                                     catch (Exception ex)
                                     {
-                                        DiagnosticLog.LogInfo(string.Format("[EntityToObject] Hatch '{0}' Associative: {1}", (object)((Autodesk.AutoCAD.DatabaseServices.DBObject)hatch).Handle, (object)ex.Message));
+                                        DiagnosticLog.LogInfo(string.Format("[EntityToObject] Hatch '{0}' Associative: {1}", (object)hatch.Handle, (object)ex.Message));
                                     }
                                 }
                             }
@@ -1969,7 +1967,7 @@ namespace AcadRibbon
                 {
                     // An attribute that cannot be opened is skipped, and the remaining attributes
                     // are still searched.
-                    if (tr.GetObject(attId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.AttributeReference attributeReference && ((Autodesk.AutoCAD.DatabaseServices.DBText)attributeReference).TextString.IndexOf(filter, cmp) >= 0)
+                    if (tr.GetObject(attId, OpenMode.ForRead) is AttributeReference attributeReference && attributeReference.TextString.IndexOf(filter, cmp) >= 0)
                         return true;
                 }
                 catch
@@ -1997,7 +1995,7 @@ namespace AcadRibbon
             string str;
             // Returns null instead of an empty or whitespace string, so the ?? chains in
             // GetEntitySummary fall through to the next key.
-            return attrs.TryGetValue(tagKey, out str) && !string.IsNullOrWhiteSpace(str) ? str : (string)null;
+            return attrs.TryGetValue(tagKey, out str) && !string.IsNullOrWhiteSpace(str) ? str : null;
         }
     }
 }
