@@ -20,8 +20,6 @@ namespace AcadRibbon {
         private readonly System.Windows.Controls.Button cancelButton;
 
         public LicenseKeyWindow() {
-            TextBox textBox;
-            TextBlock textBlock;
             base.Title = StringTables.StringTable.Text310();
             this.Width = 420;
             base.SizeToContent = System.Windows.SizeToContent.Height;
@@ -44,8 +42,7 @@ namespace AcadRibbon {
                 // AutoCAD and keeps it above that window. If the handle can't be read, the window
                 // opens unowned.
                 System.IntPtr mainWindowHandle = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
-                System.Windows.Interop.WindowInteropHelper windowInteropHelper = new System.Windows.Interop.WindowInteropHelper(this);
-                windowInteropHelper.Owner = mainWindowHandle;
+                new System.Windows.Interop.WindowInteropHelper(this).Owner = mainWindowHandle;
             }
             catch {
             }
@@ -59,25 +56,21 @@ namespace AcadRibbon {
                 TextWrapping = System.Windows.TextWrapping.Wrap,
                 Margin = new System.Windows.Thickness(0, 0, 0, 10)
             });
-            System.Windows.Controls.TextBox textBox1 = new System.Windows.Controls.TextBox()
+            this.keyTextBox = new System.Windows.Controls.TextBox()
             {
                 Padding = new System.Windows.Thickness(4),
                 FontSize = 13
             };
-            textBox = textBox1;
-            this.keyTextBox = textBox1;
-            stackPanel.Children.Add(textBox);
-            System.Windows.Controls.TextBlock textBlock1 = new System.Windows.Controls.TextBlock()
+            stackPanel.Children.Add(this.keyTextBox);
+            this.statusText = new System.Windows.Controls.TextBlock()
             {
                 TextWrapping = System.Windows.TextWrapping.Wrap,
                 Margin = new System.Windows.Thickness(0, 8, 0, 8),
                 Foreground = System.Windows.Media.Brushes.Firebrick,
                 Visibility = System.Windows.Visibility.Collapsed
             };
-            textBlock = textBlock1;
-            this.statusText = textBlock1;
-            stackPanel.Children.Add(textBlock);
-            StackPanel stackPanel1 = new StackPanel()
+            stackPanel.Children.Add(this.statusText);
+            StackPanel buttonPanel = new StackPanel()
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
@@ -85,28 +78,24 @@ namespace AcadRibbon {
             };
             // IsCancel sends Escape through OnCancelClick, and IsDefault sends Enter to
             // activation.
-            System.Windows.Controls.Button button = new System.Windows.Controls.Button()
+            this.cancelButton = new System.Windows.Controls.Button()
             {
                 Content = StringTables.StringTable.Text313(),
                 Width = 90,
                 Margin = new System.Windows.Thickness(0, 0, 8, 0),
                 IsCancel = true
             };
-            System.Windows.Controls.Button button1 = button;
-            button1.Click += new System.Windows.RoutedEventHandler(this.OnCancelClick);
-            this.cancelButton = button;
-            System.Windows.Controls.Button button2 = new System.Windows.Controls.Button()
+            this.cancelButton.Click += new System.Windows.RoutedEventHandler(this.OnCancelClick);
+            this.activateButton = new System.Windows.Controls.Button()
             {
                 Content = StringTables.StringTable.Text314(),
                 Width = 90,
                 IsDefault = true
             };
-            System.Windows.Controls.Button button3 = button2;
-            button3.Click += new System.Windows.RoutedEventHandler(this.OnActivateClick);
-            this.activateButton = button2;
-            stackPanel1.Children.Add(this.cancelButton);
-            stackPanel1.Children.Add(this.activateButton);
-            stackPanel.Children.Add(stackPanel1);
+            this.activateButton.Click += new System.Windows.RoutedEventHandler(this.OnActivateClick);
+            buttonPanel.Children.Add(this.cancelButton);
+            buttonPanel.Children.Add(this.activateButton);
+            stackPanel.Children.Add(buttonPanel);
             base.Content = stackPanel;
         }
 
@@ -124,22 +113,21 @@ namespace AcadRibbon {
             this.activateButton.IsEnabled = false;
             this.cancelButton.IsEnabled = false;
             this.ShowStatus(StringTables.StringTable.CachedText778(), false);
-            global::App.Licensing.License.ValidationResult bo = await global::App.Licensing.License.ValidateKeyAsync(str);
-            global::App.Licensing.License.ValidationResult bo1 = bo;
-            if (bo1 == global::App.Licensing.License.ValidationResult.Active) {
+            global::App.Licensing.License.ValidationResult result = await global::App.Licensing.License.ValidateKeyAsync(str);
+            if (result == global::App.Licensing.License.ValidationResult.Active) {
                 int? activationsUsed = global::App.Licensing.License.ActivationsUsed;
                 // ActivationsUsed can be null, and then the success message shows without counts.
                 // Otherwise {0} is the used count and {1} the maximum.
                 System.Windows.MessageBox.Show(this, (activationsUsed.HasValue ? string.Format(StringTables.StringTable.CachedText780(), activationsUsed.GetValueOrDefault(), global::App.Licensing.License.MaxActivations) : StringTables.StringTable.CachedText779()), StringTables.StringTable.Text285(), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
-                this.DialogResult = new bool?(true);
+                this.DialogResult = true;
                 this.Close();
                 return;
             }
-            else if (bo1 == global::App.Licensing.License.ValidationResult.Inactive) {
+            else if (result == global::App.Licensing.License.ValidationResult.Inactive) {
                 this.ShowStatus(StringTables.StringTable.CachedText781(), true);
             }
-            else if (bo1 == global::App.Licensing.License.ValidationResult.LimitReached) {
-                this.ShowStatus(string.Concat(StringTables.StringTable.CachedText782(), 5.ToString(), StringTables.StringTable.CachedText783()), true);
+            else if (result == global::App.Licensing.License.ValidationResult.LimitReached) {
+                this.ShowStatus(string.Concat(StringTables.StringTable.CachedText782(), global::App.Licensing.License.MaxActivations.ToString(), StringTables.StringTable.CachedText783()), true);
             }
             else {
                 this.ShowStatus(StringTables.StringTable.CachedText784(), true);
@@ -159,7 +147,7 @@ namespace AcadRibbon {
         }
 
         private void OnCancelClick(object sender, System.Windows.RoutedEventArgs e) {
-            this.DialogResult = new bool?(false);
+            this.DialogResult = false;
             this.Close();
         }
     }

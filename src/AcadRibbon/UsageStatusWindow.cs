@@ -22,7 +22,6 @@ namespace AcadRibbon {
         private readonly System.Windows.Controls.Button checkButton;
 
         public UsageStatusWindow() {
-            TextBlock textBlock;
             base.Title = StringTables.StringTable.Text315();
             this.Width = 440;
             base.SizeToContent = System.Windows.SizeToContent.Height;
@@ -40,8 +39,7 @@ namespace AcadRibbon {
             }
             try {
                 System.IntPtr mainWindowHandle = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
-                System.Windows.Interop.WindowInteropHelper windowInteropHelper = new System.Windows.Interop.WindowInteropHelper(this);
-                windowInteropHelper.Owner = mainWindowHandle;
+                new System.Windows.Interop.WindowInteropHelper(this).Owner = mainWindowHandle;
             }
             catch {
             }
@@ -56,18 +54,16 @@ namespace AcadRibbon {
                 FontSize = 14,
                 Margin = new System.Windows.Thickness(0, 0, 0, 10)
             });
-            this.activationsText = UsageStatusWindow.AddInfoLine(stackPanel);
-            this.lastCheckedText = UsageStatusWindow.AddInfoLine(stackPanel);
-            this.offlineText = UsageStatusWindow.AddInfoLine(stackPanel);
-            System.Windows.Controls.TextBlock textBlock1 = new System.Windows.Controls.TextBlock()
+            this.activationsText = AddInfoLine(stackPanel);
+            this.lastCheckedText = AddInfoLine(stackPanel);
+            this.offlineText = AddInfoLine(stackPanel);
+            this.checkStatusText = new System.Windows.Controls.TextBlock()
             {
                 TextWrapping = System.Windows.TextWrapping.Wrap,
                 Margin = new System.Windows.Thickness(0, 6, 0, 0),
                 Foreground = System.Windows.Media.Brushes.Gray
             };
-            textBlock = textBlock1;
-            this.checkStatusText = textBlock1;
-            stackPanel.Children.Add(textBlock);
+            stackPanel.Children.Add(this.checkStatusText);
             stackPanel.Children.Add(new System.Windows.Controls.TextBlock()
             {
                 Text = StringTables.StringTable.Text317(),
@@ -75,34 +71,31 @@ namespace AcadRibbon {
                 Foreground = System.Windows.Media.Brushes.Gray,
                 Margin = new System.Windows.Thickness(0, 10, 0, 0)
             });
-            StackPanel stackPanel1 = new StackPanel()
+            StackPanel buttonPanel = new StackPanel()
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
                 Margin = new System.Windows.Thickness(0, 14, 0, 0)
             };
-            System.Windows.Controls.Button button = new System.Windows.Controls.Button()
+            this.checkButton = new System.Windows.Controls.Button()
             {
                 Content = StringTables.StringTable.Text318(),
                 Width = 100,
                 Margin = new System.Windows.Thickness(0, 0, 8, 0)
             };
-            System.Windows.Controls.Button button1 = button;
-            button1.Click += new System.Windows.RoutedEventHandler(this.OnRefreshClick);
-            this.checkButton = button;
+            this.checkButton.Click += new System.Windows.RoutedEventHandler(this.OnRefreshClick);
             // This button is both default and cancel, so Enter and Escape both close the window.
-            System.Windows.Controls.Button button2 = new System.Windows.Controls.Button()
+            System.Windows.Controls.Button closeButton = new System.Windows.Controls.Button()
             {
                 Content = StringTables.StringTable.Text319(),
                 Width = 90,
                 IsDefault = true,
                 IsCancel = true
             };
-            System.Windows.Controls.Button button3 = button2;
-            button3.Click += new System.Windows.RoutedEventHandler(this.OnCloseClick);
-            stackPanel1.Children.Add(this.checkButton);
-            stackPanel1.Children.Add(button2);
-            stackPanel.Children.Add(stackPanel1);
+            closeButton.Click += new System.Windows.RoutedEventHandler(this.OnCloseClick);
+            buttonPanel.Children.Add(this.checkButton);
+            buttonPanel.Children.Add(closeButton);
+            stackPanel.Children.Add(buttonPanel);
             base.Content = stackPanel;
             // Labels are filled in the constructor from cached values, so the window never opens
             // blank while the online check is pending.
@@ -130,9 +123,8 @@ namespace AcadRibbon {
             try {
                 await global::App.Licensing.License.IsActivatedAsync();
             }
-            catch (Exception exception1) {
-                Exception exception = exception1;
-                DiagnosticLog.LogError(StringTables.StringTable.CachedText786(), exception);
+            catch (Exception ex) {
+                DiagnosticLog.LogError(StringTables.StringTable.CachedText786(), ex);
             }
             this.UpdateLabels();
             this.checkStatusText.Text = (global::App.Licensing.License.LastCheckedUtc > lastCheckedUtc ? StringTables.StringTable.CachedText788() : StringTables.StringTable.CachedText787());
@@ -146,19 +138,19 @@ namespace AcadRibbon {
             this.activationsText.Text = (activationsUsed.HasValue ? string.Format(StringTables.StringTable.Text321(), activationsUsed.GetValueOrDefault(), maxActivations, Math.Max(0, maxActivations - activationsUsed.GetValueOrDefault())) : StringTables.StringTable.Text320());
             // Elapsed time falls into buckets of under a minute, minutes, hours or days, each
             // truncated. For example, 90 minutes shows as 1 hour and 47 hours as 1 day.
-            TimeSpan utcNow = DateTime.UtcNow - global::App.Licensing.License.LastCheckedUtc;
-            this.lastCheckedText.Text = string.Concat(StringTables.StringTable.Text322(), (utcNow.TotalMinutes < 1 ? StringTables.StringTable.Text326() : (utcNow.TotalHours < 1 ? string.Format(StringTables.StringTable.Text325(), (int)utcNow.TotalMinutes) : (utcNow.TotalDays < 1 ? string.Format(StringTables.StringTable.Text324(), (int)utcNow.TotalHours) : string.Format(StringTables.StringTable.Text323(), (int)utcNow.TotalDays)))), StringTables.StringTable.Text327());
+            TimeSpan sinceLastCheck = DateTime.UtcNow - global::App.Licensing.License.LastCheckedUtc;
+            this.lastCheckedText.Text = string.Concat(StringTables.StringTable.Text322(), (sinceLastCheck.TotalMinutes < 1 ? StringTables.StringTable.Text326() : (sinceLastCheck.TotalHours < 1 ? string.Format(StringTables.StringTable.Text325(), (int)sinceLastCheck.TotalMinutes) : (sinceLastCheck.TotalDays < 1 ? string.Format(StringTables.StringTable.Text324(), (int)sinceLastCheck.TotalHours) : string.Format(StringTables.StringTable.Text323(), (int)sinceLastCheck.TotalDays)))), StringTables.StringTable.Text327());
             TimeSpan? offlineTimeLeft = global::App.Licensing.License.OfflineTimeLeft;
             // A null time left means no offline figure applies, and a fixed text is shown instead.
             if (!offlineTimeLeft.HasValue) {
                 this.offlineText.Text = StringTables.StringTable.Text91();
                 return;
             }
-            TimeSpan valueOrDefault = offlineTimeLeft.GetValueOrDefault();
-            DateTime dateTime = DateTime.Now + valueOrDefault;
+            TimeSpan timeLeft = offlineTimeLeft.GetValueOrDefault();
+            DateTime offlineUntil = DateTime.Now + timeLeft;
             // Days are rounded up, so 1.2 days shows as 2. Anything under one full day shows the
             // other text. The end date is in local time, from DateTime.Now.
-            this.offlineText.Text = (valueOrDefault.TotalDays >= 1 ? string.Format(StringTables.StringTable.Text329(), (int)Math.Ceiling(valueOrDefault.TotalDays), dateTime) : StringTables.StringTable.Text328());
+            this.offlineText.Text = (timeLeft.TotalDays >= 1 ? string.Format(StringTables.StringTable.Text329(), (int)Math.Ceiling(timeLeft.TotalDays), offlineUntil) : StringTables.StringTable.Text328());
         }
 
         /// <summary>
