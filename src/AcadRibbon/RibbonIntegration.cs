@@ -89,10 +89,10 @@ namespace AcadRibbon
             row.Items.Add(new Autodesk.Windows.RibbonRowBreak());
             activationButton = new Autodesk.Windows.RibbonButton
             {
-                Text = FirstRunButtonText(),
+                Text = ActivationButtonText(),
                 ShowText = true,
                 ShowImage = true,
-                Image = Load(FirstRunButtonImageName()),
+                Image = Load(ActivationButtonImageName()),
                 Size = Autodesk.Windows.RibbonItemSize.Standard,
                 Orientation = Orientation.Horizontal,
                 CommandHandler = new ActivationCommand(),
@@ -134,7 +134,7 @@ namespace AcadRibbon
             if (!string.Equals(e.Name, StringTables.StringTable.GetString641(), StringComparison.OrdinalIgnoreCase)) return;
             if (statusButton != null) statusButton.Image = Load(StringTables.StringTable.GetString634());
             // The activation image also depends on license state, so it is recomputed, not cached.
-            if (activationButton != null) activationButton.Image = Load(FirstRunButtonImageName());
+            if (activationButton != null) activationButton.Image = Load(ActivationButtonImageName());
             if (helpButton != null) helpButton.Image = Load(StringTables.StringTable.GetString639());
         }
 
@@ -153,14 +153,14 @@ namespace AcadRibbon
             };
         }
 
-        static string FirstRunButtonText()
+        static string ActivationButtonText()
         {
             // Three states: not activated and awaiting an online check, not activated, activated.
             if (!License.IsActivated) return License.NeedsOnlineCheck ? StringTables.StringTable.GetString643() : StringTables.StringTable.GetString636();
             return StringTables.StringTable.GetString644();
         }
 
-        static string FirstRunButtonImageName()
+        static string ActivationButtonImageName()
         {
             return License.IsActivated ? StringTables.StringTable.GetString646() : StringTables.StringTable.GetString645();
         }
@@ -254,8 +254,8 @@ namespace AcadRibbon
                                 // text and image.
                                 if (ok && activationButton != null)
                                 {
-                                    activationButton.Text = FirstRunButtonText();
-                                    activationButton.Image = Load(FirstRunButtonImageName());
+                                    activationButton.Text = ActivationButtonText();
+                                    activationButton.Image = Load(ActivationButtonImageName());
                                 }
                                 return true;
                             }, 15000);
@@ -270,8 +270,8 @@ namespace AcadRibbon
                 // button changes.
                 if (accepted == true && License.IsActivated && activationButton != null)
                 {
-                    activationButton.Text = FirstRunButtonText();
-                    activationButton.Image = Load(FirstRunButtonImageName());
+                    activationButton.Text = ActivationButtonText();
+                    activationButton.Image = Load(ActivationButtonImageName());
                 }
             }
         }
