@@ -1699,21 +1699,21 @@ namespace AcadRibbon
                         string name = entity.GetType().Name;
                         if (populateType && typeCounts != null)
                         {
-                            int num;
-                            typeCounts[name] = typeCounts.TryGetValue(name, out num) ? num + 1 : 1;
+                            int count;
+                            typeCounts[name] = typeCounts.TryGetValue(name, out count) ? count + 1 : 1;
                         }
                         if (populateLayer && layerMap != null)
                         {
-                            Dictionary<string, int> value;
+                            Dictionary<string, int> layerTypes;
                             // Layer keys follow the comparer of the dictionary the caller passes
                             // in. The inner type dictionaries are ordinal.
-                            if (!layerMap.TryGetValue(entity.Layer, out value))
+                            if (!layerMap.TryGetValue(entity.Layer, out layerTypes))
                             {
-                                value = new Dictionary<string, int>();
-                                layerMap[entity.Layer] = value;
+                                layerTypes = new Dictionary<string, int>();
+                                layerMap[entity.Layer] = layerTypes;
                             }
-                            int num;
-                            value[name] = value.TryGetValue(name, out num) ? num + 1 : 1;
+                            int count;
+                            layerTypes[name] = layerTypes.TryGetValue(name, out count) ? count + 1 : 1;
                         }
                     }
                 }
@@ -1992,10 +1992,10 @@ namespace AcadRibbon
 
         internal static string GetNonEmptyValue(Dictionary<string, string> attrs, string tagKey)
         {
-            string str;
+            string value;
             // Returns null instead of an empty or whitespace string, so the ?? chains in
             // GetEntitySummary fall through to the next key.
-            return attrs.TryGetValue(tagKey, out str) && !string.IsNullOrWhiteSpace(str) ? str : null;
+            return attrs.TryGetValue(tagKey, out value) && !string.IsNullOrWhiteSpace(value) ? value : null;
         }
     }
 }
